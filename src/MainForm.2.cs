@@ -16,34 +16,34 @@ internal partial class MainForm : Form
 	internal bool LicHasTool(string code) { return licOwner || (licTok != null && licTok.HasTool(code)); }
 	internal bool LicTokenOk { get { return licOwner || licTok != null; } }
 	internal string LicKeyShown() { return licKey; }
-	internal string LicBuyUrl() { return licBuy != string.Empty ? licBuy : Lic.Server.TrimEnd('/') + L.s("KSrX515GSKPQXyBa1+LRMQR153Q="); }
-	internal string LicDaysText() { return (licTok != null ? Math.Max(1L, (licTok.Expires - licTok.Checked) / 86400L) : 30L) + L.s("MoHZ8i0="); }
+	internal string LicBuyUrl() { return licBuy != string.Empty ? licBuy : Lic.Server.TrimEnd('/') + ll.S("KSrX515GSKPQXyBa1+LRMQR153Q="); }
+	internal string LicDaysText() { return (licTok != null ? Math.Max(1L, (licTok.Expires - licTok.Checked) / 86400L) : 30L) + ll.S("MoHZ8i0="); }
 	internal string LicStateText()
 	{
-		if (licOwner) return L.s("Wozb7k9/qoQ=");
+		if (licOwner) return ll.S("Wozb7k9/qoQ=");
 		if (licTok != null && !licTok.Pro)
 		{
 			List<string> have = new List<string>();
 			foreach (KeyValuePair<string, long> kv in licTok.Tools)
-				if (licTok.HasTool(kv.Key)) have.Add(kv.Key == Lic.T_Launchpad ? L.s("WoDU+ztDJKPFEjxQ") : kv.Key == L.s("YIra4TFDag==") ? L.s("eYKP5TZR7bvlHXpU") : kv.Key == L.s("YZHK6ipQ") ? L.s("d4Hy5CpGkNbVGkhZk6/L") : kv.Key == L.s("YorP7ixFZbXGGA==") ? L.s("QorP7ixlZbXGGHB3mabw") : kv.Key);
-			return L.s("VYzb7iZCfrfcV28K5qLgiUjsjLr4keKysQ==") + licTok.Last4 + L.s("KMU=") + (have.Count > 0 ? string.Join(L.s("PsU="), have.ToArray()) : L.s("eoqO5iZCd5+DbQ==")) + L.s("dInA7gc=");
+				if (licTok.HasTool(kv.Key)) have.Add(kv.Key == Lic.T_Launchpad ? ll.S("WoDU+ztDJKPFEjxQ") : kv.Key == ll.S("YIra4TFDag==") ? ll.S("eYKP5TZR7bvlHXpU") : kv.Key == ll.S("YZHK6ipQ") ? ll.S("d4Hy5CpGkNbVGkhZk6/L") : kv.Key == ll.S("YorP7ixFZbXGGA==") ? ll.S("QorP7ixlZbXGGHB3mabw") : kv.Key);
+			return ll.S("VYzb7iZCfrfcV28K5qLgiUjsjLr4keKysQ==") + licTok.Last4 + ll.S("KMU=") + (have.Count > 0 ? string.Join(ll.S("PsU="), have.ToArray()) : ll.S("eoqO5iZCd5+DbQ==")) + ll.S("dInA7gc=");
 		}
 		if (licTok != null)
 		{
-			string plan = (licTok.Perpetual ? L.s("V4vmqy1FSJA+SA==") : (licTok.Plan == Lic.P_Pro ? L.s("pI3s5jVF2L8sPQ==") : L.s("Xozb7jBCYbM=")))
-				+ L.s("KMXT7icRSJ+HU34N") + licTok.Last4.Substring(Math.Max(0, licTok.Last4.Length - 4))
-				+ L.s("MsWQ") + (licTok.Seats == 1 ? L.s("is+5762xtoA=") : licTok.Seats + L.s("NKWr0Q==")) + L.s("Ow==");
-			string until = (licTok.Perpetual ? L.s("MoHZ8i0=") + Lic.When(licTok.UpdatesUntil).ToString("dd MMMM yyyy") : L.s("QoTR735EaqPDEXA=")
-				+ Lic.When(licTok.PaidUntil).ToString("dd MMMM yyyy")) + L.s("PA==");
+			string plan = (licTok.Perpetual ? ll.S("V4vmqy1FSJA+SA==") : (licTok.Plan == Lic.P_Pro ? ll.S("pI3s5jVF2L8sPQ==") : ll.S("Xozb7jBCYbM=")))
+				+ ll.S("KMXT7icRSJ+HU34N") + licTok.Last4.Substring(Math.Max(0, licTok.Last4.Length - 4))
+				+ ll.S("MsWQ") + (licTok.Seats == 1 ? ll.S("is+5762xtoA=") : licTok.Seats + ll.S("NKWr0Q==")) + ll.S("Ow==");
+			string until = (licTok.Perpetual ? ll.S("MoHZ8i0=") + Lic.When(licTok.UpdatesUntil).ToString("dd MMMM yyyy") : ll.S("QoTR735EaqPDEXA=")
+				+ Lic.When(licTok.PaidUntil).ToString("dd MMMM yyyy")) + ll.S("PA==");
 			string rw = LicRenewWarning();
-			return plan + L.s("H+8=") + until + L.s("3oWo1idWfLPkWQ==")
+			return plan + ll.S("H+8=") + until + ll.S("3oWo1idWfLPkWQ==")
 				+ Lic.When(licTok.Checked).ToString("dd MMM yyyy HH:mm")
-				+ L.s("PA==") + (rw != string.Empty ? L.s("H+8=") + rw : string.Empty);
+				+ ll.S("PA==") + (rw != string.Empty ? ll.S("H+8=") + rw : string.Empty);
 		}
 		if (licKey != string.Empty)
-			return L.s("Xozb7jBCYfc=") + licKey + L.s("MozLqy5QcaTPGXBMmOnoBytmyOvNWzkN")
-				+ (licLastMsg != string.Empty ? licLastMsg : licWhy) + L.s("7A==");
-		return L.s("4Kn49S9E2oOIKWlclKHFiXrxhKvdy1zaj8jHvQ==");
+			return ll.S("Xozb7jBCYfc=") + licKey + ll.S("MozLqy5QcaTPGXBMmOnoBytmyOvNWzkN")
+				+ (licLastMsg != string.Empty ? licLastMsg : licWhy) + ll.S("7A==");
+		return ll.S("4Kn49S9E2oOIKWlclKHFiXrxhKvdy1zaj8jHvQ==");
 	}
 	private void ShowLicense() { using (LicenseForm f = new LicenseForm(this)) { f.ShowDialog(this); } }
 
@@ -53,8 +53,8 @@ internal partial class MainForm : Form
 		if (licWarn != string.Empty) return licWarn;
 		if (licTok.AutoRenew) return string.Empty;
 		return licTok.Perpetual
-			? L.s("7oXB50dC3af2VD9a26uy5CRgTlNRe3G3+ni878eg7GMIccQ3la835zWvsBokRwTGln4443jEa6kFqdA=") + Lic.When(licTok.UpdatesUntil).ToString("dd MMMM yyyy") + L.s("")
-			: L.s("KMHm5CV2fafwf2NLk62mTyxd2U/cEnPz9T62yUyziMPENDlUUZvoczXlcmLZPutklebq5w==") + Lic.When(licTok.PaidUntil).ToString("dd MMMM yyyy") + L.s("MoTW735Ba7jGFD5E1uHRLhFBremnQUdztd3zc1GWvvQbK3/L3/cQUnj9xOs3XdyrwwEtNQ==");
+			? ll.S("7oXB50dC3af2VD9a26uy5CRgTlNRe3G3+ni878eg7GMIccQ3la835zWvsBokRwTGln4443jEa6kFqdA=") + Lic.When(licTok.UpdatesUntil).ToString("dd MMMM yyyy") + ll.S("")
+			: ll.S("KMHm5CV2fafwf2NLk62mTyxd2U/cEnPz9T62yUyziMPENDlUUZvoczXlcmLZPutklebq5w==") + Lic.When(licTok.PaidUntil).ToString("dd MMMM yyyy") + ll.S("MoTW735Ba7jGFD5E1uHRLhFBremnQUdztd3zc1GWvvQbK3/L3/cQUnj9xOs3XdyrwwEtNQ==");
 	}
 	private void LicEvaluate(bool live = true)
 	{
@@ -69,17 +69,17 @@ internal partial class MainForm : Form
 			{
 				loading = true; rOff.Checked = true; loading = false; SetMode(false);
 			}
-			Status(L.s("Xozb7jBCYffaHCVQk62mTw==") + (licLastMsg != string.Empty ? licLastMsg : licWhy) + L.s("MsXo5DFdbbnNXTFQ1oTdPBZQupvnEhRovMu7c0OPqe0LMXCC0PZEUmau1aM9TJm/0VU/dJyq/QldIw=="), Th.Warn);
+			Status(ll.S("Xozb7jBCYffaHCVQk62mTw==") + (licLastMsg != string.Empty ? licLastMsg : licWhy) + ll.S("MsXo5DFdbbnNXTFQ1oTdPBZQupvnEhRovMu7c0OPqe0LMXCC0PZEUmau1aM9TJm/0VU/dJyq/QldIw=="), Th.Warn);
 		}
 	}
-	private void LicSave() { SaveCfg(Path.Combine(CfgDir, L.s("b7jBSKPQaw=="))); }
+	private void LicSave() { SaveCfg(Path.Combine(CfgDir, ll.S("b7jBSKPQaw=="))); }
 	internal void LicOwner() { licOwner = true; LicSave(); LicEvaluate(true); }
 	internal void LicClear() { licKey = licToken = string.Empty; licOwner = false; licLastMsg = string.Empty; LicSave(); LicEvaluate(true); }
 	internal void LicApply(string action, string key, Lic.Answer a)
 	{
 		licLastTry = Lic.Now;
 		if (a.BuyUrl != string.Empty) licBuy = a.BuyUrl;
-		if (a.Reached && a.Notice != string.Empty && a.Notice != licNotice) { licNotice = a.Notice; Status(L.s("MNz85j5DSGvo") + a.Notice, Th.Accent); }
+		if (a.Reached && a.Notice != string.Empty && a.Notice != licNotice) { licNotice = a.Notice; Status(ll.S("MNz85j5DSGvo") + a.Notice, Th.Accent); }
 		if (a.Reached) licWarn = a.Warning;
 		if (a.Ok && a.Token != string.Empty)
 		{
@@ -87,13 +87,13 @@ internal partial class MainForm : Form
 			if (t != null)
 			{
 				licKey = Lic.PrettyKey(key); licToken = a.Token; licLastMsg = string.Empty;
-				if (licWarn != string.Empty && !licWarnShown) { licWarnShown = true; Status(L.s("Xozb7jBCYe2K") + licWarn, Th.Warn); }
+				if (licWarn != string.Empty && !licWarnShown) { licWarnShown = true; Status(ll.S("Xozb7jBCYe2K") + licWarn, Th.Warn); }
 			}
-			else { a.Ok = false; a.Message = L.s("qo3s5i9Vd7Xk") + why + L.s("T4g="); }
+			else { a.Ok = false; a.Message = ll.S("qo3s5i9Vd7Xk") + why + ll.S("T4g="); }
 		}
 		else if (a.Definite)
 		{
-			if (action == L.s("cY3d6DU=") || Lic.NormKey(key) == Lic.NormKey(licKey))
+			if (action == ll.S("cY3d6DU=") || Lic.NormKey(key) == Lic.NormKey(licKey))
 			{ licToken = string.Empty; licLastMsg = a.Message; }
 		}
 		LicSave(); LicEvaluate(true);
@@ -102,15 +102,15 @@ internal partial class MainForm : Form
 	{
 		if (licBusy || licKey == string.Empty) return;
 		licBusy = true; string key = licKey;
-		Task.Factory.StartNew(() => Lic.Call(L.s("cY3d6DU="), key, Environment.MachineName)).ContinueWith(t =>
+		Task.Factory.StartNew(() => Lic.Call(ll.S("cY3d6DU="), key, Environment.MachineName)).ContinueWith(t =>
 		{
 			try
 			{
 				BeginInvoke((Action)delegate()
 				{
 					licBusy = false;
-					Lic.Answer a = t.Result; LicApply(L.s("cY3d6DU="), key, a);
-					if (!a.Ok && a.Definite) Status(L.s("Xozb7jBCYe2K") + a.Message, Th.Warn);
+					Lic.Answer a = t.Result; LicApply(ll.S("cY3d6DU="), key, a);
+					if (!a.Ok && a.Definite) Status(ll.S("Xozb7jBCYe2K") + a.Message, Th.Warn);
 				});
 			}
 			catch { licBusy = false; }
@@ -130,7 +130,7 @@ internal partial class MainForm : Form
 			if ((Lic.Now - licLastTry) > (soon ? 1800L : 4L * 3600))
 				LicCheck();
 			if (soon && licTok != null && Lic.Now - licLastTry < 700)
-				Status(L.s("NoaD73JFfoDBKA==") + Lic.When(licTok.Expires).ToString("dd MMM yyyy HH:mm") + L.s("i+yk7RI="), Th.Warn);
+				Status(ll.S("NoaD73JFfoDBKA==") + Lic.When(licTok.Expires).ToString("dd MMM yyyy HH:mm") + ll.S("i+yk7RI="), Th.Warn);
 		};
 		licTimer.Start();
 	}
@@ -228,17 +228,17 @@ internal partial class MainForm : Form
 	private string modelsFolder = string.Empty;
 	public MainForm()
 	{
-		Text = L.s("XoTawztDYPeKSn4T1umxT2JXndLiFRRhtd+gP0marfNSLXeG27EIVmiung==");
-		Font = new Font(L.s("QYDf5DsRUZ4="), 9.5f);
+		Text = ll.S("XoTawztDYPeKSn4T1umxT2JXndLiFRRhtd+gP0marfNSLXeG27EIVmiung==");
+		Font = new Font(ll.S("QYDf5DsRUZ4="), 9.5f);
 		ClientSize = new Size(1260, 900);
 		MinimumSize = new Size(1180, 860);
 		StartPosition = FormStartPosition.CenterScreen;
 		loading = true;
 		BuildHeader();
 		BuildNav();
-		Panel footer = new Panel { Dock = DockStyle.Bottom, Height = 30, Tag = L.s("cYTK7w==") };
-		lStatus = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(14, 0, 0, 0), UseMnemonic = false, Tag = L.s("c4bb7jBF"), Text = L.s("") };
-		lFootPro = new LinkLabel { Dock = DockStyle.Right, Width = 400, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 14, 0), Text = L.s(""), LinkBehavior = LinkBehavior.HoverUnderline };
+		Panel footer = new Panel { Dock = DockStyle.Bottom, Height = 30, Tag = ll.S("cYTK7w==") };
+		lStatus = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(14, 0, 0, 0), UseMnemonic = false, Tag = ll.S("c4bb7jBF"), Text = ll.S("") };
+		lFootPro = new LinkLabel { Dock = DockStyle.Right, Width = 400, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 14, 0), Text = ll.S(""), LinkBehavior = LinkBehavior.HoverUnderline };
 		lFootPro.LinkClicked += (s, e) => ShowLicense();
 		footBar = new LoadBar { Dock = DockStyle.Right, Width = 440, Visible = false, Padding = new Padding(0, 4, 0, 4) };
 		footer.Controls.Add(lStatus);
@@ -301,7 +301,7 @@ internal partial class MainForm : Form
 		{
 			if (proc != null && !proc.HasExited)
 			{
-				if (MessageBox.Show(this, L.s("Rurt7jRbcorGQHpU1IHf+BBFfqjNTTxb7bW82k2IvsGoypfa8sNZU2Wwmpha0nT/55rayc+qtaDB0yx9mslE0Pbi7Zg="), L.s("XoTawztDYA=="), MessageBoxButtons.OKCancel) != DialogResult.OK)
+				if (MessageBox.Show(this, ll.S("Rurt7jRbcorGQHpU1IHf+BBFfqjNTTxb7bW82k2IvsGoypfa8sNZU2Wwmpha0nT/55rayc+qtaDB0yx9mslE0Pbi7Zg="), ll.S("XoTawztDYA=="), MessageBoxButtons.OKCancel) != DialogResult.OK)
 				{ e.Cancel = true; return; }
 				StopServer();
 			}
@@ -312,11 +312,11 @@ internal partial class MainForm : Form
 	}
 	private void BuildViewButton()
 	{
-		bView = new Button { Width = 130, Height = 32, Top = 20, FlatStyle = FlatStyle.Flat, ForeColor = Color.White, BackColor = Color.FromArgb(30, 36, 50), Font = new Font(L.s(""), 9), Cursor = Cursors.Hand, Tag = L.s("dIzA7jo=") };
+		bView = new Button { Width = 130, Height = 32, Top = 20, FlatStyle = FlatStyle.Flat, ForeColor = Color.White, BackColor = Color.FromArgb(30, 36, 50), Font = new Font(ll.S(""), 9), Cursor = Cursors.Hand, Tag = ll.S("dIzA7jo=") };
 		bView.FlatAppearance.BorderColor = Color.FromArgb(60, 68, 86);
 		bView.Click += (s, e) => { simpleView = !simpleView; ApplyView();
-			Status(simpleView ? L.s("gvDx5B7kctumGy9Uz6qXnF2c0PbBsarOz/bPKCI=") : L.s("l+Lr7D8=") + ProductName() + L.s("dcSQ5BV3bMDtV2Zew5SyoFfr0DluMpDoHebeV7qiHfd8HQ=="), Th.Good); };
-		tip.SetToolTip(bView, L.s("gvDx5B7kctumGy9Uz6qXnF2c0PbBsarOz/bPKCLIomraw1IyYpbYOiLR1QuZs4mqWoVrGAtjEaQhbZfDpT8fii4vcGgRRB0="));
+			Status(simpleView ? ll.S("gvDx5B7kctumGy9Uz6qXnF2c0PbBsarOz/bPKCI=") : ll.S("l+Lr7D8=") + ProductName() + ll.S("dcSQ5BV3bMDtV2Zew5SyoFfr0DluMpDoHebeV7qiHfd8HQ=="), Th.Good); };
+		tip.SetToolTip(bView, ll.S("gvDx5B7kctumGy9Uz6qXnF2c0PbBsarOz/bPKCLIomraw1IyYpbYOiLR1QuZs4mqWoVrGAtjEaQhbZfDpT8fii4vcGgRRB0="));
 		header.Controls.Add(bView);
 	}
 
@@ -340,7 +340,7 @@ internal partial class MainForm : Form
 	private void SimpleHint(Panel p, string text)
 	{
 		foreach (Control c in p.Controls) c.Top += 40;
-		Label h = new Label { Left = 16, Top = 12, Width = 1210, Height = 26, Text = text, Tag = L.s("f5DM7jo="), UseMnemonic = false, Font = new Font(L.s("QYDf5DsRUZ4="), 9.25f), Cursor = Cursors.Hand };
+		Label h = new Label { Left = 16, Top = 12, Width = 1210, Height = 26, Text = text, Tag = ll.S("f5DM7jo="), UseMnemonic = false, Font = new Font(ll.S("QYDf5DsRUZ4="), 9.25f), Cursor = Cursors.Hand };
 		h.Click += (s, e) => { simpleView = false; ApplyView(); };
 		p.Controls.Add(h);
 		simpleOnly.Add(h);
