@@ -309,6 +309,9 @@ internal partial class MainForm : Form
 			try { UpdOnClose(); } catch { }
 			try { StopHelpersNow(); if (agent != null) agent.Stop(); if (router != null) router.Stop(); HelperStop(); } catch { }
 		};
+		LoadCfg(Path.Combine(CfgDir, ProductName()));
+		ApplyTheme();
+		ShowPage(0);
 	}
 	private void BuildViewButton()
 	{
