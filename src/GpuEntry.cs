@@ -1,0 +1,4 @@
+// GpuEntry: one card found by "Find my cards".
+class GpuEntry
+{
+}
