@@ -26,12 +26,10 @@ internal partial class MainForm : Form
     private string os(object[] parts, string to) { throw new NotSupportedException("os"); }
 
     // --- Model shop: how well a download of this size fits this PC.
-    internal string FitHint(long bytes, out Color c) { throw new NotSupportedException("FitHint"); }
 
     // --- Cards page.
     void FindCards() { throw new NotSupportedException("FindCards"); }
     void DoCudaCheck() { throw new NotSupportedException("DoCudaCheck"); }
-    bool CudaPreflightOk() { throw new NotSupportedException("CudaPreflightOk"); }
     void UseBuiltLlama() { throw new NotSupportedException("UseBuiltLlama"); }
     void ShowEcc() { using (var w = new EccWindow(this)) w.ShowDialog(this); Calnetro.Ecc.Close(); }
     void RunCards(string title, Action work) { throw new NotSupportedException("RunCards"); }

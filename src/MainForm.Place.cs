@@ -41,14 +41,4 @@ internal partial class MainForm : Form
 
     // What to check when the helpers' rpc devices did not answer.
     string RpcAdvice() { throw new NotSupportedException("RpcAdvice"); }
-
-    // The ROCm bin folder to run the server with; null when none is set.
-    string RocmBin()
-    {
-        if (tRocm == null || tRocm.Text.Trim() == string.Empty) return null;
-        throw new NotSupportedException("RocmBin");
-    }
-
-    // Checks the ROCm folder against the server build; loud says so in the status line.
-    void RocmCheck(bool loud) { }
 }

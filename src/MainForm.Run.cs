@@ -25,6 +25,7 @@ internal partial class MainForm : Form {
     bool CudaPreflightOk() { throw new NotSupportedException("CudaPreflightOk"); }
     void UpdateGains() { }
     void NetOptimize() { }
-    void UseBuiltLlama() { throw new NotSupportedException("UseBuiltLlama"); }
     static string Span(List<int> l) { return Ranges(l); }
+    static string Q(string token) { throw new NotSupportedException("Q"); }
+    void ShowQuantize() { throw new NotSupportedException("ShowQuantize"); }
 }
