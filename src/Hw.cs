@@ -93,8 +93,8 @@ static class Hw
                 p.OutputDataReceived += add; p.ErrorDataReceived += add;
                 p.Start(); p.StandardInput.Close();
                 p.BeginOutputReadLine(); p.BeginErrorReadLine();
-                if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } }
-                p.WaitForExit(2000);
+                if (p.WaitForExit(timeoutMs)) p.WaitForExit();   // and the output read to its end
+                else { try { p.Kill(); } catch { } p.WaitForExit(2000); }
             }
             lock (sb) return sb.ToString();
         }
