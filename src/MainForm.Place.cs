@@ -41,7 +41,7 @@ internal partial class MainForm : Form
         if (lanes.Count != Used().Count + 2) RebuildLanes();
         customOrder = false;
         AutoPlace();
-        Status(Path.GetFileName(path) + ": " + m.Layers + " layers placed" + (lSpeedBig.Text != string.Empty ? ", about " + lSpeedBig.Text : string.Empty), m.TensorsOk ? Th.Good : Th.Warn);
+        Status(Path.GetFileName(path) + ": " + m.Layers + " layers placed" + (lastTps > 0 ? ", about " + lastTps.ToString(lastTps >= 10 ? "0" : "0.0") + " tokens/s" : string.Empty), m.TensorsOk ? Th.Good : Th.Warn);
     }
 
     // Goal fast / save GPU memory changed: re-plan.

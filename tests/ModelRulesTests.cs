@@ -89,5 +89,8 @@ public class ModelRulesTests {
         } finally { Environment.SetEnvironmentVariable("LLAMA_STUB_DEVICES", null); Environment.SetEnvironmentVariable("LLAMA_STUB_RPC", null); }
         Assert.Equal(1008, Hw.GpuBandwidth("NVIDIA GeForce RTX 4090"));
         Assert.Equal(string.Empty, Hw.Shell("/no/such/program", "", null, 1000));
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        Hw.Shell("sleep", "20", null, 300);                                          // killed on its timeout
+        Assert.True(sw.ElapsedMilliseconds < 5000);
     }
 }

@@ -31,6 +31,7 @@ public class SetupPlaceTests {
             Assert.True(Ui.Get<double>(f, "lastTps") > 0);
             Assert.Equal(2, Ui.Get<List<Lane>>(f, "lanes").Count);               // RAM and the drive
             Assert.True(Ui.Get<double>(f, "ramTotal") > 0);                        // the host was scanned on the way
+            Assert.Contains("tokens/s", Ui.Get<Label>(f, "lStatus").Text);
 
             string junk = Path.Combine(GgufWriter.Dir(), "junk.gguf"); File.WriteAllText(junk, "hello");
             Ui.Call(f, "OpenModel", junk, true);
