@@ -39,7 +39,6 @@ internal partial class MainForm : Form
     void DoUnpatch() { throw new NotSupportedException("DoUnpatch"); }
     void DoRocmCheck() { throw new NotSupportedException("DoRocmCheck"); }
     void DoRocmApply() { throw new NotSupportedException("DoRocmApply"); }
-    void RocmCheck(bool verbose) { }
     string RocmBin()
     {
         string r = tRocm == null ? string.Empty : tRocm.Text.Trim();

@@ -274,7 +274,7 @@ internal partial class MainForm : Form
         catch { try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { } }
         using (var c = new WebClient()) { c.Headers[HttpRequestHeader.UserAgent] = ll.S("XoTawztDYPidU2A="); c.Encoding = Encoding.UTF8; return c.DownloadString(url); }
     }
-    private static Dictionary<string, object> Json(string s) { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(s) as Dictionary<string, object>; }
-    private static string JS(Dictionary<string, object> d, string k) { object v; return d != null && d.TryGetValue(k, out v) && v != null ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : string.Empty; }
-    private static long JL(Dictionary<string, object> d, string k) { long n; return long.TryParse(JS(d, k), out n) ? n : 0; }
+    internal static Dictionary<string, object> Json(string s) { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(s) as Dictionary<string, object>; }
+    internal static string JS(Dictionary<string, object> d, string k) { object v; return d != null && d.TryGetValue(k, out v) && v != null ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : string.Empty; }
+    internal static long JL(Dictionary<string, object> d, string k) { long n; return long.TryParse(JS(d, k), out n) ? n : 0; }
 }
