@@ -14,5 +14,6 @@ internal partial class MainForm : Form {
     void LinkFor(string host, out double lat, out double bps, out bool fast, out bool warn, out string why) { throw new NotSupportedException("LinkFor"); }
     double LinkMBs(Gpu g) { throw new NotSupportedException("LinkMBs"); }
     string HashCopy(TensorInfo t, string dir) { throw new NotSupportedException("HashCopy"); }
+    string FindLibFile(string path) { throw new NotSupportedException("FindLibFile"); }
     string RpcCacheDir() { throw new NotSupportedException("RpcCacheDir"); }
 }
