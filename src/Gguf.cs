@@ -58,6 +58,7 @@ static class Gguf
             for (int j = 0; j < next.Count; j++)
             {
                 int i = next[j], t = f.Types[i];
+                f.Tensors[i].Offset = f.DataStart + f.Offs[i];
                 long gap = (j + 1 < next.Count ? f.Offs[next[j + 1]] : f.Length - f.DataStart) - f.Offs[i];
                 f.Tensors[i].NBytes = t >= 0 && t < BlockN.Length && BlockN[t] > 0 ? f.Elems[i] / BlockN[t] * BlockB[t] : Math.Max(0, gap);
             }

@@ -4,6 +4,6 @@ class TensorInfo
     public string Name = string.Empty, File = string.Empty;
     public int Layer = -1;      // -1: not in a repeating layer
     public Cat Kind = Cat.Other;
-    public long NBytes;
+    public long NBytes, Offset;   // Offset: where its data starts in File
     public long Bytes { get { return NBytes; } }
 }
