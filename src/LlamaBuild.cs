@@ -14,7 +14,7 @@ static class LlamaBuild
     public const string Repo = "https://github.com/" + "ggml" + "-org/lla" + "ma.cpp";
 
     public static readonly string[] Kinds = {"cpu", ll.S("eozI"), ll.S("ZJDU4D9f"), ll.S("cZXN")};
-    public static readonly string[] KindNames = {"CPU (any prebuilt Windows PC)", "Vulkan (any GPU)", "CUDA (Nvidia GPU)", "HIP (AMD GPU)"};
+    public static readonly string[] KindNames = {"CPU (any prebuilt Windows PC)", "HIP (AMD GPU)", "Vulkan (any GPU)", "CUDA (Nvidia GPU)"};
 
     public class Need
     {
@@ -82,7 +82,7 @@ static class LlamaBuild
             bool ok = hip != "" && File.Exists(Path.Combine(hip, ll.S("cIzW"), "clan" + "g++.exe"));
             list.Add(new Need { Name = "AMD ROC" + "m HIP SDK", Why = ll.S("U6j8rC0RYqXPGHBAmaTsBi5wmpvoDkYniOLDPgaWor8lLHaP0eYX"), Url = "https://gi" + "thub.com/ROC" + "m/TheROCk/releases", Ok = ok, Found = hip });
         }
-        if (kind == "cuda")
+        if (kind == Kinds[3])
         {
             string nv = BuildTools.Env(ll.S("UbD8ygFhRYPi"));
             bool ok = nv != "" && File.Exists(Path.Combine(nv, ll.S("cIzW"), ll.S("fJPb6HBUfLI=")));
@@ -131,6 +131,10 @@ static class LlamaBuild
         if (kind == "cpu")
         {
             gpu += " -DGG" + "ML_CUDA=OFF -DGG" + "ML_VULK" + "AN=OFF -DGGM" + "L_HIP=OFF";
+        }
+        if (kind == Kinds[3])
+        {
+            gpu += " -DGGML_CUDA=ON";
             if (archs != "") gpu += " -DCMA" + "KE_CU" + "DA_ARCHITECTURES=" + archs + ll.S("MA==");
         }
         if (kind == ll.S("ZJDU4D9f"))
@@ -142,7 +146,7 @@ static class LlamaBuild
             l("set \"PATH=%HIP_" + "PATH%bin;%PATH%\"");
             use = " -G Ninja";
             gpu += " -DGG" + "ML_HI" + "P=ON";
-            if (archs != "") gpu += " -DCM" + "AKE_HIP_ARCHITECTURES=" + archs + archs;
+            if (archs != "") gpu += " -DCM" + "AKE_HIP_ARCHITECTURES=" + archs;
         }
         l(ll.S("d4bQ5HA="));
         l("");
