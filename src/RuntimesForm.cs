@@ -71,16 +71,16 @@ class RuntimesForm : Form
     void Load2()
     {
         string url = Runtimes.ListUrl;
-        if (url == string.Empty) { Say("No releases address is set (MODELHOST_RELEASES).", Th.Warn); return; }
-        Say("Reading the releases list…", Th.Muted);
+        Say(url == string.Empty ? "No releases address is set (MODELHOST_RELEASES)." : "Reading the releases list…", url == string.Empty ? Th.Warn : Th.Muted);
         new Thread(() =>
         {
             Runtimes.Hardware h = null; List<Runtimes.Package> l = null; string err = null;
-            try { h = Runtimes.Detect(); l = Runtimes.List(url); } catch (Exception e) { err = e.Message; }
+            try { h = Runtimes.Detect(); if (url != string.Empty) l = Runtimes.List(url); } catch (Exception e) { err = e.Message; }
             try { BeginInvoke((Action)(() => {
                 hw = h ?? new Runtimes.Hardware();
                 lHw.Text = "This machine: " + hw.Os + " " + hw.Arch + ", " + (hw.NvNames.Count + hw.AmdNames.Count == 0 ? "no NVIDIA or AMD card" : string.Join(", ", hw.NvNames.Concat(hw.AmdNames).ToArray()));
                 if (err != null) { Say("The releases list could not be read: " + err, Th.Bad); return; }
+                if (l == null) return;
                 all = l.Where(p => prism ? p.Use == "prism" : p.Use != "prism").ToList();
                 Fill();
             })); } catch { }
@@ -96,14 +96,14 @@ class RuntimesForm : Form
         {
             string why = Runtimes.Misfit(p, hw);
             if (why != null && !showAll.Checked) continue;
-            var it = new ListViewItem(new[] { p.Name, p.Backend, p.Version, p.Size > 0 ? (p.Size / 1048576.0).ToString("0.0") + " MB" : string.Empty, why == null ? "yes" + (p.Note != string.Empty ? " — " + p.Note : string.Empty) : "no: " + why }) { Tag = p, ForeColor = why == null ? Th.Text : Th.Muted };
+            var it = new ListViewItem(new[] { p.Name, p.Backend, p.Version, p.Size >= 1048576 ? (p.Size / 1048576.0).ToString("0.0") + " MB" : p.Size > 0 ? (p.Size / 1024.0).ToString("0.0") + " KB" : string.Empty, why == null ? "yes" + (p.Note != string.Empty ? " — " + p.Note : string.Empty) : "no: " + why }) { Tag = p, ForeColor = why == null ? Th.Text : Th.Muted };
             list.Items.Add(it);
         }
         var want = list.Items.Cast<ListViewItem>().FirstOrDefault(x => ((Runtimes.Package)x.Tag).Name == (preselect ?? Runtimes.Chosen))
                    ?? list.Items.Cast<ListViewItem>().FirstOrDefault(x => Runtimes.Misfit((Runtimes.Package)x.Tag, hw) == null);
         if (want != null) want.Selected = true;
         if (list.Items.Count == 0) Say(all.Count == 0 ? "The releases list has no packages for this." : "No package fits this machine; tick the box to see them all.", Th.Warn);
-        else if (want == null) Say(string.Empty, Th.Muted);
+        else Say(string.Empty, Th.Muted);
         Pick();
     }
 
