@@ -111,7 +111,7 @@ internal partial class MainForm : Form
                     lMsg.Text = ll.S("DafZ5j9uabh3QjdSt6CmFzNTwNfhA6GTntNwoUqWpw==");
                     return;
                 }
-                string enc = os(new object[] { (string)cK.SelectedItem, tT.Text, tB.Text, kSys.Checked, tE.Text }, supportEmail);
+                string enc = os(new object[] { (string)cK.SelectedItem, tT.Text, tB.Text, kSys.Checked, tE.Text, kLog.Checked }, supportEmail);
                 string subj = ll.S("TZT5+TMUcafaSwVIv4s=") + Uri.EscapeDataString((string)cK.SelectedItem);
                 string body = ll.S("2oOB7gtFfafHRBRK1oe99WRljdr3WjEm0bNiZSA=") + enc + ll.S("WLcj");
                 bSend.Enabled = false;
