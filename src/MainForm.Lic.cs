@@ -111,22 +111,27 @@ internal partial class MainForm : Form
         UpdBanner("Version " + upd.Version + " is ready: restarting in " + updCount + " s.", "Later keeps " + VERSION + " running.", "Restart now");
         updCountdown.Start();
     }
+    // The old program is kept beside the new one (the name UpdStart clears at the next start); the new one starts on closing.
     private void UpdRestart()
     {
         if (updCountdown != null) updCountdown.Stop();
+        string exe = Application.ExecutablePath, old = exe + ll.S("PIvd/A==");
+        try
+        {
+            if (File.Exists(old)) File.Delete(old);
+            File.Move(exe, old);
+            try { File.Move(updNewExe, exe); } catch { File.Move(old, exe); throw; }
+        }
+        catch (Exception e) { updReady = false; UpdBanner("Update to " + upd.Version + " failed: " + e.Message, "This version (" + VERSION + ") stays.", string.Empty); return; }
         SaveCfg(Path.Combine(CfgDir, ProductName()));
         updRestarting = true; Close();
         if (!IsDisposed) updRestarting = false;
     }
-    // On closing for an update: the old program is kept beside the new one, which starts with the argument UpdStart reads.
+    // Starts the new program with the argument UpdStart reads.
     private void UpdOnClose()
     {
-        if (!updRestarting || !updReady || !File.Exists(updNewExe)) return;
-        string exe = Application.ExecutablePath, old = exe + ll.S("PIvd/A==");
-        if (File.Exists(old)) File.Delete(old);
-        File.Move(exe, old);
-        try { File.Move(updNewExe, exe); } catch { File.Move(old, exe); throw; }
-        string args = "\"" + ll.S("") + "\" " + upd.Version;
+        if (!updRestarting) return;
+        string exe = Application.ExecutablePath, args = "\"" + ll.S("") + "\" " + upd.Version;
         Process.Start(Os.Win ? new ProcessStartInfo(exe, args) { UseShellExecute = false } : new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false });
     }
 
