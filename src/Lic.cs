@@ -53,11 +53,13 @@ static class Lic
         byte[] body = p.Length == 2 ? B64(p[0]) : null, sig = p.Length == 2 ? B64(p[1]) : null;
         Dictionary<string, object> d = body != null && sig != null ? Json(Encoding.UTF8.GetString(body)) : null;
         if (d == null) { why = "the licence token is malformed"; return null; }
+        bool signed;
         using (var rsa = new RSACryptoServiceProvider())
         {
             rsa.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String(PublicKey), Exponent = new byte[] { 1, 0, 1 } });
-            if (!rsa.VerifyData(body, "SHA256", sig)) { why = "the licence token is not signed by the licence key"; return null; }
+            try { signed = rsa.VerifyData(body, "SHA256", sig); } catch (CryptographicException) { signed = false; }
         }
+        if (!signed) { why = "the licence token is not signed by the licence key"; return null; }
         var t = new Token { Pro = B(d, "pro"), Perpetual = B(d, "perpetual"), AutoRenew = B(d, "autorenew"), Plan = S(d, "plan"), Last4 = S(d, "key"),
             Seats = (int)Math.Max(1, L(d, "seats")), Expires = L(d, "exp"), Checked = L(d, "iat"), PaidUntil = L(d, "paid"), UpdatesUntil = L(d, "upd") };
         object tools; var td = d.TryGetValue("tools", out tools) ? tools as Dictionary<string, object> : null;
