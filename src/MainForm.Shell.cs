@@ -187,6 +187,7 @@ internal partial class MainForm : Form {
 
     // The one-second timer.
     void ProgressTick() {
+        if (modelLoading) { ModelLoadTick(); return; }
         if (progOn) footBar.Set(progPct, progWhat + (progPct >= 0 ? "  " + progPct.ToString("0") + " %" : "") + "  " + Dur((DateTime.Now - progStart).TotalSeconds));
         else if (DateTime.Now >= hideBarAt) { footBar.Visible = false; hideBarAt = DateTime.MaxValue; }
     }
