@@ -278,13 +278,12 @@ internal partial class MainForm : Form {
     }
 
     // True when there is no CUDA build in the server folder or no NVIDIA card; else the CUDA check decides.
+    // True when there is no CUDA build or no NVIDIA card, or they fit; else asks once per server folder.
     bool CudaPreflightOk() {
-        bool cudaBuild = Directory.Exists(tLlama.Text) && Directory.GetFiles(tLlama.Text).Any(f => Regex.IsMatch(Path.GetFileName(f), "ggml-cuda|cudart|cublas", RegexOptions.IgnoreCase));
-        if (!cudaBuild || !gpus.Any(g => !g.Remote && g.Name.IndexOf("NVIDIA", StringComparison.OrdinalIgnoreCase) >= 0)) return true;
-        try { CudaCheck.Run(tLlama.Text); return true; }
-        catch (Exception ex) {
-            return MessageBox.Show(this, "The CUDA check could not run (" + ex.Message + "). Start anyway?", "Start", MessageBoxButtons.OKCancel) == DialogResult.OK;
-        }
+        cudaInfo = CudaCheck.Run(tLlama.Text);
+        if (!cudaInfo.CudaBuild || !cudaInfo.Nvidia || cudaInfo.Fits || cudaWarned == tLlama.Text) return true;
+        cudaWarned = tLlama.Text;
+        return MessageBox.Show(this, cudaInfo.Text + " Start anyway?", "Start", MessageBoxButtons.OKCancel) == DialogResult.OK;
     }
 
     // Each helper's share of the plan, for the rigs table.
