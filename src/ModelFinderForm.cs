@@ -185,7 +185,7 @@ class ModelFinderForm : Form
                     done += f.Size;
                 }
                 string first = Path.Combine(dir, (v.Files.FirstOrDefault(x => !Quants.Extra(x.Name)) ?? v.Files[0]).Name);
-                Later(() => { busy = false; bar.Value = 100; Say("Downloaded and verified: " + first, Th.Good); main.ModelFromFinder(first, prism); Close(); });
+                Later(() => { busy = false; bar.Value = 100; Say("Downloaded and verified: " + first, Th.Good); Close(); main.ModelFromFinder(first, prism); });
             }
             catch (OperationCanceledException) { Later(() => { busy = false; bGo.Enabled = bSearch.Enabled = true; Say("Stopped; the download resumes where it left off.", Th.Warn); }); }
             catch (Exception e) { Later(() => { busy = false; bGo.Enabled = bSearch.Enabled = true; Say("Download failed: " + e.Message, Th.Bad); }); }
