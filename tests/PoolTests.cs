@@ -107,7 +107,7 @@ public class PoolTests {
             Assert.StartsWith("helper", e.InnerException.Message);
             Assert.Equal("10.0.0.1", Ui.Get<string>(f, "claimIp"));
             // The masters' claim and apply send other hidden words (MainForm.7.cs:186, :219): refused as unclaimed.
-            Assert.Throws<TargetInvocationException>(() => Ui.Call(f, "PoolControl", "260600f9fc4be311bb8b1219a60709aea2b4f224e95fec4a", "10.0.0.3", who));
+            Assert.Throws<TargetInvocationException>(() => Ui.Call(f, "PoolControl", ll.S("260600f9fc4be311bb8b1219a60709aea2b4f224e95fec4a"), "10.0.0.3", who));
             Ui.Call(f, "PoolControl", ll.S("YIDU7j9CYQ=="), "10.0.0.1", who);        // release
             Assert.Equal("", Ui.Get<string>(f, "claimIp"));
             Ui.Call(f, "PoolControl", ll.S(""), "10.0.0.2", who);
