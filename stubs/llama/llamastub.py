@@ -148,8 +148,6 @@ def server(argv):
     for b, s in kvb.items(): print_err('llama_kv_cache: %10s KV buffer size = %8.2f MiB' % (b, s / 1048576))
     print_err('srv    load_model: model loaded')
     print_err('main: model loaded')
-    print_err('main: server is listening on http://%s:%d - starting the main loop' % (host, port))
-    print_err('srv  update_slots: all slots are idle')
     alias = a.get('-a', a.get('--alias', os.path.basename(m['path'])))
 
     class H(BaseHTTPRequestHandler):
@@ -190,6 +188,8 @@ def server(argv):
             self.send(200, json.dumps(body))
     try: srv = ThreadingHTTPServer((host, port), H)
     except OSError as e: print_err('main: couldn\'t bind HTTP server socket, hostname: %s, port: %d (%s)' % (host, port, e)); sys.exit(1)
+    print_err('main: server is listening on http://%s:%d - starting the main loop' % (host, port))
+    print_err('srv  update_slots: all slots are idle')
     srv.serve_forever()
 
 
