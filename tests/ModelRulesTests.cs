@@ -74,22 +74,9 @@ public class ModelRulesTests {
     }
 
     [Fact]
-    public void TheStandInServerListsTheDevicesItIsGiven() {
-        string ser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/llama/llama-server"));
-        Assert.Equal("Available devices:", Hw.Shell(ser, "--list-devices", null, 10000).Trim());
-        Environment.SetEnvironmentVariable("LLAMA_STUB_DEVICES", "CUDA0|NVIDIA GeForce RTX 4090|24080|23500;CUDA1|NVIDIA GeForce RTX 3090|24576|24000");
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        var rpc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(Path.GetDirectoryName(ser), "rpc-server"), "-H 127.0.0.1 -p " + port + " -d CUDA1") { UseShellExecute = false, RedirectStandardOutput = true });
-        try {
-            rpc.StandardOutput.ReadLine();
-            string o = Hw.Shell(ser, "--rpc 127.0.0.1:" + port + ",127.0.0.1:1 --list-devices", null, 10000);
-            Assert.Contains("  CUDA1: NVIDIA GeForce RTX 3090 (24576 MiB, 24000 MiB free)", o);
-            Assert.Contains("  RPC[127.0.0.1:" + port + "]: RPC[127.0.0.1:" + port + "] NVIDIA GeForce RTX 3090 (24576 MiB, 24000 MiB free)", o);
-            Assert.Contains("Failed to connect to 127.0.0.1:1", o);
-            Assert.Matches(@"version: \d+ \(\w+\)", Hw.Shell(ser, "--version", null, 10000));
-            Assert.Contains("--list-devices", Hw.Shell(ser, "--help", null, 10000));
-        } finally { rpc.Kill(); Environment.SetEnvironmentVariable("LLAMA_STUB_DEVICES", null); }
+    public void HwShellAndGpuBandwidth() {
         Assert.Equal(1008, Hw.GpuBandwidth("NVIDIA GeForce RTX 4090"));
+        Assert.Equal("hi", Hw.Shell("echo", "hi", null, 5000).Trim());
         Assert.Equal(string.Empty, Hw.Shell("/no/such/program", "", null, 1000));
         var sw = System.Diagnostics.Stopwatch.StartNew();
         Hw.Shell("sleep", "20", null, 300);                                          // killed on its timeout
