@@ -309,7 +309,7 @@ internal partial class MainForm : Form
 			try { UpdOnClose(); } catch { }
 			try { StopHelpersNow(); if (agent != null) agent.Stop(); if (router != null) router.Stop(); HelperStop(); } catch { }
 		};
-		LoadCfg(Path.Combine(CfgDir, ProductName()));
+		try { LoadCfg(Path.Combine(CfgDir, ProductName())); } catch { loading = false; }
 		ApplyTheme();
 		ShowPage(0);
 	}

@@ -51,4 +51,10 @@ public class MainWindowTests {
             Assert.Equal("copying", Ui.Get<string>(f, "progWhat"));
         }
     }
+
+    [Fact]
+    public void StartsAgainAfterClosingSavedItsSettings() {
+        var f = Ui.Open(); f.Close(); f.Dispose();
+        using (var g = new MainForm()) { g.Show(); Ui.Pump(100); Assert.True(Ui.Get<Panel>(g, "pgSetup").Visible); }
+    }
 }
