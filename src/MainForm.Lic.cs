@@ -81,7 +81,7 @@ internal partial class MainForm : Form
             string part = to + ".part";
             using (var c = new WebClient()) c.DownloadFile(new Uri(new Uri(Lic.Server), u.Url), part);
             long len = new FileInfo(part).Length; string sha;
-            using (var s = File.OpenRead(part)) using (var h = SHA256.Create()) sha = string.Concat(h.ComputeHash(s).Select(x => x.ToString("x2")));
+            sha = Runtimes.Sha256(part);
             if ((u.Size > 0 && len != u.Size) || !string.Equals(sha, u.Sha256, StringComparison.OrdinalIgnoreCase))
             { File.Delete(part); throw new Exception("the download's " + (u.Size > 0 && len != u.Size ? "size (" + len + " bytes) differs from the feed's " + u.Size : "SHA-256 differs from the feed's") + "; it is not used"); }
             if (File.Exists(to)) File.Delete(to);

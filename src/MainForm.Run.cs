@@ -119,9 +119,7 @@ internal partial class MainForm : Form {
     // Quoting: plain tokens stay bare; on Windows double quotes (backslashes doubled only before a quote),
     // elsewhere single quotes, which Mono's argument splitting, like a shell's, keeps backslashes inside.
     static string Q(string token) {
-        if (token != string.Empty && Regex.IsMatch(token, @"^[A-Za-z0-9_./:=,+@%-]+$")) return token;
-        if (Os.Win) return "\"" + Regex.Replace(token, "(\\\\*)(\"|$)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Value == "\"" ? "\\\"" : "")) + "\"";
-        return "'" + token.Replace("'", "'\\''") + "'";
+        return token != string.Empty && Regex.IsMatch(token, @"^[A-Za-z0-9_./:=,+@%-]+$") ? token : Os.Q(token);
     }
 
     // The load readout starts: counters back to zero, the size and time to expect.

@@ -29,9 +29,9 @@ class ModelFinderForm : Form
         ClientSize = new Size(900, 680);
         StartPosition = FormStartPosition.CenterParent;
         BackColor = Th.Bg; ForeColor = Th.Text;
-        Font = new Font("Segoe UI", 9.5f);
+        Font = new Font(ll.S("QYDf5DsRUZ4="), 9.5f);
 
-        Controls.Add(new Label { Left = 20, Top = 14, Width = 860, Height = 30, Text = "Find a model", Font = new Font("Segoe UI", 14f) });
+        Controls.Add(new Label { Left = 20, Top = 14, Width = 860, Height = 30, Text = "Find a model", Font = new Font(ll.S("QYDf5DsRUZ4="), 14f) });
         lPc = new Label { Left = 20, Top = 48, Width = 860, Height = 36, ForeColor = Th.Muted, UseMnemonic = false, Text = main.PcSummary() };
         Controls.Add(lPc);
         tQuery = new TextBox { Left = 20, Top = 90, Width = 600, BackColor = Th.Input, ForeColor = Th.Text, BorderStyle = BorderStyle.FixedSingle };
@@ -43,7 +43,7 @@ class ModelFinderForm : Form
 
         lvHits = List(126, 150, new[] { "Repository", "Downloads", "Likes", "Updated" }, new[] { 520, 110, 90, 120 });
         lvHits.SelectedIndexChanged += (s, e) => { if (lvHits.SelectedItems.Count > 0 && !busy) ListRepo((string)lvHits.SelectedItems[0].Tag); };
-        lRepo = new Label { Left = 20, Top = 284, Width = 860, Height = 22, UseMnemonic = false, Font = new Font("Segoe UI", 10.5f) };
+        lRepo = new Label { Left = 20, Top = 284, Width = 860, Height = 22, UseMnemonic = false, Font = new Font(ll.S("QYDf5DsRUZ4="), 10.5f) };
         Controls.Add(lRepo);
         lvQuants = List(308, 170, new[] { "Quant", "Quality", "Size", "On this PC" }, new[] { 140, 230, 100, 370 });
         lvQuants.SelectedIndexChanged += (s, e) => bGo.Enabled = !busy && Picked() != null;

@@ -62,12 +62,12 @@ class ModelInfo
         return Enumerable.Range(0, Layers).Select(i => v is object[] ? (i < ((object[])v).Length ? Convert.ToInt32(((object[])v)[i]) : 0) : v != null && !(v is string) ? Convert.ToInt32(v) : def).ToArray();
     }
 
-    // Bytes per element of a KV cache type: the names MainForm.UI hands in for full, half and quarter, or a ggml type name.
+    // Bytes per element of a KV cache type: what MainForm.UI:186 hands in for full, half and quarter (KvIndex 1, 0, 2), or a ggml type name.
     static double Bpe(string t)
     {
         if (t == ll.S("dNSO")) return 2;
-        if (t == ll.S("Y93nuw==")) return 34 / 32.0;
-        if (t == ll.S("Y9Hnuw==")) return 18 / 32.0;
+        if (t == ll.S("Y93nuw==")) return 1;
+        if (t == ll.S("Y9Hnuw==")) return 0.5;
         switch ((t ?? string.Empty).ToLowerInvariant())
         {
             case "f32": return 4;

@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 static class Os {
     public static readonly bool Win = Environment.OSVersion.Platform == PlatformID.Win32NT;
@@ -16,7 +17,7 @@ static class Os {
     }
 
     public static string Q(string s) {
-        if (Win) return "\"" + s.Replace("\"", "\\\"") + "\"";
+        if (Win) return "\"" + Regex.Replace(s, "(\\\\*)(\"|$)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Value == "\"" ? "\\\"" : "")) + "\"";
         return "'" + s.Replace("'", "'\\''") + "'";
     }
 

@@ -99,9 +99,5 @@ static class Runtimes
         return n;
     }
 
-    public static string Sha256(string path)
-    {
-        using (var s = File.OpenRead(path)) using (var h = SHA256.Create())
-            return BitConverter.ToString(h.ComputeHash(s)).Replace("-", string.Empty).ToLowerInvariant();
-    }
+    public static string Sha256(string path) { return PoolNet.FileSha256(path); }
 }

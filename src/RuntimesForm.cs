@@ -29,8 +29,8 @@ class RuntimesForm : Form
         Text = prism ? "Get the Prism server build" : "Get a server build";
         ClientSize = new Size(860, 540); StartPosition = FormStartPosition.CenterParent; ShowInTaskbar = false;
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
-        BackColor = Th.Bg; ForeColor = Th.Text; Font = new Font("Segoe UI", 9.5f);
-        Controls.Add(new Label { Left = 20, Top = 14, Width = 820, Height = 30, Text = Text, Font = new Font("Segoe UI", 15f) });
+        BackColor = Th.Bg; ForeColor = Th.Text; Font = new Font(ll.S("QYDf5DsRUZ4="), 9.5f);
+        Controls.Add(new Label { Left = 20, Top = 14, Width = 820, Height = 30, Text = Text, Font = new Font(ll.S("QYDf5DsRUZ4="), 15f) });
         lHw = new Label { Left = 20, Top = 48, Width = 820, Height = 22, ForeColor = Th.Muted, UseMnemonic = false, Text = "Looking at this machine…" };
         Controls.Add(lHw);
         list = new ListView { Left = 20, Top = 76, Width = 820, Height = 300, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false, BackColor = Th.Input, ForeColor = Th.Text, BorderStyle = BorderStyle.FixedSingle };

@@ -16,7 +16,7 @@ class UsbStickForm : Form
     {
         Text = "ECC boot stick"; ClientSize = new Size(620, 430); StartPosition = FormStartPosition.CenterParent; ShowInTaskbar = false;
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
-        BackColor = Th.Bg; ForeColor = Th.Text; Font = new Font("Segoe UI", 9.5f);
+        BackColor = Th.Bg; ForeColor = Th.Text; Font = new Font(ll.S("QYDf5DsRUZ4="), 9.5f);
         Controls.Add(new Label { Left = 20, Top = 16, Width = 580, Height = 22, Text = "USB stick (everything on it is erased)" });
         var disks = new ComboBox { Left = 20, Top = 42, Width = 580, DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Th.Input, ForeColor = Th.Text };
         foreach (UsbDisk d in UsbStick.List()) disks.Items.Add(d);
