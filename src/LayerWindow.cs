@@ -35,7 +35,7 @@ class LayerWindow : Form
             if (r.Experts == 0) grid.Rows[i].Cells[4].ReadOnly = true;
             if (r.ExpDown <= 0 || r.ExpDown >= r.ExpAll) grid.Rows[i].Cells[5].ReadOnly = true;
         }
-        var bar = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = Th.Bg };
+        var bar = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 48, BackColor = Th.Bg };   // built at the window's width, so the right-anchored buttons stay where they are put
         var ok = new Button { Text = "Use this plan", Left = 620, Top = 8, Width = 150, Height = 32, FlatStyle = FlatStyle.Flat, BackColor = Th.Accent, ForeColor = Color.White, Anchor = AnchorStyles.Top | AnchorStyles.Right };
         var cancel = new Button { Text = "Cancel", Left = 780, Top = 8, Width = 100, Height = 32, FlatStyle = FlatStyle.Flat, ForeColor = Th.Text, DialogResult = DialogResult.Cancel, Anchor = AnchorStyles.Top | AnchorStyles.Right };
         ok.Click += (s, e) => {

@@ -303,5 +303,50 @@ internal partial class MainForm : Form {
     }
 
     static string Span(List<int> l) { return Ranges(l); }
-    void ShowQuantize() { throw new NotSupportedException("ShowQuantize"); }
+
+    // A smaller copy of the open model, made by llama-quantize from the server folder; its output shows as it comes.
+    static readonly string[] QuantTypes = { "Q8_0", "Q6_K", "Q5_K_M", "Q4_K_M", "Q3_K_M", "Q2_K" };
+    void ShowQuantize() {
+        if (model == null) { Status("Open a model first: quantizing makes a copy of the open model.", Th.Warn); return; }
+        string src = model.Path;
+        var f = new Form { Text = "Quantize " + Path.GetFileName(src), ClientSize = new System.Drawing.Size(720, 420), StartPosition = FormStartPosition.CenterParent,
+            BackColor = Th.Bg, ForeColor = Th.Text, Font = new System.Drawing.Font(ll.S("QYDf5DsRUZ4="), 9.5f), ShowIcon = false };
+        var type = new ComboBox { Left = 12, Top = 14, Width = 110, DropDownStyle = ComboBoxStyle.DropDownList };
+        var dst = new TextBox { Left = 132, Top = 14, Width = 456, BackColor = Th.Input, ForeColor = Th.Text };
+        var go = new Button { Text = "Quantize", Left = 598, Top = 12, Width = 110, Height = 28, FlatStyle = FlatStyle.Flat, BackColor = Th.Accent, ForeColor = System.Drawing.Color.White };
+        var log = new TextBox { Left = 12, Top = 52, Width = 696, Height = 326, Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, BackColor = Th.Card, ForeColor = Th.Text };
+        var res = new Label { Left = 12, Top = 388, Width = 696, Height = 24, UseMnemonic = false, AutoEllipsis = true };
+        Action<Action> later = a => { try { f.BeginInvoke(a); } catch { } };
+        type.Items.AddRange(QuantTypes);
+        type.SelectedIndexChanged += (s, e) => {   // beside the model, its quant tag replaced by the chosen one, or the tag added
+            string q = (string)type.SelectedItem, n = Path.GetFileNameWithoutExtension(src), tag = Quants.Of(n);
+            int at = tag == string.Empty ? -1 : n.IndexOf(tag, StringComparison.OrdinalIgnoreCase);
+            dst.Text = Path.Combine(Path.GetDirectoryName(src), (at < 0 ? n + "-" + q : n.Substring(0, at) + q + n.Substring(at + tag.Length)) + ".gguf");
+        };
+        go.Click += (s, e) => {
+            string dir = tLlama.Text, tool = Path.Combine(dir, Os.Exe("llama-quantize"));
+            if (!File.Exists(tool)) { res.Text = "The server folder has no " + Os.Exe("llama-quantize") + "."; res.ForeColor = Th.Bad; return; }
+            string o = dst.Text;
+            var psi = new ProcessStartInfo(tool, Q(src) + " " + Q(o) + " " + type.SelectedItem) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
+            Os.Libs(psi, dir);
+            var p = new Process { StartInfo = psi };
+            DataReceivedEventHandler h = (x, a) => { if (a.Data != null) later(() => log.AppendText(a.Data + Environment.NewLine)); };
+            p.OutputDataReceived += h; p.ErrorDataReceived += h;
+            try { p.Start(); } catch (Exception ex) { res.Text = "llama-quantize did not start: " + ex.Message; res.ForeColor = Th.Bad; return; }
+            go.Enabled = false; log.Clear(); res.Text = "Quantizing to " + type.SelectedItem + "…"; res.ForeColor = Th.Muted;
+            p.BeginOutputReadLine(); p.BeginErrorReadLine();
+            new Thread(() => {
+                p.WaitForExit(); int code = p.ExitCode; p.Dispose();
+                later(() => {
+                    go.Enabled = true;
+                    bool ok = code == 0 && File.Exists(o);
+                    res.Text = ok ? o + " (" + (new FileInfo(o).Length / 1048576.0).ToString("0.0") + " MiB)" : "llama-quantize failed (exit code " + code + "): see its output above.";
+                    res.ForeColor = ok ? Th.Good : Th.Bad;
+                });
+            }) { IsBackground = true }.Start();
+        };
+        f.Controls.AddRange(new Control[] { type, dst, go, log, res });
+        type.SelectedItem = "Q4_K_M";
+        f.Show(this);
+    }
 }

@@ -70,7 +70,7 @@ class PoolAgent {
                 var q = PoolNet.Parse(PoolClient.Read(s)) ?? new Dictionary<string, object>();
                 string cmd = PoolNet.S(q, "cmd"), a = PoolNet.S(q, "args");
                 object reply;
-                try { reply = new Dictionary<string, object> { { "ok", true }, { "data", Run(nonce, from, cmd, a, PoolNet.S(q, "mac")) } }; }
+                try { reply = new Dictionary<string, object> { { "ok", true }, { "data", Run(nonce, from, cmd, a, PoolNet.S(q, "mac"), s) } }; }
                 catch (Exception e) { reply = new Dictionary<string, object> { { "ok", false }, { "error", e.Message } }; }
                 PoolClient.Write(s, PoolNet.Json(reply));
             } catch (Exception e) { Say("agent: " + from + ": " + e.Message); }
@@ -78,7 +78,7 @@ class PoolAgent {
     }
 
     // Checks the request's HMAC, then answers it: status, hash, chat and link tests here, the rest through Control.
-    string Run(string nonce, string from, string cmd, string a, string mac) {
+    string Run(string nonce, string from, string cmd, string a, string mac, System.IO.Stream s) {
         string key = MyKey();
         if (PoolNet.Normal(key).Length < 20 || !PoolNet.Same(mac, PoolNet.Mac(key, nonce, cmd, a))) {
             Say("refused " + from + ": wrong " + ll.S("YorX535aYa4="));
@@ -88,7 +88,7 @@ class PoolAgent {
         if (cmd == ll.S("YZHZ/ytC")) return PoolNet.Json(Status());
         if (cmd == ll.S("eoTL4w==")) return PoolNet.Json(new Dictionary<string, object> { { ll.S("YY3ZuWsH"), Hash(PoolNet.S(d, ll.S("dIzU7g=="))) } });
         if (cmd == ll.S("") && d.ContainsKey(ll.S("cIrc8g=="))) return Chat(PoolNet.S(d, ll.S("cIrc8g==")));
-        if (cmd == "link") return PoolNet.S(d, "pad").Length.ToString();
+        if (cmd == "link") return PoolClient.ReadN(s, (int)PoolNet.L(d, "bytes")).Length.ToString();
         return PoolNet.Json(Control(cmd, from, d));
     }
 }

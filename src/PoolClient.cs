@@ -15,7 +15,7 @@ using System.Text;
 static class PoolClient {
     public const int MaxFrame = 32 << 20;
 
-    public static string Call(string ip, int port, string key, string cmd, object args, int ms) {
+    public static string Call(string ip, int port, string key, string cmd, object args, int ms, byte[] raw = null) {
         Dictionary<string, object> rep;
         try {
             using (var c = new TcpClient()) {
@@ -26,6 +26,7 @@ static class PoolClient {
                 var s = c.GetStream();
                 string nonce = PoolNet.S(PoolNet.Parse(Read(s)), "nonce"), a = args == null ? "{}" : PoolNet.Json(args);
                 Write(s, PoolNet.Json(new Dictionary<string, object> { { "cmd", cmd }, { "args", a }, { "mac", PoolNet.Mac(key, nonce, cmd, a) } }));
+                if (raw != null) { s.Write(raw, 0, raw.Length); s.Flush(); }
                 rep = PoolNet.Parse(Read(s));
             }
         } catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException) {
@@ -41,7 +42,7 @@ static class PoolClient {
         if (n < 0 || n > MaxFrame) throw new IOException("frame of " + n + " bytes is over the limit");
         return Encoding.UTF8.GetString(ReadN(s, n));
     }
-    static byte[] ReadN(Stream s, int n) {
+    internal static byte[] ReadN(Stream s, int n) {
         var b = new byte[n]; int got = 0;
         while (got < n) { int k = s.Read(b, got, n - got); if (k <= 0) throw new IOException("connection closed"); got += k; }
         return b;
@@ -77,7 +78,7 @@ static class PoolClient {
         return found;
     }
 
-    // Round trips to the agent (latency) and, unless quick, uploads of a few MiB (bandwidth toward the rig).
+    // Round trips to the agent (latency) and, unless quick, uploads of a few MiB sent raw after the frame (bandwidth toward the rig).
     public static LinkStat LinkTest(string ip, int port, string key, bool quick) {
         var ls = new LinkStat { Quick = quick };
         try {
@@ -89,8 +90,8 @@ static class PoolClient {
             ls.P95Ms = ms[(int)Math.Ceiling(ms.Count * 0.95) - 1];
             ls.Jittery = ls.P95Ms > 2 * ms[ms.Count / 2] + 1;
             if (!quick) {
-                var pad = new string('x', 4 << 20); double best = double.MaxValue;
-                for (int i = 0; i < 3; i++) { var sw = Stopwatch.StartNew(); Call(ip, port, key, "link", new Dictionary<string, object> { { "pad", pad } }, 30000); best = Math.Min(best, sw.Elapsed.TotalSeconds); }
+                var pad = new byte[4 << 20]; double best = double.MaxValue;
+                for (int i = 0; i < 3; i++) { var sw = Stopwatch.StartNew(); Call(ip, port, key, "link", new Dictionary<string, object> { { "bytes", pad.Length } }, 30000, pad); best = Math.Min(best, sw.Elapsed.TotalSeconds); }
                 ls.MBs = pad.Length / 1048576.0 / Math.Max(1e-6, best);
             }
             ls.Ok = true;

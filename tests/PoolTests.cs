@@ -65,8 +65,9 @@ public class PoolTests {
             Assert.Equal("1", PoolNet.S(PoolNet.Parse(PoolClient.Call("127.0.0.1", a.Port, Key, "other", new Dictionary<string, object> { { "x", "y" } }, 5000)), "ok"));
             Assert.Equal("other@127.0.0.1:y", seen);
             Assert.Equal("echo hi", PoolClient.Call("127.0.0.1", a.Port, Key, ll.S(""), new Dictionary<string, object> { { ll.S("cIrc8g=="), "hi" } }, 5000));
-            var ls = PoolClient.LinkTest("127.0.0.1", a.Port, Key, true);
+            var ls = PoolClient.LinkTest("127.0.0.1", a.Port, Key, false);
             Assert.True(ls.Ok, ls.Error); Assert.True(ls.P95Ms > 0); Assert.False(ls.AnyWifi);
+            Assert.True(ls.MBs > 60, ls.Short);                                    // the bytes on the wire, not the frame's JSON and HMAC
         } finally { a.Stop(); }
         Assert.StartsWith(ll.S("XIqY6jBCc7LY"), Assert.Throws<Exception>(() => PoolClient.Call("127.0.0.1", a.Port, Key, ll.S("YZHZ/ytC"), null, 2000)).Message);   // CallRig looks for it
     }

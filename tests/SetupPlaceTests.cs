@@ -130,13 +130,46 @@ public class SetupPlaceTests {
                 w.Show(); Ui.Pump(50);
                 var grid = w.Controls.OfType<DataGridView>().Single();
                 grid.Rows[2].Cells[3].Value = f.LocNames().Last();                  // the drive
-                w.Controls.OfType<Panel>().Single().Controls.OfType<Button>().First().PerformClick();
+                var bar = w.Controls.OfType<Panel>().Single();
+                Assert.All(bar.Controls.OfType<Button>(), b => Assert.InRange(b.Right, 100, w.ClientSize.Width));   // both buttons inside the window
+                bar.Controls.OfType<Button>().First().PerformClick();
             }
             Assert.Equal(new[] { -1, -1, -2, -1 }, Plan(f).Select(r => r.CoreAt));
             Assert.True(Ui.Get<bool>(f, "customOrder"));
             Ui.Call(f, "ApplySavedPlan", "-2;x;-2,-2;-1,-1;-2,-2;-1,-1");
             Assert.Equal(new[] { -2, -1, -2, -1 }, Plan(f).Select(r => r.CoreAt));
             Assert.Equal(-2, Ui.Get<int>(f, "tablesAt"));
+        }
+    }
+
+    [Fact]
+    public void QuantizeWindowMakesASmallerCopyThatOpens() {
+        using (var f = Open()) {
+            Ui.Call(f, "ShowQuantize");                                             // no model open: said, no window
+            Assert.StartsWith("Open a model first", Ui.Get<Label>(f, "lStatus").Text);
+            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), w => w.Text.StartsWith("Quantize"));
+            Ui.Call(f, "OpenModel", GgufWriter.Model(4).Save(Path.Combine(GgufWriter.Dir(), "tiny-F16.gguf")), true);
+            var m = Ui.Get<ModelInfo>(f, "model");
+            var box = new TextBox { Text = GgufWriter.Dir() }; Set(f, "tLlama", box);   // a server folder without the tool
+            Ui.Call(f, "ShowQuantize");
+            using (var w = Application.OpenForms.Cast<Form>().Single(x => x.Text == "Quantize tiny-F16.gguf")) {
+                var type = w.Controls.OfType<ComboBox>().Single(); var dst = w.Controls.OfType<TextBox>().First(); var res = w.Controls.OfType<Label>().Single();
+                var go = w.Controls.OfType<Button>().Single();
+                Assert.Equal(Path.Combine(Path.GetDirectoryName(m.Path), "tiny-Q4_K_M.gguf"), dst.Text);
+                go.PerformClick();
+                Assert.StartsWith("The server folder has no llama-quantize", res.Text);
+                box.Text = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/llama"));
+                type.SelectedItem = "Q2_K";
+                Assert.EndsWith("tiny-Q2_K.gguf", dst.Text);
+                go.PerformClick();
+                Assert.True(Ui.Until(() => res.Text.EndsWith("MiB)"), 20000), res.Text);
+                Assert.Contains("blk.3.ffn_down.weight", w.Controls.OfType<TextBox>().Last().Text);
+                Set(f, "tLlama", null);
+                Ui.Call(f, "OpenModel", dst.Text, true);
+                var q = Ui.Get<ModelInfo>(f, "model");
+                Assert.Equal(new[] { m.Layers, m.Tensors.Count }, new[] { q.Layers, q.Tensors.Count });
+                Assert.InRange(q.Bytes, 1, m.Bytes * 3 / 4);
+            }
         }
     }
 

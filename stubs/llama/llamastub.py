@@ -1,4 +1,4 @@
-# The run modes of the llama.cpp stand-ins in this folder (llama-server, llama-fit-params, llama-perplexity):
+# The run modes of the llama.cpp stand-ins in this folder (llama-server, llama-fit-params, llama-perplexity, llama-quantize):
 # a GGUF reader, the placement the arguments ask for, and what each program prints or serves from that.
 import json, math, os, re, struct, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -53,12 +53,12 @@ def gguf(path):
             et, n = rd('I'), rd('Q'); return [val(et) for _ in range(n)]
         return rd(sc[t])
     nt, nk = rd('Q'), rd('Q')
-    kv = {}
+    kv, raw, info = {}, [], {}
     for _ in range(nk):
-        key = s(); kv[key] = val(rd('I'))
+        k0 = p[0]; key = s(); kv[key] = val(rd('I')); raw.append((key, d[k0:p[0]]))
     ts = []
     for _ in range(nt):
-        name = s(); nd = rd('I'); dims = [rd('Q') for _ in range(nd)]; rd('I'); ts.append([name, rd('Q'), 0])
+        name = s(); nd = rd('I'); dims = [rd('Q') for _ in range(nd)]; info[name] = (dims, rd('I')); ts.append([name, rd('Q'), 0])
     align = kv.get('general.alignment', 32); start = (p[0] + align - 1) // align * align
     offs = sorted(t[1] for t in ts) + [len(d) - start]
     for t in ts: t[2] = offs[offs.index(t[1]) + 1] - t[1]
@@ -66,7 +66,8 @@ def gguf(path):
     g = lambda k, dflt=0: kv.get(arch + '.' + k, dflt)
     heads = g('attention.head_count', 1) or 1
     return {'arch': arch, 'layers': g('block_count'), 'embd': g('embedding_length'), 'kvdim': g('embedding_length') * g('attention.head_count_kv', heads) // heads,
-            'experts': g('expert_count'), 'used': g('expert_used_count'), 'ctx': g('context_length', 4096), 'tensors': ts, 'kvs': len(kv), 'path': path}
+            'experts': g('expert_count'), 'used': g('expert_used_count'), 'ctx': g('context_length', 4096), 'tensors': ts, 'kvs': len(kv), 'path': path,
+            'raw': raw, 'info': info, 'data': d, 'start': start, 'align': align}
 
 
 def devices():
@@ -226,5 +227,41 @@ def perplexity(argv):
     print('Final estimate: PPL = %.4f +/- %.5f' % (ppl, ppl * 0.02))
 
 
+# quant type -> (general.file_type, ggml tensor type); ggml type -> (name, values a block, bytes a block)
+QTYPES = {'Q8_0': (7, 8), 'Q6_K': (18, 14), 'Q5_K_M': (17, 13), 'Q5_K_S': (16, 13), 'Q4_K_M': (15, 12), 'Q4_K_S': (14, 12), 'Q3_K_L': (13, 11),
+          'Q3_K_M': (12, 11), 'Q3_K_S': (11, 11), 'Q2_K': (10, 10), 'Q4_0': (2, 2), 'Q4_1': (3, 3), 'Q5_0': (8, 6), 'Q5_1': (9, 7), 'F16': (1, 1), 'BF16': (32, 30)}
+GTYPES = {0: ('f32', 1, 4), 1: ('f16', 1, 2), 2: ('q4_0', 32, 18), 3: ('q4_1', 32, 20), 6: ('q5_0', 32, 22), 7: ('q5_1', 32, 24), 8: ('q8_0', 32, 34),
+          10: ('q2_K', 256, 84), 11: ('q3_K', 256, 110), 12: ('q4_K', 256, 144), 13: ('q5_K', 256, 176), 14: ('q6_K', 256, 210), 30: ('bf16', 1, 2)}
+
+
+def quantize(argv):
+    """llama-quantize IN OUT TYPE: the same metadata with general.file_type set; 2-D weights retyped and sized from the type's blocks."""
+    if len(argv) != 3: print_err('usage: llama-quantize model.gguf model-quant.gguf type'); sys.exit(1)
+    src, dst, q = argv[0], argv[1], argv[2].upper()
+    if q not in QTYPES: print_err('main: invalid ftype \'%s\'' % argv[2]); sys.exit(1)
+    try: m = gguf(src)
+    except Exception as e: print_err('llama_model_quantize: failed to quantize: %s: %s' % (src, e)); sys.exit(1)
+    ftype, gt = QTYPES[q]; name_t, bn, bb = GTYPES[gt]; a = m['align']; d = m['data']
+    ft = struct.pack('<Q', 17) + b'general.file_type' + struct.pack('<II', 4, ftype)
+    kvs = [ft if k == 'general.file_type' else r for k, r in m['raw']] + ([] if 'general.file_type' in dict(m['raw']) else [ft])
+    infos, blobs, off, before, after = [], [], 0, 0, 0
+    for i, (name, o, size) in enumerate(m['tensors']):
+        dims, t = m['info'][name]; n = math.prod(dims)
+        blob = d[m['start'] + o:m['start'] + o + size]
+        if len(dims) == 2 and name.endswith('.weight') and dims[0] % bn == 0 and t != gt:
+            blob, t2 = bytes(n // bn * bb), gt
+            print('[%4d/%4d] %36s - [%s], type = %6s, converting to %s .. size = %8.2f MiB -> %8.2f MiB' % (i + 1, len(m['tensors']), name,
+                  ', '.join('%5d' % x for x in dims), GTYPES.get(t, ('type%d' % t,))[0], name_t, size / 1048576, len(blob) / 1048576))
+        else:
+            t2 = t; print('[%4d/%4d] %36s - [%s], type = %6s, size = %8.2f MiB' % (i + 1, len(m['tensors']), name, ', '.join('%5d' % x for x in dims), GTYPES.get(t, ('type%d' % t,))[0], size / 1048576))
+        before += size; after += len(blob)
+        infos.append(struct.pack('<Q', len(name.encode())) + name.encode() + struct.pack('<I', len(dims)) + b''.join(struct.pack('<Q', x) for x in dims) + struct.pack('<IQ', t2, off))
+        blobs.append(blob + bytes(-len(blob) % a)); off += len(blobs[-1])
+    head = d[:8] + struct.pack('<QQ', len(infos), len(kvs)) + b''.join(kvs) + b''.join(infos)
+    with open(dst, 'wb') as fh: fh.write(head + bytes(-len(head) % a) + b''.join(blobs))
+    print('llama_model_quantize_impl: model size  = %8.2f MiB' % (before / 1048576))
+    print('llama_model_quantize_impl: quant size  = %8.2f MiB' % (after / 1048576))
+
+
 if __name__ == '__main__':
-    {'server': server, 'fit': fit, 'perplexity': perplexity}[sys.argv[1]](sys.argv[2:])
+    {'server': server, 'fit': fit, 'perplexity': perplexity, 'quantize': quantize}[sys.argv[1]](sys.argv[2:])
