@@ -143,7 +143,7 @@ internal partial class MainForm : Form
             bool current = ReferenceEquals(s, next);
             l.Text = (s.Done ? ll.S("") : current ? ll.S("") : ll.S("8GUaq34R")) + (i + 1) + ll.S("PMWY") + s.Text;
             l.ForeColor = s.Done ? Th.Good : current ? Th.Accent : Th.Muted;
-            l.Font = new Font(ll.S("QYDf5DsRUZ4="), 9.75F, current ? FontStyle.Bold : FontStyle.Regular);
+            if (l.Font.Bold != current) l.Font = new Font(ll.S("QYDf5DsRUZ4="), 9.75F, current ? FontStyle.Bold : FontStyle.Regular);
         }
         if (next == null) { bStep.Text = ll.S("U4nUqy1UcA=="); bStep.Enabled = false; lStepHint.Text = ll.S(""); }
         else { bStep.Text = next.Button; bStep.Enabled = next.Do != null; lStepHint.Text = next.Hint; }

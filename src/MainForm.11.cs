@@ -204,6 +204,7 @@ internal partial class MainForm : Form {
     mm.Items.Add(new ToolStripSeparator());
     mm.Items.Add(HasServer(prismLlama) ? ll.S("") : ll.S(""), null, (s, e) => ShowRuntimes(null, true));
     if (prismLlama != "") mm.Items.Add(ll.S("") + prismLlama).Enabled = false;
+    mm.Closed += (s, e) => BeginInvoke((Action)mm.Dispose);
     mm.Show(at, new Point(0, at.Height));
   }
   internal void SetPrismLlama(string dir) {

@@ -19,7 +19,7 @@ internal partial class MainForm : Form {
         if (model == null) return;
         string dir = Path.GetDirectoryName(model.Path);
         var cand = new List<string>();
-        try { cand.AddRange(Directory.GetFiles(dir, ll.S("OW=="))); foreach (string sub in Directory.GetDirectories(dir)) cand.AddRange(Directory.GetFiles(sub, ll.S("OW=="))); } catch {}
+        try { cand.AddRange(Directory.GetFiles(dir, ll.S("OW=="))); foreach (string sub in Directory.GetDirectories(dir)) try { cand.AddRange(Directory.GetFiles(sub, ll.S("OW=="))); } catch {} } catch {}
         var looks = new Dictionary<string, Gguf.Peek>(StringComparer.OrdinalIgnoreCase);
         Func<string, Gguf.Peek> look = f => { Gguf.Peek pk; if (!looks.TryGetValue(f, out pk)) { pk = Gguf.Look(f); looks[f] = pk; } return pk; };
         var main = look(model.Path);

@@ -111,6 +111,7 @@ internal partial class MainForm : Form {
         if (rocmBin != null) Log(ll.S("") + rocmBin);
         else if (Rocm.Needed(tLlama.Text)) Log(ll.S(""));
         Process pr = new Process { StartInfo = psi, EnableRaisingEvents = true };
+        if (proc != null && proc.HasExited) proc.Dispose();     // the last run's handles
         proc = pr;
         pr.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) {
             if (e.Data != null) Log(e.Data);
@@ -120,9 +121,9 @@ internal partial class MainForm : Form {
             BeginInvoke(new Action(delegate {
                 string ec = ll.S("LQ==");
                 try { ec = pr.ExitCode.ToString(); } catch { }
+                if (proc != pr) return;                     // superseded by a newer run
                 Log(ll.S("") + ec + ll.S("Tw=="));
                 NotReady(userStopped ? ll.S("QZHX+y5UYA==") : ll.S("QZHX+y5UYPeHXT5Mgun9ATFijcnnD1M="), userStopped ? Th.Muted : Th.Bad);
-                if (proc != pr) return;                     // superseded by a newer run
                 XrayStop();
                 bStart.Enabled = true; bStop.Enabled = false;
                 UpdateSnap();
@@ -158,7 +159,7 @@ internal partial class MainForm : Form {
             ModelLoadStart();
             XrayStart();
         } catch (Exception ex) {
-            Log(ll.S("UYrN5zoRarjeXSNXl7voVWI=") + ex.Message); proc = null;
+            Log(ll.S("UYrN5zoRarjeXSNXl7voVWI=") + ex.Message); proc = null; pr.Dispose();
         }
     }
 

@@ -60,18 +60,24 @@ partial class MainForm : Form
 			Dictionary<string, string> idx = new Dictionary<string, string>();
 			try { foreach (string ln in File.ReadAllLines(mapp)) { int c = ln.LastIndexOf('='); if (c > 0) idx[ln.Substring(0, c)] = ln.Substring(c + 1); } } catch { }
 			PoolLog(ll.S("QIDZ7zdfY/c=") + (total / GB).ToString(ll.S("IsuI")) + ll.S("") + todo.Count + ll.S(""));
-			Parallel.ForEach(todo, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Math.Min(4, Environment.ProcessorCount / 2)) }, t =>
+			try
 			{
-				FileInfo fi = new FileInfo(t.File);
-				string key = fi.Name + ll.S("bg==") + fi.Length + ll.S("bg==") + fi.LastWriteTimeUtc.Ticks + ll.S("bg==") + t.Name;
-				string file; lock (idx) idx.TryGetValue(key, out file);
-				if (file != null && File.Exists(Path.Combine(dir, file)) && new FileInfo(Path.Combine(dir, file)).Length == t.NBytes) Interlocked.Increment(ref had);
-				else { file = HashCopy(t, dir); lock (idx) idx[key] = file; Interlocked.Increment(ref made); }
-				long cur = Interlocked.Add(ref done, t.NBytes);
-				primeProgress = (cur / GB).ToString(ll.S("IsuI")) + ll.S("Moreqw==") + (total / GB).ToString(ll.S("IsuI")) + ll.S("MqL6");
-			});
-			try { lock (idx) File.WriteAllLines(mapp, idx.Select(kv => kv.Key + ll.S("Lw==") + kv.Value).ToArray()); } catch { }
-			primeProgress = string.Empty;
+				Parallel.ForEach(todo, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Math.Min(4, Environment.ProcessorCount / 2)) }, t =>
+				{
+					FileInfo fi = new FileInfo(t.File);
+					string key = fi.Name + ll.S("bg==") + fi.Length + ll.S("bg==") + fi.LastWriteTimeUtc.Ticks + ll.S("bg==") + t.Name;
+					string file; lock (idx) idx.TryGetValue(key, out file);
+					if (file != null && File.Exists(Path.Combine(dir, file)) && new FileInfo(Path.Combine(dir, file)).Length == t.NBytes) Interlocked.Increment(ref had);
+					else { file = HashCopy(t, dir); lock (idx) idx[key] = file; Interlocked.Increment(ref made); }
+					long cur = Interlocked.Add(ref done, t.NBytes);
+					primeProgress = (cur / GB).ToString(ll.S("IsuI")) + ll.S("Moreqw==") + (total / GB).ToString(ll.S("IsuI")) + ll.S("MqL6");
+				});
+			}
+			finally
+			{
+				try { lock (idx) File.WriteAllLines(mapp, idx.Select(kv => kv.Key + ll.S("Lw==") + kv.Value).ToArray()); } catch { }
+				primeProgress = string.Empty;
+			}
 			PoolLog(ll.S("") + (total / GB).ToString(ll.S("IsuI")) + ll.S("") + made + ll.S("") + had + ll.S(""));
 		}
 		return new Dictionary<string, object> { { ll.S("ZoDW+DFDdw=="), todo.Count }, { ll.S(""), made }, { ll.S("eoTc"), had }, { ll.S("dYc="), Math.Round(total / GB, 2) }, { ll.S(""), string.Join(ll.S("bg=="), missing.ToArray()) } };
@@ -80,7 +86,7 @@ partial class MainForm : Form
 	{
 		List<Gpu> u = Used(); int outAt = OutputLoc();
 		return model.Path + ll.S("MQ==") + string.Join(ll.S("KQ=="), rigs.Where(r => r.Rpc != string.Empty)
-			.Select(r => r.Name + ll.S("KA==") + string.Join(ll.S("Pg=="), Plan.Where(x => x.CoreAt >= 0 && u[x.CoreAt].Remote && u[x.CoreAt].Host == r.Rpc).Select(x => x.Layer.ToString()))
+			.Select(r => r.Name + ll.S("KA==") + string.Join(ll.S("Pg=="), Plan.Where(x => x.CoreAt >= 0 && u[x.CoreAt].Remote && u[x.CoreAt].Host == r.Rpc || x.Experts > 0 && x.ExpAt >= 0 && u[x.ExpAt].Remote && u[x.ExpAt].Host == r.Rpc).Select(x => x.Layer.ToString()))
 				+ (outAt >= 0 && u[outAt].Remote && u[outAt].Host == r.Rpc ? ll.S("PorN/w==") : string.Empty)).ToArray());
 	}
 	bool NeedPrime()

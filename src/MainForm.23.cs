@@ -173,7 +173,7 @@ partial class MainForm : Form
     void FitResult(string o, Action go)
     {
         var paged = new System.Collections.Generic.Dictionary<string, double>();
-        foreach (Match m in Regex.Matches(o ?? string.Empty, ll.S("eo+ddsVKMcYpEl9HVmLOGS5VBrXWUsW2l+4AeZjENJ+mGh7WYe+pVTb1"))) paged[m.Groups[1].Value] = double.Parse(m.Groups[2].Value) + double.Parse(m.Groups[3].Value) + double.Parse(m.Groups[4].Value);
+        foreach (Match m in Regex.Matches(o ?? string.Empty, ll.S("eo+ddsVKMcYpEl9HVmLOGS5VBrXWUsW2l+4AeZjENJ+mGh7WYe+pVTb1"))) paged[m.Groups[1].Value] = double.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) + double.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture) + double.Parse(m.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture);
         if (paged.Count == 0) { Log(ll.S("SanZ6RZUdrP3XTxPl6T9QSFlmJz9QVlit8LyKgaapPoRLjiM3+cBF2SykOI4Wouq0FVgeoDh+wteaJKT6jVNkrOLGztuzu23Rx1jl9f7KEZssogMJ1Wc59YMIluDy+h4QSW33BBxVJur814=")); fitRounds = 0; go(); return; }
 
         var over = new System.Collections.Generic.List<string>();

@@ -232,7 +232,8 @@ partial class MainForm: Form
                 PoolLog(h.Name + ll.S("KMU=") + ip + ll.S("e30dcf82f2e3f675d9c32bd4adfa26e6") + h.Ip + ll.S("1746dc298b49a1be2c944d2371e57513"));
                 a[ll.S("cIzW7w==")] = ll.S("c4vB");
                 d = PoolNet.Parse(CallRig(h, key, ll.S("YJXb1C1FZaXe"), a, 90000));
-                ip = h.Ip;
+                ip = h.Ip; port = int.Parse(PoolNet.S(d, ll.S("YorK/w==")));
+                if (PoolNet.S(d, ll.S("9421721f0301fc73")).ToLower() != ll.S("ddf2")) throw new Exception(ll.S("3cbc6756f4244752600f9328ccb3ca3c") + PoolNet.S(d, ll.S("forf")));
                 h.BindAny = true;
             }
             if (!PoolNet.CanConnect(ip, port, 3000)) throw new Exception(ll.S("e5c2fc7688975922d8c7dbaf74cb7bf55e1cbe319ad9b136819385c38b791f36a246") + port + ll.S("MorWqw==") + ip + ll.S("7f2e273cbdd934ce40b2abd6d4fa45d93cd5") + h.Name + ll.S("d72fa6d2b79a58604a6f1ce2e6bf1e00"));

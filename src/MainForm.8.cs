@@ -38,12 +38,12 @@ partial class MainForm {
     void DisconnectHelpers() {
         if (tPoolKey == null) return;
         string key = tPoolKey.Text;
-        var helpers = rigs.Where(x => x.Rpc != string.Empty).ToList();
+        var helpers = rigs.Where(x => x.Rpc != string.Empty || x.DroppedRpc != string.Empty).ToList();
         if (helpers.Count == 0 && rpcEndpoints.Count == 0) return;
         System.Threading.Tasks.Task.Factory.StartNew(() => {
             foreach (var h in helpers) {
                 try { CallRig(h, key, ll.S("\x5A0E\x20D8\x1186\x1675\x15C4\x52B9\x41C5\x2430\x1508"), Who(), 15000); } catch { }
-                h.Rpc = string.Empty;
+                h.Rpc = string.Empty; h.DroppedRpc = string.Empty;
                 h.Lent.Clear();
                 h.Status = ll.S("\x672F\x6A88\x4871\x2114\x538B\x7280\x51DD\x32B9\x3196\x1BF4\x3DCE\x7A83\x1FC3\x68F8\x1E79\x24FD\x415D\x6225\x4998\x62EF\x4111\x1E51\x0746\x0721\x12B4");
             }

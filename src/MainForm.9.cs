@@ -48,15 +48,18 @@ internal partial class MainForm : Form
         {
             string f = Path.Combine(System.IO.Path.GetTempPath(), ll.S("foTa4ztDYIjMFCJGgajwA2x2hd8=")); System.IO.File.WriteAllText(f, ll.S("8/1Fp0jBOE3TeDpFDCqJJwNdx9xNzHJ9q0mcKDmvJw==") + String.Join(ll.S("H+8="), progs.ToArray()) + ll.S("H+8="));
             var psi = new System.Diagnostics.ProcessStartInfo(ll.S("cYjcpTtJYQ=="), ll.S("PYaYqQ==") + f + ll.S("MA==")) { Verb = ll.S("YJDW6i0="), UseShellExecute = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden };
-            var p = System.Diagnostics.Process.Start(psi);
-            p.WaitForExit(30000);
-            if (p.ExitCode == 0)
+            using (var p = System.Diagnostics.Process.Start(psi))
             {
-                fwDone = true; fwBlocked = false; fwFor = Application.ExecutablePath;
-                SaveCfg(Path.Combine(CfgDir, ll.S("C0C2dAI=")));
+                p.WaitForExit(30000);
+                if (p.ExitCode == 0)
+                {
+                    fwDone = true; fwBlocked = false; fwFor = Application.ExecutablePath;
+                    SaveCfg(Path.Combine(CfgDir, ll.S("C0C2dAI=")));
+                    PoolLog(ll.S("DAmDTUYZN+5cDCsDOmPF2h8GRjjziRtfq0db1y58ONyMO//ZfOIbCV8GgARl"));
+                    Status(ll.S("/EqyOAkUOPhJMl5ib2H11suohvtEFsi9/CzKtH23pg=="), Th.Good);
+                }
+                else Status(ll.S("/EqyOAkUOPhJMl5ib2H11suohvtEFsi9ySTTSH5bkLbSoUjIMKGmav7NPxeoqy5z/XfwfY==") + p.ExitCode, Th.Warn);
             }
-            PoolLog(ll.S("DAmDTUYZN+5cDCsDOmPF2h8GRjjziRtfq0db1y58ONyMO//ZfOIbCV8GgARl"));
-            Status(ll.S("/EqyOAkUOPhJMl5ib2H11suohvtEFsi9/CzKtH23pg=="), Th.Good);
         }
         catch (Exception ex) { Status(ll.S("/EqyOAkUOPhJMl5ib2H11suohvtEFsi9ySTTSH5bkLbSoUjIMKGmav7NPxeoqy5z/XfwfY==") + ex.Message, Th.Warn); }
     }

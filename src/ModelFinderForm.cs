@@ -154,9 +154,10 @@ class ModelFinderForm : Form
         try
         {
             Directory.CreateDirectory(dir);
-            var di = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(dir)));
+            string top = Path.GetPathRoot(Path.GetFullPath(dir));
+            var di = top.StartsWith(@"\\") ? null : new DriveInfo(top);      // a network share has no drive to ask
             long need = v.Files.Where(f => !File.Exists(Path.Combine(dir, f.Name))).Sum(f => f.Size);
-            if (need > di.AvailableFreeSpace) { Say("Not enough free space on " + di.Name + ": " + Gb(need) + " needed, " + Gb(di.AvailableFreeSpace) + " free.", Th.Bad); return; }
+            if (di != null && need > di.AvailableFreeSpace) { Say("Not enough free space on " + di.Name + ": " + Gb(need) + " needed, " + Gb(di.AvailableFreeSpace) + " free.", Th.Bad); return; }
         }
         catch (Exception e) { Say("Download failed: " + e.Message, Th.Bad); return; }
         main.RememberModelsFolder(root);

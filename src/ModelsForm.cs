@@ -265,9 +265,10 @@ class ModelsForm : Form
         try
         {
             Directory.CreateDirectory(dir);
-            var di = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(dir)));
+            string root = Path.GetPathRoot(Path.GetFullPath(dir));
+            var di = root.StartsWith(@"\\") ? null : new DriveInfo(root);      // у сетевого ресурса нет буквы диска
             long need = files.Where(f => !File.Exists(Under(dir, f.Name))).Sum(f => f.Size);
-            if (need > 0 && di.AvailableFreeSpace < need) { Log(L.S("rP/5IcoZcUIl1eHrDuUlZe/ENWobS/Rko0w7FzV7jmgQ13K3DO1u/IUCnpYAqpxnFMWQl/AgCao=") + di.Name + L.S("KMXW7jtVd/c=") + Gb(need) + L.S("PsU=") + Gb(di.AvailableFreeSpace) + L.S("MoPK7jsf")); return; }
+            if (need > 0 && di != null && di.AvailableFreeSpace < need) { Log(L.S("rP/5IcoZcUIl1eHrDuUlZe/ENWobS/Rko0w7FzV7jmgQ13K3DO1u/IUCnpYAqpxnFMWQl/AgCao=") + di.Name + L.S("KMXW7jtVd/c=") + Gb(need) + L.S("PsU=") + Gb(di.AvailableFreeSpace) + L.S("MoPK7jsf")); return; }
         } catch (Exception e) { Log(L.S("QpfX6TJUae2K") + e.Message); return; }
         busy = true; cancel = false; Picks();
         foreach (var r in radios) r.Enabled = false;

@@ -115,7 +115,7 @@ class BuildForm : Form {
       if (tArchs.Text == string.Empty || !tArchs.Text.Contains(ll.S("dYPA"))) tArchs.Text = chips.Length > 1 ? chips[1] : string.Empty;
       lNote.Text = ll.S("pLTw2QFdYaqNGDZjmbbTUE6VlMbYBRitrPXyWiezkstq0uAGOpSXcdj09t8bLw==");
     }
-    needsBox.Controls.Clear();
+    while (needsBox.Controls.Count > 0) { Control c = needsBox.Controls[0]; Font f = c.Font; c.Dispose(); f.Dispose(); }
     Cursor = Cursors.WaitCursor;
     try { needs = LlamaBuild.Needs(kind, tFolder.Text); } finally { Cursor = Cursors.Default; }
 
@@ -164,9 +164,12 @@ class BuildForm : Form {
     string archs = System.Text.RegularExpressions.Regex.Replace(tArchs.Text.Trim(), ll.S("vr7W4C4NmeKyEYN7khCBuTn1"), string.Empty);
     var low = needs.FirstOrDefault(x => x.Name.StartsWith(ll.S("m5C1+zlUbw==")));
 
-    Directory.CreateDirectory(folder);
-    string script = Path.Combine(folder, ll.S("UJDR5zpuaLvLEDF8") + kind + ll.S("XK7j4h8="));
-    File.WriteAllText(script, LlamaBuild.Script(kind, folder, tag, repo, archs, low != null ? low.Found : string.Empty), System.Text.Encoding.ASCII);
+    string script;
+    try {
+      Directory.CreateDirectory(folder);
+      script = Path.Combine(folder, ll.S("UJDR5zpuaLvLEDF8") + kind + ll.S("XK7j4h8="));
+      File.WriteAllText(script, LlamaBuild.Script(kind, folder, tag, repo, archs, low != null ? low.Found : string.Empty), System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
+    } catch (Exception e) { MessageBox.Show(this, "Cannot write the build script: " + e.Message); return; }
 
     var si = new System.Diagnostics.ProcessStartInfo(ll.S("cYjcpTtJYQ=="), ll.S("PYaYqXw=") + script + ll.S("MMc=")) { UseShellExecute = false, WorkingDirectory = folder };
     string vs = BuildTools.Env(ll.S("UbD8ygFhRYPi")); if (vs != string.Empty) si.EnvironmentVariables[ll.S("UbD8ygFhRYPi")] = vs;

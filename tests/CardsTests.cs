@@ -130,10 +130,21 @@ public class CardsTests {
     public void BuildTheServerMyselfListsWhatIsMissingAndKeepsBuildOffHere() {
         using (var f = Ui.Open()) {
             int needs = -1; bool build = true;
-            OnDialog<BuildForm>(d => { Ui.Pump(200); needs = Ui.Get<Panel>(d, "needsBox").Controls.OfType<Label>().Count(); build = Ui.Get<Button>(d, "bBuild").Enabled; });
+            string folder = Path.Combine(Temp(), "Zoë"), script = null; Exception empty = null;
+            var boxes = new System.Windows.Forms.Timer { Interval = 50 };     // cmd.exe is not here: Go's message box is closed
+            boxes.Tick += delegate { foreach (var m in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name.Contains("MessageBox")).ToList()) m.Close(); };
+            OnDialog<BuildForm>(d => { Ui.Pump(200); needs = Ui.Get<Panel>(d, "needsBox").Controls.OfType<Label>().Count(); build = Ui.Get<Button>(d, "bBuild").Enabled;
+                Ui.Get<TextBox>(d, "tRepo").Text = "v6zc4Tw7XZGyXFZdmbyok242oNyH";   // the repository pattern's literal, Setup.cs:162
+                boxes.Start();
+                Ui.Get<TextBox>(d, "tFolder").Text = folder; Ui.Call(d, "Go");
+                script = File.ReadAllText(Directory.GetFiles(folder).Single(), Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
+                Ui.Get<TextBox>(d, "tFolder").Text = ""; try { Ui.Call(d, "Go"); } catch (Exception e) { empty = e.InnerException; }
+                boxes.Stop(); });
             Ui.Call(f, "ShowBuild");
             Assert.True(needs >= 12);          // three labels per need, four needs at least
             Assert.False(build);
+            Assert.Contains(folder, script);   // cmd reads the script in the console's code page
+            Assert.Null(empty);                // an empty folder is a message, not a crash
         }
     }
 

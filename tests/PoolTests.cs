@@ -147,6 +147,16 @@ public class PoolTests {
     }
 
     [Fact]
+    public void DisconnectForgetsAHelperThatDroppedEarlier() {
+        using (var m = Open()) {
+            var rig = new PoolRig { Ip = "127.0.0.1", Port = FreePort(), Name = "helper", Trusted = true, Role = 1, DroppedRpc = "127.0.0.1:50052" };
+            Ui.Get<List<PoolRig>>(m, "rigs").Add(rig);
+            Ui.Call(m, "DisconnectHelpers");
+            Assert.True(Ui.Until(() => rig.DroppedRpc == "", 5000));    // else the watchdog joins it again
+        }
+    }
+
+    [Fact]
     public void HashOfAHelperFileOverTheWire() {
         using (var f = Open()) {
             string lib = GgufWriter.Dir(), file = Path.Combine(lib, "sub", "m.gguf");

@@ -18,7 +18,7 @@ namespace Calnetro
             try
             {
                 var ms = new ManagementScope(scopePath);
-                using (var s = new ManagementObjectSearcher(ms, new ObjectQuery(@"SELECT DeviceID,Index,Model,Size,BootPartition,DriveLetter,StartingOffset,NumberOfBlocks FROM Win32_DiskPartition")))
+                using (var s = new ManagementObjectSearcher(ms, new ObjectQuery(@"SELECT * FROM MSFT_Disk")))
                     foreach (ManagementObject p in s.Get())
                     {
                         if (Convert.ToInt32(p[ll.S("UJDL3ydBYQ==")] ?? (object)0) != 7) continue;
