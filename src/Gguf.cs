@@ -188,7 +188,7 @@ static class Gguf
         m.Bytes = parts.Sum(p => new FileInfo(p).Length);
         m.TensorsOk = m.Tensors.Count > 0 && parts.Count >= Num(first.Meta, "split.count", 1);
         m.Bpw = m.Params > 0 ? m.Tensors.Sum(t => t.NBytes) * 8.0 / m.Params : 0;
-        if (m.OddTypes != string.Empty) m.Needs = ll.S("YpfR+DM=");   // types plain ggml lacks: the modified runtime (MainForm.11's prismModel)
+        if (m.OddTypes != string.Empty) m.Needs = ll.S("YpfR+DM=");   // types plain ggml lacks: the modified runtime (MainForm.LinksAndRuntime's prismModel)
         return m;
     }
 }

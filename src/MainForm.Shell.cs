@@ -49,7 +49,7 @@ internal partial class MainForm : Form {
         b.EnabledChanged += (s, e) => StyleButton(b);
         return b;
     }
-    // MainForm.19.cs's name for ll.
+    // MainForm.LoadMap.cs's name for ll.
     string B(string s) { return ll.S(s); }
 
     Label L(Control parent, string text, int x, int y, int w, string tag = null) {

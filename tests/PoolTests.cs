@@ -13,7 +13,7 @@ using Xunit;
 public class PoolTests {
     const string Key = "ABCDE-FGHJK-LMNPQ-RSTUV-WXYZ2-34567";
     static void Set(object o, string name, object v) { o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, v); }
-    // MainForm.6.cs:287 (UpdateSnap) throws on its blank hidden keys; it returns early without the server folder box.
+    // MainForm.PoolMode.cs:287 (UpdateSnap) throws on its blank hidden keys; it returns early without the server folder box.
     static MainForm Open() { var f = Ui.Open(); Set(f, "tLlama", null); return f; }
     static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
     static PoolAgent Agent(string key, Func<string, string, Dictionary<string, object>, Dictionary<string, object>> control = null) {
@@ -103,11 +103,11 @@ public class PoolTests {
         using (var f = Open()) {
             Set(f, "snapHelperMode", true); Set(f, "rigNameCache", "helper");
             var who = new Dictionary<string, object>();
-            Ui.Call(f, "PoolControl", ll.S(""), "10.0.0.1", who);                  // the claim is ll.S("") (MainForm.6.cs:183)
+            Ui.Call(f, "PoolControl", ll.S(""), "10.0.0.1", who);                  // the claim is ll.S("") (MainForm.PoolMode.cs:183)
             var e = Assert.Throws<TargetInvocationException>(() => Ui.Call(f, "PoolControl", ll.S(""), "10.0.0.2", who));
             Assert.StartsWith("helper", e.InnerException.Message);
             Assert.Equal("10.0.0.1", Ui.Get<string>(f, "claimIp"));
-            // The masters' claim and apply send other hidden words (MainForm.7.cs:186, :219): refused as unclaimed.
+            // The masters' claim and apply send other hidden words (MainForm.Rigs.cs:186, :219): refused as unclaimed.
             Assert.Throws<TargetInvocationException>(() => Ui.Call(f, "PoolControl", ll.S("260600f9fc4be311bb8b1219a60709aea2b4f224e95fec4a"), "10.0.0.3", who));
             Ui.Call(f, "PoolControl", ll.S("YIDU7j9CYQ=="), "10.0.0.1", who);        // release
             Assert.Equal("", Ui.Get<string>(f, "claimIp"));
@@ -126,7 +126,7 @@ public class PoolTests {
             Set(f, "snap", new Dictionary<string, object> { { ll.S("doDO4j1Udw=="), new object[0] } });
             Ui.Call(f, "PoolControl", ll.S(""), "10.0.0.1", new Dictionary<string, object>());
             var a = new Dictionary<string, object> { { ll.S("doDO4j1Udw=="), ll.S("UbXt") } };
-            Assert.Throws<TargetInvocationException>(() => Ui.Call(f, "PoolControl", ll.S("YJXb1C1FZaXe"), "10.0.0.1", a));   // MainForm.6.cs:233 names rpc-server hidden
+            Assert.Throws<TargetInvocationException>(() => Ui.Call(f, "PoolControl", ll.S("YJXb1C1FZaXe"), "10.0.0.1", a));   // MainForm.PoolMode.cs:233 names rpc-server hidden
             Assert.Null(Ui.Get<System.Diagnostics.Process>(f, "rpcProc"));
         }
     }
@@ -199,7 +199,7 @@ public class PoolTests {
             var a = new Dictionary<string, object> { { ll.S("dIzU7i0="), "" } };             // no model: nothing asked
             Assert.Equal("", PoolNet.S((Dictionary<string, object>)Ui.Call(f, "PlanFromMaster", a), ll.S("cYrI8g==")));
             Assert.Same(a, Ui.Get<Dictionary<string, object>>(f, "masterView"));
-            // SyncPayload (MainForm.22.cs:181) joins name ll.S("KA==") length; PlanFromMaster (MainForm.Net.cs:19-24) keeps those entries and cuts at ':'.
+            // SyncPayload (MainForm.Prime.cs:181) joins name ll.S("KA==") length; PlanFromMaster (MainForm.Net.cs:19-24) keeps those entries and cuts at ':'.
             a[ll.S("dIzU7i0=")] = "a.gguf" + ll.S("KA==") + 5 + ll.S("bg==") + "b.gguf" + ll.S("KA==") + 9;
             Assert.IsType<ArgumentOutOfRangeException>(Assert.Throws<TargetInvocationException>(() => Ui.Call(f, "PlanFromMaster", a)).InnerException);
         }

@@ -18,7 +18,7 @@ public class RunTests {
     static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
     // A main window with a model open and stubs/llama as the server folder. The model is opened without the
-    // server folder box, since RefreshAll ends in UpdateSnap (MainForm.6.cs:287), which throws on its blank hidden keys.
+    // server folder box, since RefreshAll ends in UpdateSnap (MainForm.PoolMode.cs:287), which throws on its blank hidden keys.
     static MainForm Open(int experts = 0, bool gpus = false) {
         var f = Ui.Open(); var box = Ui.Get<TextBox>(f, "tLlama");
         Set(f, "tLlama", null);
@@ -71,7 +71,7 @@ public class RunTests {
     public void StartShowsTheCommandLineThenStopsAtTheLogsHiddenPattern() {
         using (var f = Open()) {
             var e = Inner(() => Ui.Call(f, "StartServer"));
-            Assert.IsType<FormatException>(e);                                       // MainForm.19.cs:52 ReadPlacement's blank pattern
+            Assert.IsType<FormatException>(e);                                       // MainForm.LoadMap.cs:52 ReadPlacement's blank pattern
             Assert.Contains("-m " + Ui.Get<ModelInfo>(f, "model").Path, Ui.Get<TextBox>(f, "tLog").Text);
             Assert.Null(Ui.Get<Process>(f, "proc"));                                 // no server started
         }

@@ -10,7 +10,7 @@ using Xunit;
 
 public class SetupPlaceTests {
     static void Set(object o, string name, object v) { o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, v); }
-    // MainForm.6.cs:287 (UpdateSnap, run by every RefreshAll) adds several blank hidden keys to one dictionary and throws;
+    // MainForm.PoolMode.cs:287 (UpdateSnap, run by every RefreshAll) adds several blank hidden keys to one dictionary and throws;
     // it returns early without a server folder box, so these tests take that box away.
     static MainForm Open() { var f = Ui.Open(); Set(f, "tLlama", null); return f; }
     static List<LayerPlan> Plan(MainForm f) { return f.Plan; }
@@ -44,7 +44,7 @@ public class SetupPlaceTests {
     public void FindGpusWithTheStandInStopsAtTheHiddenServerName() {
         using (var f = Ui.Open()) {
             Ui.Get<TextBox>(f, "tLlama").Text = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/llama"));
-            Ui.Call(f, "FindGpus", true);                                           // MainForm.12.cs: Os.Exe(ll.S("")) names no program
+            Ui.Call(f, "FindGpus", true);                                           // MainForm.SetupPage.cs: Os.Exe(ll.S("")) names no program
             Assert.Equal(Th.Bad, Ui.Get<Label>(f, "lStatus").ForeColor);
             Assert.Equal(0, Ui.Get<DataGridView>(f, "gGpu").Rows.Count);
         }

@@ -32,7 +32,7 @@ public class ShopTests {
         public void Dispose() { Lic.Server = HfRepo.Hub = string.Empty; try { p.Kill(); p.WaitForExit(2000); } catch { } }
     }
     static void Set(object o, string name, object v) { o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, v); }
-    // As in SetupPlaceTests: without the server folder box UpdateSnap (MainForm.6.cs:287, blank hidden keys) returns early.
+    // As in SetupPlaceTests: without the server folder box UpdateSnap (MainForm.PoolMode.cs:287, blank hidden keys) returns early.
     static MainForm Open() { var f = Ui.Open(); Set(f, "tLlama", null); return f; }
     static ModelInfo Model(MainForm f) { return Ui.Get<ModelInfo>(f, "model"); }
     static ModelFinderForm Finder(MainForm f, string dir) {
