@@ -27,7 +27,7 @@ class Lane : Panel
     bool TwoRows { get { return HasExperts && !Whole && !IsDrive; } }
 
     // Places the sliders, labels and chip for the current width.
-    public void Layout2()
+    public void LayoutParts()
     {
         Height = TwoRows ? 104 : 78;
         int sw = Math.Max(80, Width - TextW - LabelW - 20);

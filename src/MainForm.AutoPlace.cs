@@ -217,19 +217,19 @@ internal partial class MainForm : Form
                         ? remotes.Where(h => part[h].Kind == ll.S("UbXt") && part[h].Host == part[j].Host).DefaultIfEmpty(-1).First()
                         : -1;
                     helperHost[j] = helper;
-                    double loc = part[j].SlowLink ? 0.75 : 0.9;   // a slow link costs more
+                    double linkF = part[j].SlowLink ? 0.75 : 0.9;   // a slow link costs more
                     if (helper >= 0)
                     {
                         // helper-chain option: attn = aCore + aEx, paced by two buses
                         double tK = aCore / (part[j].BwGBs * 0.55) + aEx * dutyL / (part[helper].BwGBs * 0.6);
                         cands.Add(new Tuple<int, double, double>(j,
                             Math.Floor(Math.Max(0, cap[j]) * 0.97 / Math.Max(0.001, aCore)) * gbPerLayer,
-                            (aCore + aEx * dutyL) / tK * loc));
+                            (aCore + aEx * dutyL) / tK * linkF));
                     }
                     else
                         cands.Add(new Tuple<int, double, double>(j,
                             Math.Max(0, cap[j]) * (part[j].Kind == ll.S("UbXt") ? 0.95 : 0.97),
-                            part[j].BwGBs * (part[j].Kind == ll.S("UbXt") ? 0.6 : 0.55) * loc));
+                            part[j].BwGBs * (part[j].Kind == ll.S("UbXt") ? 0.6 : 0.55) * linkF));
                 }
                 double left = totalGB;     // GB still to place
                 foreach (var c in cands.OrderByDescending(x => x.Item3))
@@ -394,7 +394,7 @@ internal partial class MainForm : Form
         if (model == null || Plan.Count == 0) return tiers;
 
         Func<int, Tier> at = i => i >= 0 && i < all.Count ? tiers[i]
-                                 : (i == -2 ? (Tier)disk : ram);
+                                 : (i == -2 ? disk : ram);
         Action<Tier, Cat, double> add = (tier, c, gb) => {
             double y;
             tier.Parts[c] = (tier.Parts.TryGetValue(c, out y) ? y : 0) + gb;

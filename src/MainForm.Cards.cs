@@ -75,7 +75,7 @@ internal partial class MainForm : Form
         if (pkgInfs.Count == 0) { lDrvInfo.Text = "No display driver (INF) in " + folder; lDrvInfo.ForeColor = Th.Bad; return; }
         if (gpuList.Count == 0) FindCards();
         var ids = new HashSet<string>(pkgInfs.SelectMany(f => PciId.Matches(File.ReadAllText(f)).Cast<Match>().Select(m => (m.Groups[1].Value + m.Groups[2].Value).ToUpperInvariant())));
-        var cards = gpuList.Select(g => g.Name + (ids.Contains((g.VendorId.ToString("X4") + g.DeviceId.ToString("X4"))) ? " listed" : " not listed")).ToArray();
+        var cards = gpuList.Select(g => g.Name + (ids.Contains(g.VendorId.ToString("X4") + g.DeviceId.ToString("X4")) ? " listed" : " not listed")).ToArray();
         bool patched = pkgInfs.Any(f => File.Exists(f + ".orig"));
         lDrvInfo.Text = pkgInfs.Count + " display INF file(s), " + ids.Count + " device IDs" + (patched ? ", patched" : string.Empty) + (cards.Length > 0 ? "; " + string.Join(", ", cards) : string.Empty);
         lDrvInfo.ForeColor = Th.Muted;

@@ -15,24 +15,24 @@ partial class MainForm : Form
         var top0 = new Dictionary<Control, int>(); var bot0 = new Dictionary<Control, int>();
         foreach (Control c in parent.Controls) { top0[c] = c.Top; bot0[c] = c.Bottom; dCard[c] = 0; }
 
-        foreach (var C in cards)
+        foreach (var card in cards)
         {
-            var sub = C.Controls.OfType<Label>().FirstOrDefault(l => l.Top == 37 && l.Left == 17 && (l.Tag as string) == ll.S("f5DM7jo="));
+            var sub = card.Controls.OfType<Label>().FirstOrDefault(l => l.Top == 37 && l.Left == 17 && (l.Tag as string) == ll.S("f5DM7jo="));
             if (sub == null || string.IsNullOrEmpty(sub.Text)) continue;
-            var title = C.Controls.OfType<Label>().FirstOrDefault(l => l.Top == 12 && l.AutoSize);
-            var header = C.Controls.Cast<Control>().Where(k => k != sub && k != title && k.Top < 44 && k.Left > sub.Left + 200).ToList();
+            var title = card.Controls.OfType<Label>().FirstOrDefault(l => l.Top == 12 && l.AutoSize);
+            var header = card.Controls.Cast<Control>().Where(k => k != sub && k != title && k.Top < 44 && k.Left > sub.Left + 200).ToList();
             if (header.Count > 0) sub.Width = Math.Max(240, Math.Min(sub.Width, header.Min(k => k.Left) - 12 - sub.Left));
             // Do not resize the card to match the shortened subtitle. Only make the subtitle fit the
             // space left of the panel's other controls so it keeps out of the buttons' lane.
             int sH = TextRenderer.MeasureText(sub.Text, sub.Font, new Size(sub.Width, int.MaxValue), TextFormatFlags.WordBreak).Height + 2;
-            var other = C.Controls.Cast<Control>().Where(k => k != sub && k != title && !header.Contains(k) && k.Dock == DockStyle.None).ToList();
-            int origH = other.Count > 0 ? other.Min(k => k.Top) : C.Height;
+            var other = card.Controls.Cast<Control>().Where(k => k != sub && k != title && !header.Contains(k) && k.Dock == DockStyle.None).ToList();
+            int origH = other.Count > 0 ? other.Min(k => k.Top) : card.Height;
             int need = sub.Top + sH + 4 - origH;           // grow the card only as much as the text needs
             sub.Height = Math.Max(sH, Math.Min(sub.Height, origH - sub.Top - 2));
             if (need > 0)
             {
                 foreach (Control k in other) k.Top += need;
-                C.Height += need; dCard[C] = need;
+                card.Height += need; dCard[card] = need;
             }
         }
 
@@ -122,8 +122,8 @@ partial class MainForm : Form
         cardGrid.ScrollBars = ScrollBars.Vertical; cardGrid.AllowUserToResizeRows = false;
         foreach (string h in new[] { ll.S("UYTK7w=="), ll.S("RIDW7zFD"), "PCIe", ll.S("QZHZ/ytC"), ll.S("qsLqg1YN") })
             cardGrid.Columns.Add(h, h);
-        int[] wi = { 240, 70, 95, 120, 260 };
-        for (int i = 0; i < wi.Length; i++) cardGrid.Columns[i].FillWeight = wi[i];
+        int[] weights = { 240, 70, 95, 120, 260 };
+        for (int i = 0; i < weights.Length; i++) cardGrid.Columns[i].FillWeight = weights[i];
 
         var bl = Card(P, ll.S(""), 14, 220, 1232, 196, ll.S(""));
         lCudaInfo = new Label { Left = 20, Top = 66, Width = 1190, Height = 40, UseMnemonic = false, Font = new Font(ll.S("QYDf5DsRUZ4="), 9.25f), Text = ll.S("") };

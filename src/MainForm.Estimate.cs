@@ -296,7 +296,7 @@ internal partial class MainForm : Form
                       (moe ? ll.S("") + (eCnt.Length == n + 2 ? eCnt[driveAt] : 0) + ll.S("") : "") +
                       (lane.TableGB > 0 ? ll.S("") : "") + ll.S("");
             }
-            lane.Layout2();
+            lane.LayoutParts();
         }
         loading = false;
 
@@ -318,7 +318,7 @@ internal partial class MainForm : Form
             }
             home.Chip = chip;
             chip.Visible = true;
-            home.Layout2();
+            home.LayoutParts();
             chip.BringToFront();
         }
         else
@@ -375,9 +375,9 @@ internal partial class MainForm : Form
             }
             if (lPartLayers != null)
             {
-                var gpus = Used();
-                int onLocal = Plan.Count(r => r.CoreAt >= 0 && !gpus[r.CoreAt].Remote);
-                int onRemote = Plan.Count(r => r.CoreAt >= 0 && gpus[r.CoreAt].Remote);
+                var devs = Used();
+                int onLocal = Plan.Count(r => r.CoreAt >= 0 && !devs[r.CoreAt].Remote);
+                int onRemote = Plan.Count(r => r.CoreAt >= 0 && devs[r.CoreAt].Remote);
                 int onRam = Plan.Count(r => r.CoreAt == -1);
                 int onDisk = Plan.Count(r => r.CoreAt == -2);
                 int expOnDisk = Plan.Count(r => r.CoreAt != -2 && r.Experts > 0 && r.ExpAt == -2);

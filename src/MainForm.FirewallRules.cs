@@ -67,11 +67,11 @@ internal partial class MainForm : Form
     void FirewallRulesLinux()
     {
         int peer = 47900;
-        string port = peer.ToString() + ll.S("Mg==") + 8090.ToString() + ll.S("Mg==")
+        string ports = peer.ToString() + ll.S("Mg==") + 8090.ToString() + ll.S("Mg==")
             + 50052.ToString();
         string agentPort = 47901.ToString();
-        string script = ll.S("McSX6TdfK7XLDjgpuIzIPH83") + ll.S("VvtQ///cHJ8JvBB35YZ1l+JOts08r8KOUCfogFoUrRhtNDuSHpLi7cpae8+0uffK99RuG9A/1m4ICPi2Di9wfoF/6jBUkCzOrb1UxfV7yiYFjtE0jdZtUJZU=").Replace(ll.S("Pg=="), ll.S("Mg==")) + ll.S("MO/syA4MJg==") + port + ll.S("Ow==") + agentPort + ll.S("Bigik8sM8u+Bmj9jSeeEfkUWQYkDaitTvC5twXAn2Ya4yD+eTQ==");
-        if (MessageBox.Show(this, string.Format(ll.S("Goq3Sc/9NCK5x2cru6I72yGyXPPAwFmKun24F2GNtVT47gyg3+dTIqq1x2zV7w370BZx79+DpgFC2Q=="), port.Replace(ll.S("Mg=="), ll.S("PsU=")), agentPort),
+        string script = ll.S("McSX6TdfK7XLDjgpuIzIPH83") + ll.S("VvtQ///cHJ8JvBB35YZ1l+JOts08r8KOUCfogFoUrRhtNDuSHpLi7cpae8+0uffK99RuG9A/1m4ICPi2Di9wfoF/6jBUkCzOrb1UxfV7yiYFjtE0jdZtUJZU=").Replace(ll.S("Pg=="), ll.S("Mg==")) + ll.S("MO/syA4MJg==") + ports + ll.S("Ow==") + agentPort + ll.S("Bigik8sM8u+Bmj9jSeeEfkUWQYkDaitTvC5twXAn2Ya4yD+eTQ==");
+        if (MessageBox.Show(this, string.Format(ll.S("Goq3Sc/9NCK5x2cru6I72yGyXPPAwFmKun24F2GNtVT47gyg3+dTIqq1x2zV7w370BZx79+DpgFC2Q=="), ports.Replace(ll.S("Mg=="), ll.S("PsU=")), agentPort),
             ll.S("XoTawztDYA=="), MessageBoxButtons.OKCancel) != DialogResult.OK)
         {
             return;

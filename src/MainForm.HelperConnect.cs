@@ -28,9 +28,9 @@ partial class MainForm {
             FindGpus(true);
             ProgressDone(t.Result.Count > 0 ? ll.S("\x7831\x11F1\x5E30\x05E5\x08AA\x3CC3\x13CF\x2AD0\x6117\x631E\x26BD\x6408\x2926") : gpus.Count(g => g.Remote) + ll.S("\x38B0\x1280\x4F46\x1864\x1535\x08E2\x1615\x39A3\x6469\x6538\x2927\x6408"), t.Result.Count > 0 ? Th.Warn : Th.Good, false);
             if (t.Result.Count > 0) MessageBox.Show(this, string.Join(ll.S("H+8="), t.Result.ToArray()), ll.S("XoTawztDYA=="));
-            int rig = gpus.Count(g => g.Remote);
-            if (rpcEndpoints.Count > 0 && rig == 0) Status(ll.S("\x6EA2\x3F3E\x56F6\x23ED\x2272\x2636\x2952\x00FE\x3E1B\x56AD\x5BD9\x44AF\x00C8\x1E35\x3F37\x7054\x191F") + RpcAdvice() + ll.S("\x53D8\x0859\x489F\x59AB"), Th.Bad);
-            else if (rpcEndpoints.Count > 0) Status((rig + ll.S("\x22DD\x68FF\x5847\x2E1E\x3B8A\x7B39\x6A7D\x20DB\x6537\x0BAD\x14D6\x2C47\x6658\x3B8A\x3E4D\x120B")) + placeNote + ((wasRunning && !kAutoRestart.Checked) ? ll.S("\x2A47\x0D48\x71D9\x4BE9\x0319\x3BEB\x1BF4\x0C4C\x66E0\x560A\x6D1D\x115F\x0006") : string.Empty), Th.Good);
+            int remote = gpus.Count(g => g.Remote);
+            if (rpcEndpoints.Count > 0 && remote == 0) Status(ll.S("\x6EA2\x3F3E\x56F6\x23ED\x2272\x2636\x2952\x00FE\x3E1B\x56AD\x5BD9\x44AF\x00C8\x1E35\x3F37\x7054\x191F") + RpcAdvice() + ll.S("\x53D8\x0859\x489F\x59AB"), Th.Bad);
+            else if (rpcEndpoints.Count > 0) Status((remote + ll.S("\x22DD\x68FF\x5847\x2E1E\x3B8A\x7B39\x6A7D\x20DB\x6537\x0BAD\x14D6\x2C47\x6658\x3B8A\x3E4D\x120B")) + placeNote + ((wasRunning && !kAutoRestart.Checked) ? ll.S("\x2A47\x0D48\x71D9\x4BE9\x0319\x3BEB\x1BF4\x0C4C\x66E0\x560A\x6D1D\x115F\x0006") : string.Empty), Th.Good);
             if (wasRunning && kAutoRestart.Checked) RestartModel(ll.S("\x4CDD\x20C9\x0437\x231ED\x67C5\x6DC6\x0FF0\x488A\x2F45\x7F8D\x6644\x4364\x0604\x29F9\x1CEA\x2A4C\x75F5\x56C4\x1A46\x1E7D\x7BFF\x2AEC\x700E\x0C8C\x62FA\x1477\x38FC\x37C8\x5CE7\x7AB2\x108F\x25EA\x0E6C\x6601\x06FA\x27EF\x060C\x3491\x46F3\x494B\x7E9E\x0566\x1E8E\x0409\x0282\x31C0\x57CE\x519F\x0EB5\x3188\x1AD3\x063F\x20CC\x113C"), 3000);
         }), null));
     }

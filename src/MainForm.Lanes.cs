@@ -156,7 +156,7 @@ internal partial class MainForm:Form
         int total=lanes.Sum(delegate(Lane l){return l.Height+8;});
         int y=0;
         int w=board.Width-(total>board.Height?SystemInformation.VerticalScrollBarWidth+4:2);
-        foreach(Lane l in lanes){ l.Left=0;l.Top=y-board.VerticalScroll.Value;l.Width=Math.Max(600,w);l.Layout2();y+=l.Height+8; }
+        foreach(Lane l in lanes){ l.Left=0;l.Top=y-board.VerticalScroll.Value;l.Width=Math.Max(600,w);l.LayoutParts();y+=l.Height+8; }
     }
 
     void OnSlider(Lane ln,bool core)
@@ -164,7 +164,6 @@ internal partial class MainForm:Form
         if(model==null||Plan.Count==0) return;
         List<Gpu> U=Used();
         int r=U.Count;
-        int ram=r,dr=r+1;
         int dest=ln.Dest;
         int[] arr=core?cCnt:eCnt;
         int target=core?ln.SCore.Value:ln.SExp.Value;
@@ -245,9 +244,9 @@ internal partial class MainForm:Form
         int outLoc=OutputLoc();
         int draftLoc=DraftLoc();
         List<int> order=DevOrder();
-        List<int> @locs=new List<int>(order);
-        @locs.Add(-1);@locs.Add(-2);
-        foreach(int loc in @locs)
+        List<int> locs=new List<int>(order);
+        locs.Add(-1);locs.Add(-2);
+        foreach(int loc in locs)
         {
             Tier t=loc>=0?T[loc]:(loc==-1?T[r]:T[r+1]);
             string name=loc>=0?(U[loc].Remote?(ll.S("WoDU+ztDJA==")+U[loc].Rig+ll.S("KMWY")+(U[loc].Kind==ll.S("UbXt")?ll.S("QKT1"):U[loc].Id+ll.S("MsU=")+ShortGpu(U[loc].Name))):ll.S("gYDDdJoA")+U[loc].Id+ll.S("MsU=")+ShortGpu(U[loc].Name)):(loc==-1?ll.S("RpeJ"):ll.S("eobr9ls="));
@@ -278,10 +277,10 @@ internal partial class MainForm:Form
             string actual=act==null?ll.S("Pw=="):(act[0].ToString(ll.S("IsuI")) + (act[1]>0.01? ll.S("Ms6YwAgR") + act[1].ToString(ll.S("IsuI")) : string.Empty));
             rows.Add(new string[]{name,Ranges(core),coreB.ToString(ll.S("IsuI")) + ll.S("Ms6Y") + t.KvGB.ToString(ll.S("IsuI")) + ll.S("Mq7u"),exp.Any()? (Ranges(exp) + ll.S("MsWQ") + expB.ToString(ll.S("IsuI")) + ll.S("MqL6og==")) :ll.S("Pw=="),extra.Count==0?ll.S("Pw=="):string.Join(ll.S("PsU="),extra.ToArray()),t.UsedGB.ToString(ll.S("IsuI")),cap,actual,stat});
         }
-        StringBuilder ins=new StringBuilder();
-        ins.AppendLine(ll.S("b4PL")+(model!=null?(ll.S("KMU=")+Path.GetFileName(model.Path)):string.Empty));
-        foreach(string[] c in rows) ins.AppendLine(string.Join(ll.S("MsXEq34="),c));
-        return ins.ToString();
+        StringBuilder sb=new StringBuilder();
+        sb.AppendLine(ll.S("b4PL")+(model!=null?(ll.S("KMU=")+Path.GetFileName(model.Path)):string.Empty));
+        foreach(string[] c in rows) sb.AppendLine(string.Join(ll.S("MsXEq34="),c));
+        return sb.ToString();
     }
 
     void ShowWhere()
@@ -311,7 +310,7 @@ internal partial class MainForm:Form
             for(int k=0;k<cols.Length;k++) grid.Columns.Add(new DataGridViewTextBoxColumn{HeaderText=cols[k],FillWeight=fill[k]});
             foreach(string[] c in rows)
             {
-                int ri=grid.Rows.Add((object[])c);
+                int ri=grid.Rows.Add(c);
                 string state=c[8];
                 grid.Rows[ri].Cells[8].Style.ForeColor=(state==ll.S("jILw8Q==")?Th.Bad:(state==ll.S("tJjox408Q2jk/Q==")?Th.Warn:(state==ll.S("Xa4=")?Th.Good:Th.Muted)));
             }

@@ -305,11 +305,11 @@ internal partial class MainForm : Form
 				{ e.Cancel = true; return; }
 				StopServer();
 			}
-			if (!updRestarting) SaveCfg(Path.Combine(CfgDir, ProductName()));
+			if (!updRestarting) SaveCfg(Path.Combine(CfgDir, CfgFileName()));
 			try { UpdOnClose(); } catch { }
 			try { StopHelpersNow(); if (agent != null) agent.Stop(); if (router != null) router.Stop(); HelperStop(); } catch { }
 		};
-		try { LoadCfg(Path.Combine(CfgDir, ProductName())); } catch { loading = false; }
+		try { LoadCfg(Path.Combine(CfgDir, CfgFileName())); } catch { loading = false; }
 		ApplyTheme();
 		ShowPage(0);
 	}
@@ -318,7 +318,7 @@ internal partial class MainForm : Form
 		bView = new Button { Width = 130, Height = 32, Top = 20, FlatStyle = FlatStyle.Flat, ForeColor = Color.White, BackColor = Color.FromArgb(30, 36, 50), Font = new Font(ll.S(""), 9), Cursor = Cursors.Hand, Tag = ll.S("dIzA7jo=") };
 		bView.FlatAppearance.BorderColor = Color.FromArgb(60, 68, 86);
 		bView.Click += (s, e) => { simpleView = !simpleView; ApplyView();
-			Status(simpleView ? ll.S("gvDx5B7kctumGy9Uz6qXnF2c0PbBsarOz/bPKCI=") : ll.S("l+Lr7D8=") + ProductName() + ll.S("dcSQ5BV3bMDtV2Zew5SyoFfr0DluMpDoHebeV7qiHfd8HQ=="), Th.Good); };
+			Status(simpleView ? ll.S("gvDx5B7kctumGy9Uz6qXnF2c0PbBsarOz/bPKCI=") : ll.S("l+Lr7D8=") + CfgFileName() + ll.S("dcSQ5BV3bMDtV2Zew5SyoFfr0DluMpDoHebeV7qiHfd8HQ=="), Th.Good); };
 		tip.SetToolTip(bView, ll.S("gvDx5B7kctumGy9Uz6qXnF2c0PbBsarOz/bPKCLIomraw1IyYpbYOiLR1QuZs4mqWoVrGAtjEaQhbZfDpT8fii4vcGgRRB0="));
 		header.Controls.Add(bView);
 	}

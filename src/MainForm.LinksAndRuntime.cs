@@ -79,17 +79,17 @@ internal partial class MainForm : Form {
       if (r.Llama > 0 && llamaBuild > 0) lines.Add((r.Llama == llamaBuild ? ll.S("Xa6Yq34=") : ll.S("")) + ll.S("") + r.Llama + ll.S("MpHQ7ixUKPfI") + llamaBuild + ll.S("Mo3d+Ts=") + (r.Llama == llamaBuild ? "" : ll.S("")));
       if (net) { var ls = MeasureLink(r, key, false);
         lines.Add((ls.Ok && !ls.AnyWifi && !ls.Jittery ? ll.S("Xa6Yq34=") : ll.S("")) + ll.S("fozW4GQR") + ls.Short + (ls.Ok ? LinkAdvice(ls) : "")); }
-      string v = net && f != null && f.Trusted ? ll.S("")
+      string verdict = net && f != null && f.Trusted ? ll.S("")
         : !net && f != null ? ll.S("") + r.Name + ll.S("")
         : !net ? ll.S("") + r.Name + ll.S("") + r.Ip + ll.S("")
         : f != null && !f.Trusted ? ll.S("") + r.Name + ll.S("")
         : ll.S("Ro3dqy5ea7uKDT9Rgun1HGJ6mN7gWhR0v8zyME6QovhSIXeOzbEKWH79wuY3SpTvywFoM4io+gIaeojW6HlVkKeFGS960a3jSl9pw//ZdQE=");
-      return string.Join(ll.S("H+8="), lines.ToArray()) + ll.S("") + v;
+      return string.Join(ll.S("H+8="), lines.ToArray()) + ll.S("") + verdict;
     }).ContinueWith(t => BeginInvoke((Action)(() => {
-      string r2 = t.Exception == null ? t.Result : t.Exception.InnerException.Message;
-      ProgressDone(ll.S("") + r.Name, r2.StartsWith(ll.S("Xa4=")) && !r2.Contains(ll.S("")) ? Th.Good : Th.Warn, false);
-      PoolLog(ll.S("RoDL/34=") + r.Name + ll.S("KOiy") + r2);
-      MessageBox.Show(this, r2, ll.S("XoTawztDYPeHXSRGhb28") + r.Name);
+      string report = t.Exception == null ? t.Result : t.Exception.InnerException.Message;
+      ProgressDone(ll.S("") + r.Name, report.StartsWith(ll.S("Xa4=")) && !report.Contains(ll.S("")) ? Th.Good : Th.Warn, false);
+      PoolLog(ll.S("RoDL/34=") + r.Name + ll.S("KOiy") + report);
+      MessageBox.Show(this, report, ll.S("XoTawztDYPeHXSRGhb28") + r.Name);
     })));
   }
   void RestoreRigs(string v) {
@@ -100,7 +100,7 @@ internal partial class MainForm : Form {
       if (!m.Success) continue;
       PoolRig r = rigs.FirstOrDefault(x => x.Ip == m.Groups[1].Value && x.Port == int.Parse(m.Groups[2].Value));
       if (r == null) { r = new PoolRig { Ip = m.Groups[1].Value, Port = int.Parse(m.Groups[2].Value), Name = m.Groups[1].Value }; rigs.Add(r); }
-      int rr; int.TryParse(f[1], out rr); r.Role = Math.Max(0, Math.Min(2, rr));
+      int role; int.TryParse(f[1], out role); r.Role = Math.Max(0, Math.Min(2, role));
       r.LendGpu = f[2] == ll.S("Iw=="); r.LendRam = f[3] == ll.S("Iw==");
       if (f.Length > 4 && f[4].Trim() != "") r.Name = f[4].Trim();
     }
@@ -132,7 +132,7 @@ internal partial class MainForm : Form {
     if (k == ll.S("")) { int c = v.LastIndexOf('|'); if (c > 0) modelLlama[v.Substring(0, c)] = v.Substring(c + 1); return true; }
     return false;
   }
-  internal void ApplyRocmTo(ProcessStartInfo psi, string llamaDir) { string z = RocmBin(); if (z != null && Rocm.Needed(llamaDir)) Rocm.Apply(psi, z); }
+  internal void ApplyRocmTo(ProcessStartInfo psi, string llamaDir) { string bin = RocmBin(); if (bin != null && Rocm.Needed(llamaDir)) Rocm.Apply(psi, bin); }
   // Stable key of the open model, absolute so "file.gguf" and ".\file.gguf" match. Used for the remembered runtime and the remembered override.
   string ModelKey { get { return model == null ? "" : Path.GetFullPath(model.Path); } }
   void PickLlamaFor() {

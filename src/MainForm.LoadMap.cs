@@ -64,17 +64,17 @@ internal partial class MainForm : Form {
   double[] ActualFor(int loc) {
     if (actual.Count == 0) return null;
     var us = Used();
-    double[] s = new double[] { 0, 0, 0 }; bool h = false;
+    double[] s = new double[] { 0, 0, 0 }; bool found = false;
     foreach (KeyValuePair<string, double[]> kv in actual) {
       string k = kv.Key; bool m;
       if (loc >= 0) m = k == us[loc].Id || k == us[loc].Buft
           || (us[loc].Remote && us[loc].Host != string.Empty && k.Contains(us[loc].Host)
               // 按主机合计的实测只在这台主机只有一张这样的卡时归给它
-              && Count(us, g => g.Remote && g.Host == us[loc].Host) == 1);
+              && us.Count(g => g.Remote && g.Host == us[loc].Host) == 1);
       else m = loc == -1 && (k.StartsWith(B("UbXt")) || k.Contains(B("WorL/w==")));
-      if (m) { for (int i = 0; i < 3; i++) s[i] += kv.Value[i]; h = true; }
+      if (m) { for (int i = 0; i < 3; i++) s[i] += kv.Value[i]; found = true; }
     }
-    return h ? s : null;
+    return found ? s : null;
   }
   // 位置颜色(布局图/占用条共用):CPU 灰、缓冲层琥珀、本机 GPU 按序着色、
   // 有 GPU 的对端用 GPU 的颜色,纯只读对端退到中性的混合色。
@@ -90,8 +90,8 @@ internal partial class MainForm : Form {
     m.Stops.Clear(); m.Hops.Clear();
     if (model == null || Plan.Count == 0) { m.CoreCol = new Color[0]; m.Invalidate(); return; }
     var us = Used(); var ts = Tiers();
-    int n = us.Count; double gib = 1024.0 * 1024 * 1024;
-    int outAt = OutputLoc(), dd = DraftLoc();
+    int n = us.Count;
+    int outAt = OutputLoc(), draftAt = DraftLoc();
     m.CoreCol = Plan.Select(r => LocColor(r.CoreAt)).ToArray();
     m.ExpCol = Plan.Select(r => LocColor(r.Experts > 0 ? r.ExpAt : r.CoreAt)).ToArray();
     string rig = tRigName != null && tRigName.Text.Trim() != string.Empty ? tRigName.Text.Trim() : Environment.MachineName;
@@ -103,7 +103,7 @@ internal partial class MainForm : Form {
       if (e.Any()) lay = lay + (lay == string.Empty ? string.Empty : " ") + "e" + Ranges(e); // 小写 e = 专家
       var tags = new System.Collections.Generic.List<string>();
       if ((loc >= 0 && loc == outAt) || (loc == -1 && outAt < 0)) tags.Add(B("fZDM+ytF"));
-      if (loc >= 0 && loc == dd) tags.Add(B("dpfZ7SoeSYP6"));
+      if (loc >= 0 && loc == draftAt) tags.Add(B("dpfZ7SoeSYP6"));
       if (loc == -1) tags.Add(B(""));
       string nm = loc >= 0 ? (us[loc].Remote ? us[loc].Kind == B("UbXt") ? B("QKT1") : ShortGpu(us[loc].Name) // 远端 GPU 自报名
                 : us[loc].Id + B("Mg==") + ShortGpu(us[loc].Name)) : loc == -1 ? B("QKT1") : B("");
@@ -144,7 +144,7 @@ internal partial class MainForm : Form {
     double netGiB = nk != null && nk.Bps >= 10000000000L ? 1.2 : 3.5;
     foreach (int i in DevOrder()) {
       if (!Plan.Any(r => r.CoreAt == i || (r.Experts > 0 && r.ExpAt == i))
-          && i != outAt && i != dd) continue;
+          && i != outAt && i != draftAt) continue;
       string host = us[i].Remote ? us[i].Host : B("forb6jI=");
       if (host != cur || m.Stops.Count == 0) {
         m.Hops.Add(host != cur ? B("") + netGiB.ToString(B("IsuI")) + B("MojL") : B("YYTV7n5DbbA="));
@@ -153,7 +153,7 @@ internal partial class MainForm : Form {
           Rig = us[i].Remote ? B("WoDU+ztDJPc=") + us[i].Rig : B("") + rig + B("Ow=="),
           Sub = us[i].Remote
             ? Regex.Replace(us[i].Host, B("KLncoHo="), string.Empty)
-              + (off ? B("") : B("") + (Count(us, g => g.Remote && g.Host == us[i].Host && g.Kind == B("UbXt")) > 0 ? B("") : B("")))
+              + (off ? B("") : B("") + (us.Count(g => g.Remote && g.Host == us[i].Host && g.Kind == B("UbXt")) > 0 ? B("") : B("")))
             : B(""), Helper = us[i].Remote, Offline = off
         });
         cur = host;
@@ -183,7 +183,7 @@ internal partial class MainForm : Form {
     if (kLinkCards != null) {
       kLinkCards.Top = lBoardNote.Top; kLinkCards.Left = mapCard.Right - kLinkCards.Width - 4;
       lBoardNote.Width = kLinkCards.Left - lBoardNote.Left - 10;
-      kLinkCards.Visible = Count(Used(), x => !x.Remote && x.Kind == B("VbXt")) > 1; // 单卡没什么可联动的
+      kLinkCards.Visible = Used().Count(x => !x.Remote && x.Kind == B("VbXt")) > 1; // 单卡没什么可联动的
     }
     // 板高按窗体可用高度算,底边留出余量。
     int avail = ClientSize.Height - header.Height - nav.Height - BannerH - 30;
@@ -195,8 +195,8 @@ internal partial class MainForm : Form {
     runMap.Height = runMap.NeedHeight(); runMap.Width = tLog.Width;
     lLive.Width = tLog.Width - 4;
     tLog.Top = runMap.Bottom + 8;
-    int avail2 = ClientSize.Height - header.Height - nav.Height - BannerH - 30;
-    tLog.Height = Math.Max(150, avail2 - tLog.Top - 12);
+    int avail = ClientSize.Height - header.Height - nav.Height - BannerH - 30;
+    tLog.Height = Math.Max(150, avail - tLog.Top - 12);
   }
   // 载入进度:依次取阶段 → 进度点 → 磁盘读 + 网络发送字节 → 时间推进
   void ShowModelLoad() {
@@ -225,10 +225,10 @@ internal partial class MainForm : Form {
     string io = (diskCtr != null ? B("MsXEq35VbaTBXQ==") + Rate(diskRate) : string.Empty)
               + (rpc ? B("") + Rate(netRate) : string.Empty);
     string stallNote = stall > 40 ? B("") + Dur(stall) + (rpc ? B("") : B("")) : string.Empty;
-    string we = loadPhase + B("MsU=") + pct.ToString(B("Ig==")) + B("Nw==") + pctNote
+    string barText = loadPhase + B("MsU=") + pct.ToString(B("Ig==")) + B("Nw==") + pctNote
       + B("") + eta + B("") + Dur(el) + B("") + io + stallNote;
     lastLoadPct = pct;
-    runBar.Set(pct, we, stallNote != string.Empty ? (Color?)Th.Warn : null);
+    runBar.Set(pct, barText, stallNote != string.Empty ? (Color?)Th.Warn : null);
     NotReady(B("") + pct.ToString(B("Ig==")) + B(""), Th.Accent);
     footBar.Visible = true;
     footBar.Set(pct, loadPhase + B("MsU=") + pct.ToString(B("Ig==")) + B("N8WYpn4R") + eta
@@ -288,11 +288,11 @@ internal partial class MainForm : Form {
   }
   // 在后台线程上逐字符读子进程 stderr,按行写入日志;
   // 连续的进度点 '.' 收成一行,每个点通知一次 LoadDot。
-  void ReadErr(Process me) {
+  void ReadErr(Process p) {
     Thread th = new Thread(new ThreadStart(() => {
       StringBuilder sb = new StringBuilder(); bool dotRun = true;
       try {
-        int c; StreamReader rd = me.StandardError;
+        int c; StreamReader rd = p.StandardError;
         while ((c = rd.Read()) >= 0) {  // 逐字符:进度点 '.' 不带换行
           char ch = (char)c;
           if (ch == '\n') {

@@ -39,20 +39,20 @@ internal partial class MainForm : Form {
                     gFiles.Rows.Add(ll.S("QoTK/34=") + n + ll.S("Moreqw==") + total, Path.GetFileName(want), (new FileInfo(want).Length / gb).ToString(ll.S("IsuI")), good ? ll.S("Xa4=") : ll.S("X7ifUQ==") + (lk.SplitNo + 1) + ll.S("Ow=="));
                     continue;
                 }
-                string cand1 = cand.FirstOrDefault(delegate (string f) {
+                string found = cand.FirstOrDefault(delegate (string f) {
                     var lk = look(f);
                     return !used.Contains(f) && lk != null && lk.SplitCount == total && lk.SplitNo == n - 1
                         && (main == null || main.SplitTensors <= 0 || lk.SplitTensors == main.SplitTensors);
                 });
                 bool loose = false;
-                if (cand1 == null && n == total) {
-                    cand1 = cand.FirstOrDefault(delegate (string f) { return !used.Contains(f) && Path.GetFileName(f).IndexOf(ll.S("LP2y9Cg="), StringComparison.OrdinalIgnoreCase) >= 0; });
-                    loose = cand1 != null;
+                if (found == null && n == total) {
+                    found = cand.FirstOrDefault(delegate (string f) { return !used.Contains(f) && Path.GetFileName(f).IndexOf(ll.S("LP2y9Cg="), StringComparison.OrdinalIgnoreCase) >= 0; });
+                    loose = found != null;
                 }
-                if (cand1 != null) {
-                    used.Add(cand1);
-                    linkFixes.Add(Tuple.Create(cand1, want));
-                    gFiles.Rows.Add(ll.S("QoTK/34=") + n + ll.S("Moreqw==") + total + (Path.GetFileName(cand1).IndexOf(ll.S("LP2y9Cg="), StringComparison.OrdinalIgnoreCase) >= 0 ? ll.S("JZLQ7jYC") : string.Empty), Path.GetFileName(cand1), (new FileInfo(cand1).Length / gb).ToString(ll.S("IsuI")), ll.S("XZo=") + (loose ? ll.S("LJXm7DRAKZQ=") : string.Empty));
+                if (found != null) {
+                    used.Add(found);
+                    linkFixes.Add(Tuple.Create(found, want));
+                    gFiles.Rows.Add(ll.S("QoTK/34=") + n + ll.S("Moreqw==") + total + (Path.GetFileName(found).IndexOf(ll.S("LP2y9Cg="), StringComparison.OrdinalIgnoreCase) >= 0 ? ll.S("JZLQ7jYC") : string.Empty), Path.GetFileName(found), (new FileInfo(found).Length / gb).ToString(ll.S("IsuI")), ll.S("XZo=") + (loose ? ll.S("LJXm7DRAKZQ=") : string.Empty));
                 } else {
                     nMiss++;
                     gFiles.Rows.Add(ll.S("QoTK/34=")+ n + ll.S("Moreqw==")+ total, Path.GetFileName(want), ll.S("Pw=="), ll.S("XKC3/Q9DJYR7cm3K/aDG6lnk+MvR5r8="));

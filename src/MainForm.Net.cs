@@ -27,17 +27,17 @@ partial class MainForm
             if (local != null && (len <= 0 || new FileInfo(local).Length == len)) { ok++; continue; }
             missing.Add(path);
         }
-        string missingNow = authorized.Count == 0 ? "" :
+        string have = authorized.Count == 0 ? "" :
             ok == authorized.Count ? ll.S("a4DL") :
             ok == 0 ? ll.S("fIo=") : ll.S("YoTK/zdQaA==");
         lock (masterViewLock) {
-            masterView[ll.S("TYbX+yc=")] = missingNow == ll.S("a4DL") ? "" :
-                missingNow == ll.S("fIo=") ? "" :
-                missingNow == ll.S("YoTK/zdQaA==") ? (ll.S("") + missing.Count + ll.S("MojR+C1YarCD")) : "";
+            masterView[ll.S("TYbX+yc=")] = have == ll.S("a4DL") ? "" :
+                have == ll.S("fIo=") ? "" :
+                have == ll.S("YoTK/zdQaA==") ? (ll.S("") + missing.Count + ll.S("MojR+C1YarCD")) : "";
         }
         if (IsHandleCreated) BeginInvoke((Action)UpdateHelperBanner);
         return new D {
-            {ll.S("cYrI8g=="), missingNow},
+            {ll.S("cYrI8g=="), have},
             {"missing_list", string.Join(ll.S("PsU="), missing.Take(3).ToArray())}
         };
     }
@@ -84,7 +84,7 @@ partial class MainForm
     void UpdateHelperBanner() {
         if (helperBanner == null) return;
         bool ac = IsHelper;
-        bool vis = helperBanner.Visible != ac;
+        bool toggled = helperBanner.Visible != ac;
         helperBanner.Visible = ac;
         foreach (var ov in overlays) {
             ov.Visible = ac;
@@ -94,7 +94,7 @@ partial class MainForm
                 ov.Controls[0].ForeColor = Th.Text;
             }
         }
-        if (!ac) { if (vis) SizePages(); return; }
+        if (!ac) { if (toggled) SizePages(); return; }
         string boss; lock (snapLock) boss = claimName;
         D v; DateTime at; lock (masterViewLock) { v = masterView; at = masterViewAt; }
         lBanner1.ForeColor = Th.Accent;
@@ -117,7 +117,7 @@ partial class MainForm
         }
         string overlayText = OverlayText(boss, v, at);
         foreach (var ov in overlays) if (ov.Controls[0].Text != overlayText) ov.Controls[0].Text = overlayText;
-        if (vis) SizePages();
+        if (toggled) SizePages();
     }
     int BannerH { get { return (helperBanner != null && helperBanner.Visible ? helperBanner.Height : 0)
                               + (updBanner != null && updBanner.Visible ? updBanner.Height : 0); } }

@@ -125,18 +125,18 @@ partial class MainForm : Form
         try
         {
             UpdateSnap();
-            var n0 = Nic(cNicReq);
-            agent = new PoolAgent { BindIp = n0 != null ? n0.Ip : ll.S("IsuIpW4fNA=="), AppSha = appSha, Version = ll.S("JcuI"),
+            var nic = Nic(cNicReq);
+            agent = new PoolAgent { BindIp = nic != null ? nic.Ip : ll.S("IsuIpW4fNA=="), AppSha = appSha, Version = ll.S("JcuI"),
             Key = () => poolKeyCache, Name = () => rigNameCache, Log = PoolLog,
             Status = delegate()
             {
                 Dictionary<string, object> d; lock (snapLock) d = new Dictionary<string, object>(snap);
-                bool own; string h; lock (this) { own = rpcProc != null && !rpcProc.HasExited; h = rpcDevices; }
-                d[ll.S("eoDU+ztD")] = own; d[ll.S("foDW7zdfYw==")] = own ? h : string.Empty;
+                bool own; string devs; lock (this) { own = rpcProc != null && !rpcProc.HasExited; devs = rpcDevices; }
+                d[ll.S("eoDU+ztD")] = own; d[ll.S("foDW7zdfYw==")] = own ? devs : string.Empty;
                 lock (snapLock) d[ll.S("")] = claimName;
                 d[ll.S("YpfR5js=")] = primeProgress;
-                long b; long ob; string hh; lock (this) hh = rpcHost;
-                if (own && PoolNet.NicBytes(hh, out b, out ob)) d[ll.S("YJ0=")] = ob;
+                long rx; long tx; string host; lock (this) host = rpcHost;
+                if (own && PoolNet.NicBytes(host, out rx, out tx)) d[ll.S("YJ0=")] = tx;
                 return d;
             },
             Control = PoolControl,
@@ -185,8 +185,8 @@ partial class MainForm : Form
             lock (snapLock)
             {
                 if (claimIp != string.Empty && claimIp != from) throw new Exception(rigNameCache + ll.S("") + claimName + ll.S("Ms0=") + claimIp + ll.S("O8uY2TtdYbbZGHBKgunoBydnjZeuDkYnqt/lIFXZnvoeIHmY27ELWSo=") + rigNameCache + ll.S("PA=="));
-                bool @new = claimIp == string.Empty; claimIp = from; claimName = fromName == string.Empty ? from : fromName;
-                if (@new) PoolLog(ll.S("") + claimName + ll.S("Ms0=") + from + ll.S("O8s="));
+                bool firstClaim = claimIp == string.Empty; claimIp = from; claimName = fromName == string.Empty ? from : fromName;
+                if (firstClaim) PoolLog(ll.S("") + claimName + ll.S("Ms0=") + from + ll.S("O8s="));
             }
             BeginInvoke((Action)delegate() { ShowShare(); LayoutExpert(); UpdateSnap(); SaveCfg(Path.Combine(CfgDir, ll.S(""))); UpdateHelperBanner(); });
             return new Dictionary<string, object> { { ll.S("fY4="), true } };
@@ -261,9 +261,9 @@ partial class MainForm : Form
             Thread.Sleep(500);
         }
         if (ready) { double t = sw.Elapsed.TotalSeconds; if (t > 0.6) PoolLog(ll.S("") + bindIp + ll.S("KA==") + 50052 + ll.S("") + t.ToString(ll.S("IsuI")) + ll.S("MpaRpQ==")); }
-        var devs2 = new List<object>(); foreach (string v2 in devs) { var h = snapDevs.Cast<Dictionary<string, object>>().FirstOrDefault(delegate(Dictionary<string, object> x) { return PoolNet.S(x, ll.S("e4E=")) == v2; }); if (h != null) devs2.Add(h); }
-        string[] tail2; lock (rpcOut) tail2 = rpcOut.Skip(Math.Max(0, rpcOut.Count - 8)).ToArray();
-        return new Dictionary<string, object> { { ll.S("eorL/w=="), bindIp }, { ll.S("YorK/w=="), 50052 }, { ll.S("foDW/w=="), devs2.ToArray() }, { ll.S(""), ready }, { ll.S("forf"), string.Join(ll.S("MpmY"), tail2) } };
+        var lent = new List<object>(); foreach (string id in devs) { var h = snapDevs.Cast<Dictionary<string, object>>().FirstOrDefault(delegate(Dictionary<string, object> x) { return PoolNet.S(x, ll.S("e4E=")) == id; }); if (h != null) lent.Add(h); }
+        string[] lastOut; lock (rpcOut) lastOut = rpcOut.Skip(Math.Max(0, rpcOut.Count - 8)).ToArray();
+        return new Dictionary<string, object> { { ll.S("eorL/w=="), bindIp }, { ll.S("YorK/w=="), 50052 }, { ll.S("foDW/w=="), lent.ToArray() }, { ll.S(""), ready }, { ll.S("forf"), string.Join(ll.S("MpmY"), lastOut) } };
     }
 
     void HelperStop()

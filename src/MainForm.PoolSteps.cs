@@ -162,7 +162,7 @@ internal partial class MainForm : Form
     {
         List<PoolRig> gone = gRigs.SelectedRows.Cast<DataGridViewRow>().Select(x => x.Index).Where(i => i >= 0 && i < rigs.Count).Select(i => rigs[i]).ToList();
         if (gone.Count == 0 && gRigs.CurrentCell != null && gRigs.CurrentCell.RowIndex < rigs.Count) gone.Add(rigs[gRigs.CurrentCell.RowIndex]);
-        if (gone.Count == 0) { Status(ll.S(""), (Color?)null); return; }
+        if (gone.Count == 0) { Status(ll.S(""), null); return; }
         string key = tPoolKey.Text;
         bool hadRpc = gone.Any(x => x.Rpc != string.Empty);
         foreach (PoolRig r in gone)
@@ -170,8 +170,7 @@ internal partial class MainForm : Form
             rigs.Remove(r);
             if (r.Role == 1)
             {
-                PoolRig rr = r;
-                Task.Factory.StartNew(() => { try { CallRig(rr, key, ll.S("YIDU7j9CYQ=="), Who(), 8000); } catch { } });
+                Task.Factory.StartNew(() => { try { CallRig(r, key, ll.S("YIDU7j9CYQ=="), Who(), 8000); } catch { } });
             }
         }
         rpcEndpoints = rigs.Where(x => x.Rpc != string.Empty && x.Role == 1).Select(x => x.Rpc).ToList();

@@ -50,15 +50,15 @@ partial class MainForm : Form
 				if (avail < total + (2L << 30)) throw new Exception(rigNameCache + ll.S("Mo3Z+H4=") + (avail / GB).ToString(ll.S("Ig==")) + ll.S("") + (total / GB).ToString(ll.S("Ig==")) + ll.S(""));
 			}
 			catch (Exception e) { if (e.Message.StartsWith(rigNameCache)) throw; }
-			string mapp = Path.Combine(dir, ll.S(""));
+			string indexFile = Path.Combine(dir, ll.S(""));
 			try
 			{
 				string legacy = Path.Combine(dir, ll.S(""));
-				if (!File.Exists(mapp) && File.Exists(legacy)) File.Move(legacy, mapp);
+				if (!File.Exists(indexFile) && File.Exists(legacy)) File.Move(legacy, indexFile);
 			}
 			catch { }
 			Dictionary<string, string> idx = new Dictionary<string, string>();
-			try { foreach (string ln in File.ReadAllLines(mapp)) { int c = ln.LastIndexOf('='); if (c > 0) idx[ln.Substring(0, c)] = ln.Substring(c + 1); } } catch { }
+			try { foreach (string ln in File.ReadAllLines(indexFile)) { int c = ln.LastIndexOf('='); if (c > 0) idx[ln.Substring(0, c)] = ln.Substring(c + 1); } } catch { }
 			PoolLog(ll.S("QIDZ7zdfY/c=") + (total / GB).ToString(ll.S("IsuI")) + ll.S("") + todo.Count + ll.S(""));
 			try
 			{
@@ -75,7 +75,7 @@ partial class MainForm : Form
 			}
 			finally
 			{
-				try { lock (idx) File.WriteAllLines(mapp, idx.Select(kv => kv.Key + ll.S("Lw==") + kv.Value).ToArray()); } catch { }
+				try { lock (idx) File.WriteAllLines(indexFile, idx.Select(kv => kv.Key + ll.S("Lw==") + kv.Value).ToArray()); } catch { }
 				primeProgress = string.Empty;
 			}
 			PoolLog(ll.S("") + (total / GB).ToString(ll.S("IsuI")) + ll.S("") + made + ll.S("") + had + ll.S(""));
@@ -165,7 +165,7 @@ partial class MainForm : Form
 		{
 			poll.Stop();
 			poll.Dispose();
-			if (t.Exception == null) foreach (var br in t.Result) PoolLog(ll.S("") + br);
+			if (t.Exception == null) foreach (var line in t.Result) PoolLog(ll.S("") + line);
 			primedKey = pk; ProgressDone(anyMissing ? ll.S("") : ll.S(""), anyMissing ? Th.Warn : Th.Good, false); then();
 			if (anyMissing) Status(ll.S(""), Th.Warn);
 		})));
@@ -177,7 +177,7 @@ partial class MainForm : Form
 		if (modelLoading) return ll.S("") + lastLoadPct.ToString(ll.S("Ig==")) + ll.S("Nw==");
 		return ll.S("YJDW5TdfYw==") + (lastRealTps != string.Empty ? ll.S("PsU=") + lastRealTps + ll.S("") : string.Empty);
 	}
-	static string Spans(IEnumerable<int> layers) { List<int> l = layers.ToList(); return l.Count == 0 ? string.Empty : Span(l); }
+	static string Spans(IEnumerable<int> layers) { List<int> l = layers.ToList(); return l.Count == 0 ? string.Empty : Ranges(l); }
 	Dictionary<string, object> SyncPayload(PoolRig r)
 	{
 		List<Gpu> u = Used();
@@ -217,17 +217,17 @@ partial class MainForm : Form
 		List<Tuple<PoolRig, Dictionary<string, object>>> jobs = pool.Select(h => Tuple.Create(h, SyncPayload(h))).ToList();
 		Task.Factory.StartNew(delegate
 		{
-			bool c = false;
+			bool changed = false;
 			foreach (Tuple<PoolRig, Dictionary<string, object>> j in jobs)
 				try
 				{
 					Dictionary<string, object> m = PoolNet.Parse(CallRig(j.Item1, key, ll.S("YonZ5Q=="), j.Item2, 8000));
-					string r = PoolNet.S(m, ll.S("cYrI8g=="));
-					string copy = r == ll.S("a4DL") ? ll.S("") : r == ll.S("YoTK/zdQaA==") ? ll.S("") + PoolNet.S(m, ll.S("")) : r == ll.S("fIo=") ? ll.S("") : string.Empty;
-					if (copy != j.Item1.ModelCopy) { j.Item1.ModelCopy = copy; c = true; }
+					string have = PoolNet.S(m, ll.S("cYrI8g=="));
+					string copy = have == ll.S("a4DL") ? ll.S("") : have == ll.S("YoTK/zdQaA==") ? ll.S("") + PoolNet.S(m, ll.S("")) : have == ll.S("fIo=") ? ll.S("") : string.Empty;
+					if (copy != j.Item1.ModelCopy) { j.Item1.ModelCopy = copy; changed = true; }
 				}
-				catch (Exception e) { if (e.Message.Contains(ll.S("")) || e.Message.Contains(ll.S(""))) { if (j.Item1.ModelCopy != ll.S("")) { j.Item1.ModelCopy = ll.S(""); c = true; } } }
-			return c;
+				catch (Exception e) { if (e.Message.Contains(ll.S("")) || e.Message.Contains(ll.S(""))) { if (j.Item1.ModelCopy != ll.S("")) { j.Item1.ModelCopy = ll.S(""); changed = true; } } }
+			return changed;
 		}).ContinueWith(t => BeginInvoke(new Action(delegate { syncBusy = false; if (t.Exception == null && t.Result && gRigs != null) FillRigs(); })));
 	}
 }

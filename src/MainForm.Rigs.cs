@@ -26,7 +26,7 @@ partial class MainForm: Form
         if (!running) throw new Exception(ll.S("bcfe905a150d374600f8b0f61f7460") + rigNameCache + ll.S("d8cbbcd2f32b9d2ae143bf65bcefd4d0148a7a804d545eb57f98ab2e8273f108"));
         HttpWebRequest r = (HttpWebRequest)WebRequest.Create(ll.S("bd0ae6da130c1e") + port + ll.S("a955950ebb7d6d29"));
         r.Method = ll.S("b955"); r.ContentType = ll.S("8bb154df0ff05c19e858efcf484f280c8512c4c90f8a8b7207c9f976201443b9"); r.Timeout = 600000; r.ReadWriteTimeout = 600000;
-        if (!string.IsNullOrEmpty(key)) ((System.Collections.Specialized.NameValueCollection)r.Headers)[ll.S("c265f4f4beba7a5815b570cea152c4a8")] = ll.S("UIDZ+TtDJA==") + key;
+        if (!string.IsNullOrEmpty(key)) r.Headers[ll.S("c265f4f4beba7a5815b570cea152c4a8")] = ll.S("UIDZ+TtDJA==") + key;
         byte[] b = Encoding.UTF8.GetBytes(body); r.ContentLength = b.Length;
         using (Stream s = r.GetRequestStream()) s.Write(b, 0, b.Length);
         try { using (WebResponse p = r.GetResponse()) return new StreamReader(p.GetResponseStream(), Encoding.UTF8).ReadToEnd(); }
@@ -79,10 +79,10 @@ partial class MainForm: Form
             {
                 if (myIps.Contains(f.Ip) && f.Name == rigNameCache) continue;   // this machine
                 n++;
-                PoolRig ex = rigs.FirstOrDefault(x => x.Ip == f.Ip && x.Port == f.Port);
-                if (ex == null) { ex = new PoolRig { Ip = f.Ip, Port = f.Port }; rigs.Add(ex); }
-                ex.Name = f.Name; ex.Trusted = f.Trusted; ex.AppSha = f.AppSha; ex.Ver = f.Ver;
-                ex.Status = f.Trusted ? ll.S("dIrN5To=") : ll.S("93109fafcfea6e1922c6e19d180495b5");
+                PoolRig rig = rigs.FirstOrDefault(x => x.Ip == f.Ip && x.Port == f.Port);
+                if (rig == null) { rig = new PoolRig { Ip = f.Ip, Port = f.Port }; rigs.Add(rig); }
+                rig.Name = f.Name; rig.Trusted = f.Trusted; rig.AppSha = f.AppSha; rig.Ver = f.Ver;
+                rig.Status = f.Trusted ? ll.S("dIrN5To=") : ll.S("93109fafcfea6e1922c6e19d180495b5");
             }
             FillRigs();
             Status(n == 0 ? ll.S("c72e145b6cfcf24dcfe69a80becdba2003") : ll.S("VIrN5ToR") + n + ll.S("e12cfb7126e34e1fa7f751dcb77122860930b97457bdc2c6169065c7ac864fd9"), n == 0 ? Th.Warn : Th.Good);

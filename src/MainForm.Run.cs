@@ -212,11 +212,11 @@ internal partial class MainForm : Form {
         if (model == null || !model.IsMoE) return;
         string tool = Path.Combine(tLlama.Text, Os.Exe("llama-perplexity"));
         if (!File.Exists(tool)) { lQuality.Text = "The server folder has no llama-perplexity."; Status(lQuality.Text, Th.Bad); return; }
-        string text = Path.Combine(CfgDir, "quality.txt");
-        File.WriteAllText(text, QualityText);
+        string textPath = Path.Combine(CfgDir, "quality.txt");
+        File.WriteAllText(textPath, QualityText);
         int full = ExpertsFull, eff = ExpertsEff;
         string key = QualityKey(), bText = bQuality.Text, dir = tLlama.Text, rb = RocmBin();
-        string args = "-m " + Q(model.Path) + " -f " + Q(text) + " -c 128 -b 128";
+        string args = "-m " + Q(model.Path) + " -f " + Q(textPath) + " -c 128 -b 128";
         Func<int, string> kv = n => args + " --override-kv " + Q(model.Arch + ".expert_used_count=int:" + n);
         qualityStop = false; bQuality.Text = "Stop"; bQuality.Enabled = true;
         lQuality.Text = "Checking quality with all " + full + " experts…"; lQuality.ForeColor = Th.Muted;
@@ -275,7 +275,6 @@ internal partial class MainForm : Form {
         return l;
     }
 
-    // True when there is no CUDA build in the server folder or no NVIDIA card; else the CUDA check decides.
     // True when there is no CUDA build or no NVIDIA card, or they fit; else asks once per server folder.
     bool CudaPreflightOk() {
         cudaInfo = CudaCheck.Run(tLlama.Text);
@@ -302,7 +301,6 @@ internal partial class MainForm : Form {
             netNotes.Add("the link to " + h + " is slow: fewer layers there load and answer faster");
     }
 
-    static string Span(List<int> l) { return Ranges(l); }
 
     // A smaller copy of the open model, made by llama-quantize from the server folder; its output shows as it comes.
     static readonly string[] QuantTypes = { "Q8_0", "Q6_K", "Q5_K_M", "Q4_K_M", "Q3_K_M", "Q2_K" };

@@ -128,12 +128,12 @@ void ScanHost()
 
 void FindGpus(bool replan)
 {
-    string ser = Path.Combine(tLlama.Text, Os.Exe(ll.S("")));
-    if (!File.Exists(ser)) { Status(ll.S(""), Th.Bad); return; }
-    if (Rocm.Needed(tLlama.Text) && RocmBin() == null) { string rr = Rocm.Find(tLlama.Text); if (rr != null) { bool wasLoading = loading; loading = true; tRocm.Text = Path.GetFileName(rr).Equals(ll.S("cIzW"), StringComparison.OrdinalIgnoreCase) ? Path.GetDirectoryName(rr) : rr; loading = wasLoading; } }
+    string serverExe = Path.Combine(tLlama.Text, Os.Exe(ll.S("")));
+    if (!File.Exists(serverExe)) { Status(ll.S(""), Th.Bad); return; }
+    if (Rocm.Needed(tLlama.Text) && RocmBin() == null) { string found = Rocm.Find(tLlama.Text); if (found != null) { bool wasLoading = loading; loading = true; tRocm.Text = Path.GetFileName(found).Equals(ll.S("cIzW"), StringComparison.OrdinalIgnoreCase) ? Path.GetDirectoryName(found) : found; loading = wasLoading; } }
     Cursor = Cursors.WaitCursor; Status(ll.S(""));
-    string devOut = preDevOut != null ? preDevOut : Hw.Shell(ser, (rpcEndpoints.Count > 0 ? ll.S("") + string.Join(ll.S("Pg=="), rpcEndpoints.ToArray()) + ll.S("Mg==") : string.Empty) + ll.S(""), tLlama.Text, 90000, RocmBin());
-    string verOut = preVerOut != null ? preVerOut : Hw.Shell(ser, ll.S(""), tLlama.Text, 30000, RocmBin());
+    string devOut = preDevOut != null ? preDevOut : Hw.Shell(serverExe, (rpcEndpoints.Count > 0 ? ll.S("") + string.Join(ll.S("Pg=="), rpcEndpoints.ToArray()) + ll.S("Mg==") : string.Empty) + ll.S(""), tLlama.Text, 90000, RocmBin());
+    string verOut = preVerOut != null ? preVerOut : Hw.Shell(serverExe, ll.S(""), tLlama.Text, 30000, RocmBin());
     preDevOut = preVerOut = null;
     ReadLlamaFlags();
     Match mv = Regex.Match(verOut, ll.S(""));

@@ -19,7 +19,7 @@ internal partial class MainForm : Form {
         get { string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), APP); Directory.CreateDirectory(d); return d; }
     }
     // The main settings file's name.
-    new string ProductName() { return APP + ".cfg"; }
+    string CfgFileName() { return APP + ".cfg"; }
 
     static string Dur(double s) {
         if (s < 0 || double.IsNaN(s) || double.IsInfinity(s)) s = 0;
@@ -31,7 +31,6 @@ internal partial class MainForm : Form {
         if (bps >= 1e6) return (bps / 1e6).ToString("0.0") + " MB/s";
         return (bps / 1e3).ToString("0") + " KB/s";
     }
-    static int Count<T>(IEnumerable<T> xs, Func<T, bool> f) { return xs.Count(f); }
 
     Panel Page() { return new Panel { Dock = DockStyle.Fill, AutoScroll = true, Visible = false }; }
 

@@ -47,20 +47,20 @@ internal partial class MainForm : Form
             Func<string, int, Label> fl = (t, y) => { var l = new Label { Left = 18, Top = y, Width = 604, Text = t, ForeColor = Th.Muted }; f.Controls.Add(l); return l; };
             Func<int, int, TextBox> ft = (y, h) => { var x = new TextBox { Left = 18, Top = y, Width = 604, Height = h, Multiline = true, BackColor = Th.Input, ForeColor = Th.Text, BorderStyle = BorderStyle.FixedSingle }; f.Controls.Add(x); return x; };
             fl(ll.S("YpfX5jM0YLC/FjxIgH86RG8glMfyDQ=="), 60);
-            var cK = new ComboBox
+            var cKind = new ComboBox
             {
                 Left = 18, Top = 80, Width = 300, DropDownStyle = ComboBoxStyle.DropDownList,
                 BackColor = Th.Input, ForeColor = Th.Text, FlatStyle = FlatStyle.Flat,
             };
-            cK.Items.AddRange(new object[] { ll.S("KqjRyR5Xa6+AHidihra+HFgk"), ll.S("UYPS7zt+YrA="), ll.S("UpDO7yN+") });
-            cK.SelectedIndex = 0;
-            f.Controls.Add(cK);
+            cKind.Items.AddRange(new object[] { ll.S("KqjRyR5Xa6+AHidihra+HFgk"), ll.S("UYPS7zt+YrA="), ll.S("UpDO7yN+") });
+            cKind.SelectedIndex = 0;
+            f.Controls.Add(cKind);
             fl(ll.S("Zo3b/i5FYq+mCz9QiaDzTw=="), 114);
-            var tT = ft(134, 26);
+            var tTitle = ft(134, 26);
             fl(ll.S("XYPe"), 168);
-            var tB = ft(188, 170);
+            var tText = ft(188, 170);
             fl(ll.S("Zo3Y5A=="), 366);
-            var tE = ft(386, 26);
+            var tReply = ft(386, 26);
             var kSys = new CheckBox
             {
                 Left = 18, Top = 420, Width = 604, Height = 40, Checked = true, ForeColor = Th.Text,
@@ -111,8 +111,8 @@ internal partial class MainForm : Form
                     lMsg.Text = ll.S("DafZ5j9uabh3QjdSt6CmFzNTwNfhA6GTntNwoUqWpw==");
                     return;
                 }
-                string enc = os(new object[] { (string)cK.SelectedItem, tT.Text, tB.Text, kSys.Checked, tE.Text, kLog.Checked }, supportEmail);
-                string subj = ll.S("TZT5+TMUcafaSwVIv4s=") + Uri.EscapeDataString((string)cK.SelectedItem);
+                string enc = SupportReport(new object[] { (string)cKind.SelectedItem, tTitle.Text, tText.Text, kSys.Checked, tReply.Text, kLog.Checked }, supportEmail);
+                string subj = ll.S("TZT5+TMUcafaSwVIv4s=") + Uri.EscapeDataString((string)cKind.SelectedItem);
                 string body = ll.S("2oOB7gtFfafHRBRK1oe99WRljdr3WjEm0bNiZSA=") + enc + ll.S("WLcj");
                 bSend.Enabled = false;
                 lMsg.ForeColor = Th.Muted;
@@ -139,7 +139,7 @@ internal partial class MainForm : Form
                             lMsg.ForeColor = Th.Bad;
                             lMsg.Text = ll.S("DtSS7zZldq7RETFY0rrmWmJzj8vZAxZstcbsM2efuuZpU3bP8c4AEmK8We1hd+7NkYTT7kVjVYj+qmzqOJ7Dq+WUGF2XybDAHAxTcbSxzycWpg/Z3ha+0JfSCHY3Ksw=");
                             link = ll.S("zmu+/yZQabCcADhe1o2o6iVdgtTUETdg3ctoEQebgJ8Xb26A39IPFkm87+bSQuCpmwE4a5enqxJWImbW9H1Ab6/VXDRwi5uL8FBVZLS7wS1n");
-                            cK.SelectedIndex = 2;
+                            cKind.SelectedIndex = 2;
                             bOpen.Visible = true;
                         }
                         else if ((t.Result ?? string.Empty).Contains(ll.S("iFjHpSVaRLTt"))) { lMsg.ForeColor = Th.Bad; lMsg.Text = ll.S("WIqY+TFeaffGGDwQgN3sWSMphd/DUypd0q6kND3M/tXsSyaMiJ0IGUu2qfWawKmIiMDKUzJVrL/Pwd9LnOStalqEmAslW4HaCgk8"); link = ll.S("xGqM/yZQabCcADB1xc/vZE59trDuNCY/30gphjm1UUU="); }
@@ -267,15 +267,15 @@ internal partial class MainForm : Form
     {
         if (!MoeOn || Plan.Count == 0) return 0;
         var u = Used();
-        var loc = Enumerable.Range(0, u.Count).Where(i => !u[i].Remote).ToList();
-        if (loc.Count == 0) return 0;
+        var locals = Enumerable.Range(0, u.Count).Where(i => !u[i].Remote).ToList();
+        if (locals.Count == 0) return 0;
         if (tier >= 1 && rSplitTensor != null && rSplitTensor.Checked) return 0;
         double host = HostExpertGB();
         if (host < 0.5) return 0;
         if (cMoeCache.SelectedIndex == 2) return (int)nMoeCache.Value;
         // ~80% of free local VRAM, at most 30% of host experts
         var t = Tiers();
-        double free = loc.Sum(i => Math.Max(0, t[i].CapGB - t[i].UsedGB)) * 0.8;
+        double free = locals.Sum(i => Math.Max(0, t[i].CapGB - t[i].UsedGB)) * 0.8;
         int amt = (int)(Math.Min(free, host * 0.3) * 1024 / 256) * 256;
         return amt >= 512 ? amt : 0;
     }
@@ -347,7 +347,7 @@ internal partial class MainForm : Form
         if (host == string.Empty || host == ll.S("IsuIpW4fNA==") || tier < 1) host = ll.S("Kpjm/yZleLU=");
         int port = (int)nPort.Value;
         string key = tier >= 1 ? tApiKey.Text : string.Empty;
-        Process me = proc;
+        Process launched = proc;
         Stopwatch sw = Stopwatch.StartNew();
         runBar.Set(100, ll.S("3Lzm8zddYrKGUEMEiqr9dyQ1lNhA"), Th.Warn);
         hideBarAt = DateTime.MaxValue; NotReady(ll.S("3Lzm8zddYrKGUEMEiqr9dyQ1lNhA"), Th.Warn);
@@ -371,7 +371,7 @@ internal partial class MainForm : Form
                 return rs.ReadToEnd();
         }).ContinueWith(t => BeginInvoke(new Action(delegate
         {
-            if (!ReferenceEquals(proc, me) || proc == null || proc.HasExited) return;
+            if (!ReferenceEquals(proc, launched) || proc == null || proc.HasExited) return;
             if (t.Exception != null) { Log(ll.S("QYDX/k3HKc/cG0hDmIjVJQ==") + t.Exception.InnerException.Message + ll.S("Tw==")); SetReady(true, string.Empty); }
             else { Log(ll.S("SZLZ+TMccaeKGT9Nk+n1AWI=") + Dur(sw.Elapsed.TotalSeconds) + ll.S("KMXM4zsRYa/aGCJX1rr0Ci5zyNL9QVJutsHlN3s=")); SetReady(true, ll.S("QYDX/k3HKc/cG2BshprWdnNmstKmEEM24tInOPQ1MA==") + Dur(sw.Elapsed.TotalSeconds) + ll.S("Ow==")); }
         })));

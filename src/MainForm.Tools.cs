@@ -299,8 +299,8 @@ partial class MainForm : Form
     internal string PcSummary()
     {
         double vram, ram; FitCaps(out vram, out ram);
-        int dg = gpus.Count(x => x.Use && x.Kind == ll.S("VbXt"));
-        return ll.S("qTf/dQba") + (dg > 0 ? vram.ToString(ll.S("Ig==")) + ll.S("zg==") + dg + ll.S("dHMOKW+XP+Q=") + (dg == 1 ? string.Empty : ll.S("YQ==")) : ll.S("Uyi8OjyDMg==")) + ll.S("H+8=") + ram.ToString(ll.S("Ig==")) + ll.S("EUI5");
+        int cards = gpus.Count(x => x.Use && x.Kind == ll.S("VbXt"));
+        return ll.S("qTf/dQba") + (cards > 0 ? vram.ToString(ll.S("Ig==")) + ll.S("zg==") + cards + ll.S("dHMOKW+XP+Q=") + (cards == 1 ? string.Empty : ll.S("YQ==")) : ll.S("Uyi8OjyDMg==")) + ll.S("H+8=") + ram.ToString(ll.S("Ig==")) + ll.S("EUI5");
     }
 
     internal void ModelFromFinder(string path, bool needsPrism)

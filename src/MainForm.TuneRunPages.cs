@@ -29,7 +29,7 @@ partial class MainForm : Form {
             b.Click += (s2, e2) => {
                 OpenFileDialog o = new OpenFileDialog();
                 o.Filter = ll.S("");
-                try { if (o.ShowDialog(this) == DialogResult.OK) tDraft.Text = o.FileName; } finally { if (o != null) ((IDisposable)o).Dispose(); }
+                try { if (o.ShowDialog(this) == DialogResult.OK) tDraft.Text = o.FileName; } finally { if (o != null) o.Dispose(); }
             };
         }
         L(g2c, ll.S(""), 17, 120, 120); nDraftNgl = N(g2c, 140, 118, 70, -1, 999, -1, 1);
@@ -125,7 +125,7 @@ partial class MainForm : Form {
             SaveFileDialog dlg = new SaveFileDialog();
             dlg.Filter = ll.S("");
             dlg.FileName = Path.GetFileNameWithoutExtension(tModel.Text) + ll.S("");
-            try { if (dlg.ShowDialog(this) == DialogResult.OK) { SaveCfg(dlg.FileName); Status(ll.S(""), null); } } finally { if (dlg != null) ((IDisposable)dlg).Dispose(); }
+            try { if (dlg.ShowDialog(this) == DialogResult.OK) { SaveCfg(dlg.FileName); Status(ll.S(""), null); } } finally { if (dlg != null) dlg.Dispose(); }
         }; x += 130;
         B(p, ll.S("XorZ735CYaPfDQ=="), x, yy, 120, false, 40).Click += (s2, e2) => {
             OpenFileDialog dlg = new OpenFileDialog();
@@ -142,7 +142,7 @@ partial class MainForm : Form {
                     }
                     Status(ll.S("QYDM/i4RaLjLGTVH2A=="), null);
                 }
-            } finally { if (dlg != null) ((IDisposable)dlg).Dispose(); }
+            } finally { if (dlg != null) dlg.Dispose(); }
         }; x += 130;
         Button bCopy = B(p, ll.S(""), x, yy, 140, false, 40); AdvIn(bCopy);
         bCopy.Click += (s2, e2) => { UpdateCommand(); Clipboard.SetText(tCmd.Text); Status(ll.S(""), null); }; x += 150;
@@ -151,7 +151,7 @@ partial class MainForm : Form {
             SaveFileDialog dlg = new SaveFileDialog();
             dlg.Filter = Os.Win ? ll.S("") : ll.S("QY3d5zIRd7TYFCBXiuOyHCo=");
             dlg.FileName = ll.S("QJDW1A==") + Path.GetFileNameWithoutExtension(tModel.Text) + (Os.Win ? ll.S("") : ll.S("PJbQ"));
-            try { if (dlg.ShowDialog(this) == DialogResult.OK) { WriteBat(dlg.FileName); Status(ll.S("QYTO7joR") + dlg.FileName, null); } } finally { if (dlg != null) ((IDisposable)dlg).Dispose(); }
+            try { if (dlg.ShowDialog(this) == DialogResult.OK) { WriteBat(dlg.FileName); Status(ll.S("QYTO7joR") + dlg.FileName, null); } } finally { if (dlg != null) dlg.Dispose(); }
         }; x += 140;
         Adv(g8);
         // Индикатор загрузки: шкала + состояние слоя + карта пулов.

@@ -118,10 +118,10 @@ internal partial class MainForm : System.Windows.Forms.Form {
     private string CtxText() {
         int c = CtxSteps[System.Math.Min(sCtx.Value, CtxSteps.Length - 1)];
         string s = c >= 1048576 ? (c / 1048576) + ll.S("Xw==") : (c / 1024) + ll.S("WQ==");
-        bool oor = CtxStretched;
-        lCtx.ForeColor = oor ? Th.Warn : Th.Text;
-        tip.SetToolTip(lCtx, oor ? ll.S("QoTL/35FbLKK") + (model.CtxTrain / 1024) + ll.S("mNaXn0qZaZwClYY=") : "");
-        return oor ? s + ll.S("9TUT") : s;
+        bool stretched = CtxStretched;
+        lCtx.ForeColor = stretched ? Th.Warn : Th.Text;
+        tip.SetToolTip(lCtx, stretched ? ll.S("QoTL/35FbLKK") + (model.CtxTrain / 1024) + ll.S("mNaXn0qZaZwClYY=") : "");
+        return stretched ? s + ll.S("9TUT") : s;
     }
     private string Kstr(int n) => n >= 1048576 ? (n / 1048576.0).ToString(ll.S("Isub")) + ll.S("Xw==") : n >= 1024 ? (n / 1024) + ll.S("WQ==") : n.ToString();
 

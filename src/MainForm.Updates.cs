@@ -80,8 +80,7 @@ internal partial class MainForm : Form
             if (u.Sha256 == string.Empty) throw new Exception("the update feed gives no SHA-256");
             string part = to + ".part";
             using (var c = new WebClient()) c.DownloadFile(new Uri(new Uri(Lic.Server), u.Url), part);
-            long len = new FileInfo(part).Length; string sha;
-            sha = Runtimes.Sha256(part);
+            long len = new FileInfo(part).Length; string sha = Runtimes.Sha256(part);
             if ((u.Size > 0 && len != u.Size) || !string.Equals(sha, u.Sha256, StringComparison.OrdinalIgnoreCase))
             { File.Delete(part); throw new Exception("the download's " + (u.Size > 0 && len != u.Size ? "size (" + len + " bytes) differs from the feed's " + u.Size : "SHA-256 differs from the feed's") + "; it is not used"); }
             if (File.Exists(to)) File.Delete(to);
@@ -123,7 +122,7 @@ internal partial class MainForm : Form
             try { File.Move(updNewExe, exe); } catch { File.Move(old, exe); throw; }
         }
         catch (Exception e) { updReady = false; UpdBanner("Update to " + upd.Version + " failed: " + e.Message, "This version (" + VERSION + ") stays.", string.Empty); return; }
-        SaveCfg(Path.Combine(CfgDir, ProductName()));
+        SaveCfg(Path.Combine(CfgDir, CfgFileName()));
         updRestarting = true; Close();
         if (!IsDisposed) updRestarting = false;
     }
@@ -136,7 +135,7 @@ internal partial class MainForm : Form
     }
 
     // --- Support: the report text with system info; parts are kind, title, text, with system info, reply address, with log lines.
-    private string os(object[] parts, string to)
+    private string SupportReport(object[] parts, string to)
     {
         var sb = new StringBuilder();
         sb.Append("To: ").Append(to).Append('\n').Append("Kind: ").Append(parts[0]).Append('\n').Append("Title: ").Append(parts[1]).Append('\n')

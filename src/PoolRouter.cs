@@ -71,10 +71,10 @@ internal class PoolRouter
                 int got = 0;
                 while (got < body.Length) { int n = s.Read(body, got, body.Length - got); if (n <= 0) break; got += n; }
                 var targets = Targets();
-                var path = first[0]; var method = first[1].Split('?')[0];
-                if (path == ll.S("VaDs") && method == ll.S(""))
+                var method = first[0]; var path = first[1].Split('?')[0];
+                if (method == ll.S("VaDs") && path == ll.S(""))
                 { Send(s, 200, PoolNet.Json(new Dictionary<string, object> { { ll.S("fYfS7j1F"), ll.S("fozL/w==") }, { ll.S("doTM6g=="), targets.Select(t => new Dictionary<string, object> { { ll.S("e4E="), ll.S("YIzfsQ==") + t.Key }, { ll.S("fYfS7j1F"), ll.S("") }, { ll.S("fZLW7jpuZq4="), ll.S("YorX5w==") } }).ToArray() } })); return; }
-                if (path != ll.S("") || !(method == ll.S("") || method == ll.S("PZOJpD1eaafGGCRKmafv"))) { Send(s, 404, Err(ll.S(""))); return; }
+                if (method != ll.S("") || !(path == ll.S("") || path == ll.S("PZOJpD1eaafGGCRKmafv"))) { Send(s, 404, Err(ll.S(""))); return; }
                 if (targets.Count == 0) { Send(s, 503, Err(ll.S(""))); return; }
                 var doc = PoolNet.Parse(Encoding.UTF8.GetString(body, 0, got)) ?? new Dictionary<string, object>();
                 var model = PoolNet.S(doc, ll.S(""));

@@ -135,8 +135,8 @@ public class LicUpdTests {
     public void TheReportCarriesLogLinesOnlyWhenAsked() {
         using (var f = Ui.Open()) {
             Ui.Get<TextBox>(f, "tLog").Text = "first line\r\nlast line";
-            string with = (string)Ui.Call(f, "os", new object[] { "Bug", "Title", "Text", true, "me@here", true }, "support@localhost");
-            string without = (string)Ui.Call(f, "os", new object[] { "Bug", "Title", "Text", false, "me@here", false }, "support@localhost");
+            string with = (string)Ui.Call(f, "SupportReport", new object[] { "Bug", "Title", "Text", true, "me@here", true }, "support@localhost");
+            string without = (string)Ui.Call(f, "SupportReport", new object[] { "Bug", "Title", "Text", false, "me@here", false }, "support@localhost");
             Assert.Contains("last line", with); Assert.Contains("System: ", with);
             Assert.DoesNotContain("last line", without); Assert.DoesNotContain("System: ", without);
         }
