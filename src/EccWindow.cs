@@ -52,8 +52,8 @@ class EccWindow : Form
         new ToolTip().SetToolTip(bUsb, Loc.S("LH7wQ/MtoKLKFo6wmoA1k+eZXn8yTg=="));
         var bRe = Btn(Loc.S("jAf9LqBPwegACcuFrGxkLcE="), 670, 506, 110, false);
         bRe.Click += (s, e) => Load2();
-        var bX = Btn(Os.Win ? Loc.S("jZopITn94uHS683O+KPTyORev9ubpg==") : Loc.S("2IC+lzCYYp5OBp6H2kPrMlZNYRGrSu8=pUcL"), 790, 506, 186, false);
-        bX.Click += (s, e) => Extra();
+        var bExtra = Btn(Os.Win ? Loc.S("jZopITn94uHS683O+KPTyORev9ubpg==") : Loc.S("2IC+lzCYYp5OBp6H2kPrMlZNYRGrSu8=pUcL"), 790, 506, 186, false);
+        bExtra.Click += (s, e) => Extra();
 
         status = new Label { Left = 24, Top = 552, Width = 952, Height = 70, ForeColor = Th.Muted, UseMnemonic = false, Font = new Font(Loc.S("QYDf5DsRUZ4="), 9.5f) };
         Controls.Add(status);

@@ -147,7 +147,7 @@ internal partial class MainForm : System.Windows.Forms.Form {
             System.Tuple.Create(tGpu, ll.S("VCQS2A==")), System.Tuple.Create(tRam, ll.S("QKT1qy1BYbLO")),
             System.Tuple.Create(tDisk, ll.S("aA==")), System.Tuple.Create(tNet, ll.S("Xg=="))
         };
-        var big = System.Linq.Enumerable.First(System.Linq.Enumerable.OrderByDescending(parts, x => x.Item1));
+        var big = parts.OrderByDescending(x => x.Item1).First();
         return dev + ll.S("WNumsHRKxOSMWQ==") + big.Item2 + ll.S("Ms0=") + (big.Item1 / s * 100).ToString(ll.S("Ig==")) + ll.S("BQs=");
     }
 

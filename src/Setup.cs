@@ -47,8 +47,8 @@ class BuildForm : Form {
 
     lArchs = new Label { Left = 20, Top = 162, Width = 160, Height = 22, Text = ll.S("aZDaoGmRXtuD"), ForeColor = Th.Muted, Font = new Font(ll.S("QYDf5DsRUZ4="), 9) };
     Controls.Add(lArchs);
-    string cc = hw == null ? string.Empty : string.Join(ll.S("KQ=="), System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(hw.NvCc, c => c > 0), c => ((int)Math.Round(c * 10)).ToString()))));
-    string am = hw == null ? string.Empty : string.Join(ll.S("KQ=="), System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(hw.AmdNames, (Func<string,string>)LlamaBuild.Gfx), x => x != string.Empty))));
+    string cc = hw == null ? string.Empty : string.Join(ll.S("KQ=="), hw.NvCc.Where(c => c > 0).Select(c => ((int)Math.Round(c * 10)).ToString()).Distinct().ToArray());
+    string am = hw == null ? string.Empty : string.Join(ll.S("KQ=="), hw.AmdNames.Select(LlamaBuild.Gfx).Where(x => x != string.Empty).Distinct().ToArray());
     tArchs = new TextBox { Left = 180, Top = 160, Width = 200, BackColor = Th.Input, ForeColor = Th.Text, BorderStyle = BorderStyle.FixedSingle,
                            Tag = cc + ll.S("bg==") + am };
     Controls.Add(tArchs);
@@ -80,8 +80,8 @@ class BuildForm : Form {
 
     bBuild = Btn(ll.S("UJDR5zoRbaM="), 20, 640, 200, true);
     bBuild.Click += (s, e) => Go();
-    var bCloseB = Btn(ll.S("UJDS4CFX"), 740, 640, 120, false);
-    bCloseB.Click += (s, e) => Close();
+    var bClose = Btn(ll.S("UJDS4CFX"), 740, 640, 120, false);
+    bClose.Click += (s, e) => Close();
     Shown += (s, e) => Check();
   }
 
