@@ -51,7 +51,7 @@ class EccWindow : Form
         bUsb.Click += (s, e) => MakeUsb(null, false);
         new ToolTip().SetToolTip(bUsb, Loc.S("LH7wQ/MtoKLKFo6wmoA1k+eZXn8yTg=="));
         var bRe = Btn(Loc.S("jAf9LqBPwegACcuFrGxkLcE="), 670, 506, 110, false);
-        bRe.Click += (s, e) => Load2();
+        bRe.Click += (s, e) => LoadCards();
         var bExtra = Btn(Os.Win ? Loc.S("jZopITn94uHS683O+KPTyORev9ubpg==") : Loc.S("2IC+lzCYYp5OBp6H2kPrMlZNYRGrSu8=pUcL"), 790, 506, 186, false);
         bExtra.Click += (s, e) => Extra();
 
@@ -59,7 +59,7 @@ class EccWindow : Form
         Controls.Add(status);
         var bClose = Btn(Loc.S("TZgMgw=="), 856, 630, 120, false); bClose.Click += (s, e) => Close();
 
-        Shown += (s, e) => Load2();
+        Shown += (s, e) => LoadCards();
     }
 
     Button Btn(string t, int x, int y, int w, bool primary)
@@ -83,7 +83,7 @@ class EccWindow : Form
         };
     }
 
-    void Load2()
+    void LoadCards()
     {
         if (!Os.Win && Environment.GetEnvironmentVariable(Loc.S("IIyMrzF1Zpzj")) == null)
         {
@@ -165,7 +165,7 @@ class EccWindow : Form
         if (Msg.Show(this, msg, Loc.S("bamDP0oHWD6/XVP9dGTr1XMu"), MessageBoxButtons.YesNo, on ? MessageBoxIcon.Question : MessageBoxIcon.Warning) != DialogResult.Yes) return;
         var failed = new List<string>();
         foreach (var c in ok) { var err = Ecc.Set(c, on); if (err != null) failed.Add(Loc.S("kY3e") + c.Pci + Loc.S("KMU=") + err); }
-        Load2();
+        LoadCards();
         if (failed.Count > 0) Msg.Show(this, string.Join(Loc.S("GA=="), failed), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK, MessageBoxIcon.Warning);
         else if (cards.Any(c => c.Pending))
             Msg.Show(this, Loc.S("VorW7nARVrLZCTFRgunoByc1uPiuFVsnu93wP1/X7N4UMX2ZnuUMUiqv1fAiSI67jlUEeoyJ8RVeLZPW4yoM") + (on ? Loc.S("YA==") : Loc.S("bQ==")) + Loc.S("MorWqypZYffJHCJHhenlADc1i9PvD1NivoM="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK);

@@ -53,7 +53,7 @@ class RuntimesForm : Form
         bGet = Btn("Download and use", 20, 498, 200, true); bGet.Enabled = false;
         bGet.Click += (s, e) => Get();
         Btn("Close", 720, 498, 120, false).Click += (s, e) => Close();
-        Shown += (s, e) => Load2();
+        Shown += (s, e) => LoadPackages();
     }
 
     Button Btn(string t, int x, int y, int w, bool primary)
@@ -68,7 +68,7 @@ class RuntimesForm : Form
     void Say(string s, Color c) { lMsg.Text = s; lMsg.ForeColor = c; }
 
     // Looks at the hardware and reads the releases list in the background.
-    void Load2()
+    void LoadPackages()
     {
         string url = Runtimes.ListUrl;
         Say(url == string.Empty ? "No releases address is set (MODELHOST_RELEASES)." : "Reading the releases list…", url == string.Empty ? Th.Warn : Th.Muted);
