@@ -21,7 +21,7 @@ static class Gguf
     static readonly int[] BlockB = { 4, 2, 18, 20, 0, 0, 22, 24, 34, 36, 84, 110, 144, 176, 210, 292, 66, 74, 98, 50, 18, 110, 82, 136, 1, 2, 4, 8, 8, 56, 2, 0, 0, 0, 54, 66, 0, 0, 0, 17 };
 
     // One parsed file: its metadata (token arrays kept as their count) and tensors with their data offsets.
-    class File_
+    class GgufFile
     {
         public Dictionary<string, object> Meta = new Dictionary<string, object>();
         public List<TensorInfo> Tensors = new List<TensorInfo>();
@@ -30,7 +30,7 @@ static class Gguf
         public long DataStart, Length;
     }
 
-    static File_ Parse(string path, bool tensors)
+    static GgufFile Parse(string path, bool tensors)
     {
         using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16))
         using (var r = new BinaryReader(fs, Encoding.UTF8))
@@ -38,7 +38,7 @@ static class Gguf
             if (fs.Length < 24 || r.ReadUInt32() != 0x46554747) return null;   // "GGUF"
             uint ver = r.ReadUInt32();
             if (ver < 2 || ver > 3) throw new InvalidDataException("GGUF version " + ver + " is not supported");
-            var f = new File_ { Length = fs.Length };
+            var f = new GgufFile { Length = fs.Length };
             long nt = r.ReadInt64(), nkv = r.ReadInt64();
             if (nt < 0 || nkv < 0 || nt > 1 << 24 || nkv > 1 << 20) throw new InvalidDataException("bad GGUF header");
             for (long i = 0; i < nkv; i++) { string k = Str(r); f.Meta[k] = Value(r, r.ReadInt32()); }

@@ -50,7 +50,7 @@ static class HfRepo
             if (S(d, "type") != "file" || !path.EndsWith(".gguf", StringComparison.OrdinalIgnoreCase)) continue;
             var lfs = d.ContainsKey("lfs") ? d["lfs"] as Dictionary<string, object> : null;
             long size; long.TryParse(S(d, "size"), out size);
-            m.Files.Add(new ModelShop.File_ { Name = Path.GetFileName(path), Size = size, Quant = Quants.Of(Path.GetFileName(path)),
+            m.Files.Add(new ModelShop.CatalogFile { Name = Path.GetFileName(path), Size = size, Quant = Quants.Of(Path.GetFileName(path)),
                 Sha256 = lfs != null ? S(lfs, "oid").ToLowerInvariant() : string.Empty,
                 Url = Base + "/" + repo + "/resolve/main/" + string.Join("/", path.Split('/').Select(Uri.EscapeDataString).ToArray()) });
         }

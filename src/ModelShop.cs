@@ -5,11 +5,11 @@ using System.Web.Script.Serialization;
 
 static class ModelShop
 {
-    public class File_ { public long Size; public string Name = string.Empty, Url = string.Empty, Sha256 = string.Empty, Quant = string.Empty; } // Quant: per-file quant tag
+    public class CatalogFile { public long Size; public string Name = string.Empty, Url = string.Empty, Sha256 = string.Empty, Quant = string.Empty; } // Quant: per-file quant tag
     public class Variant { // a launchable quant — one or several files
         public long Size; // total bytes across files
         public string Name = string.Empty, Needs = string.Empty;
-        public List<File_> Files = new List<File_>();
+        public List<CatalogFile> Files = new List<CatalogFile>();
     }
     public class Model
     {
@@ -17,7 +17,7 @@ static class ModelShop
         public long Size;
         public bool Hf;
         public string Name = string.Empty, Summary = string.Empty, Params = string.Empty, Quant = string.Empty, HfUrl = string.Empty;
-        public List<File_> Files = new List<File_>();
+        public List<CatalogFile> Files = new List<CatalogFile>();
         public List<Variant> Quants = new List<Variant>(); // launchable quant options
     }
     public class Catalog
@@ -57,7 +57,7 @@ static class ModelShop
         foreach (var mo in A(r, Crypt.S("f4rc7jJC")))
         {
             var m = new Model { Id = (int)L(mo, Crypt.S("e4E=")), Name = S(mo, Crypt.S("fITV7g==")), Summary = S(mo, Crypt.S("YZDV5j9DfQ==")), Params = S(mo, Crypt.S("YoTK6jNC")), Quant = S(mo, Crypt.S("Y5DZ5So=")), HfUrl = S(mo, Crypt.S("eoPn/ixd")), Size = L(mo, Crypt.S("YYzC7g==")) };
-            foreach (var fo in A(mo, Crypt.S("dIzU7i0="))) m.Files.Add(new File_ { Name = System.IO.Path.GetFileName(S(fo, Crypt.S("fITV7g=="))), Url = S(fo, Crypt.S("Z5fU")), Sha256 = S(fo, Crypt.S("YY3ZuWsH")).ToLowerInvariant(), Size = L(fo, Crypt.S("YYzC7g==")), Quant = S(fo, Crypt.S("Y5DZ5So=")) });
+            foreach (var fo in A(mo, Crypt.S("dIzU7i0="))) m.Files.Add(new CatalogFile { Name = System.IO.Path.GetFileName(S(fo, Crypt.S("fITV7g=="))), Url = S(fo, Crypt.S("Z5fU")), Sha256 = S(fo, Crypt.S("YY3ZuWsH")).ToLowerInvariant(), Size = L(fo, Crypt.S("YYzC7g==")), Quant = S(fo, Crypt.S("Y5DZ5So=")) });
             // quant options: each lists its files by index into the model's files
             foreach (var vo in A(mo, Crypt.S("Y5DZ5SpC")))
             {
@@ -80,7 +80,7 @@ static class ModelShop
 
     static void Tls()
     {
-        try { System.Net.ServicePointManager.SecurityProtocol |= (System.Net.SecurityProtocolType)(3072 | 12288); }
+        try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13; }
         catch { try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12; } catch { } }
     }
     public class LinkExpired : Exception { public LinkExpired() : base(Crypt.S("")) { } }
@@ -91,7 +91,7 @@ static class ModelShop
         catch { return Crypt.S("epHM+y0LK/jGHDJLk7v4QSF6hZQ="); }
     }
 
-    public static void Get(File_ f, string dest, Action<long, long> progress, Func<bool> cancel)
+    public static void Get(CatalogFile f, string dest, Action<long, long> progress, Func<bool> cancel)
     {
         Tls(); string part = dest + Crypt.S("PJXZ+So=");
         long have = System.IO.File.Exists(part) ? new System.IO.FileInfo(part).Length : 0, total = f.Size;

@@ -271,7 +271,7 @@ internal partial class MainForm : Form
     private bool ModelBusy() { return modelLoading || (proc != null && !proc.HasExited); }
     private static string HttpGet(string url)
     {
-        try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; }
+        try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
         catch { try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { } }
         using (var c = new WebClient()) { c.Headers[HttpRequestHeader.UserAgent] = ll.S("XoTawztDYPidU2A="); c.Encoding = Encoding.UTF8; return c.DownloadString(url); }
     }
