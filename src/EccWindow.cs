@@ -152,34 +152,34 @@ class EccWindow : Form
         if (!main.PaidGateFor(Loc.S("p9jHwGl8VEHn1bzoQ/vRLdFg23xxZSrW/7gGj0uLapOHC9u5C7GNrJRKZd27zP4Ry1sjeA=="))) return;
         if (!Os.Win) { Extra(); return; }
         var pick = all.Checked ? cards.ToList() : list.SelectedItems.Cast<EccCard>().ToList();
-        if (pick.Count == 0) { Msg.Show(this, Loc.S("Qozb4H5QJLTLDzQDn6e8GypwyNfnEkAnvMTyIFLV7PAAZWyC3fpEdmaxkOA3W5i8jA=="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK); return; }
+        if (pick.Count == 0) { MessageBox.Show(this, Loc.S("Qozb4H5QJLTLDzQDn6e8GypwyNfnEkAnvMTyIFLV7PAAZWyC3fpEdmaxkOA3W5i8jA=="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK); return; }
         var ok = pick.Where(c => c.Supported).ToList();
         var bad = pick.Where(c => !c.Supported && c.CmError == 0).ToList();
         if (bad.Count > 0)
         {
-            var w = Msg.Show(this, (bad.Count == 1 ? Loc.S("J/SOuNY4A5jKnNLGlo6Rrdnmvnt4") : Loc.S("J/SOuNY4A5jKnNLGlo6Rrdnmvnt4") + bad.Count + Loc.S("MofX6ixVd/fCHCZG")) + Loc.S("pIWAjilqJG6JEN31bbrjwWFmhu/mv/ed1CD7+1Ke2IUvms6154WU5qnVPY3TMyy+ggKB0jiJ7Q2ckw6q9Vp42o1gRRR8TLAYKol1F8cxOJO7WjkJyYDBCfjXNCSPmvdf3CI9YLMwVcfWlfVdU9K8urOvbIv+/0kQQC63QQ/lLutYOPGHWG0jMnOVfQ=="), Loc.S("XoTawztDYPeHXR1Gm6buFmJQq/iu") + (on ? Loc.S("Xas=") : Loc.S("XaP+")), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            var w = MessageBox.Show(this, (bad.Count == 1 ? Loc.S("J/SOuNY4A5jKnNLGlo6Rrdnmvnt4") : Loc.S("J/SOuNY4A5jKnNLGlo6Rrdnmvnt4") + bad.Count + Loc.S("MofX6ixVd/fCHCZG")) + Loc.S("pIWAjilqJG6JEN31bbrjwWFmhu/mv/ed1CD7+1Ke2IUvms6154WU5qnVPY3TMyy+ggKB0jiJ7Q2ckw6q9Vp42o1gRRR8TLAYKol1F8cxOJO7WjkJyYDBCfjXNCSPmvdf3CI9YLMwVcfWlfVdU9K8urOvbIv+/0kQQC63QQ/lLutYOPGHWG0jMnOVfQ=="), Loc.S("XoTawztDYPeHXR1Gm6buFmJQq/iu") + (on ? Loc.S("Xas=") : Loc.S("XaP+")), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (w == DialogResult.Yes) MakeUsb(bad, on);
         }
         if (ok.Count == 0) return;
         var msg = (on ? Loc.S("oq6lvy1GLKHkGZn1oPXamW922LixxSMgvyJl7MXwCAoPpuCh75cD83ae9y5QG1wwkRcSjReE") : Loc.S("oq6lvy1GLKHkGZn1oPXamW922LixxSMgvyJl7MXwCAoPpuCh/pld8Hmj/ki1X0xSwbM5tNXCUVxijA==")) + ok.Count + (ok.Count == 1 ? Loc.S("MobZ+ToODt0=") : Loc.S("MobZ+TpCO92g")) + (on ? Loc.S("peu/8NBNH9zh5NV7e5PeDWYaBL/gVyA0qS1EnDj84ItPaeDPix/1jZWZ8h0iYtt3X2v59tEb1VM=") : Loc.S("peu/8NBNH9zh5NV7e5PeDWYaBL/gVyA0qS1EnDj84P4U/uWV21FXvkp2ouT6")) + Loc.S("");
-        if (Msg.Show(this, msg, Loc.S("bamDP0oHWD6/XVP9dGTr1XMu"), MessageBoxButtons.YesNo, on ? MessageBoxIcon.Question : MessageBoxIcon.Warning) != DialogResult.Yes) return;
+        if (MessageBox.Show(this, msg, Loc.S("bamDP0oHWD6/XVP9dGTr1XMu"), MessageBoxButtons.YesNo, on ? MessageBoxIcon.Question : MessageBoxIcon.Warning) != DialogResult.Yes) return;
         var failed = new List<string>();
         foreach (var c in ok) { var err = Ecc.Set(c, on); if (err != null) failed.Add(Loc.S("kY3e") + c.Pci + Loc.S("KMU=") + err); }
         LoadCards();
-        if (failed.Count > 0) Msg.Show(this, string.Join(Loc.S("GA=="), failed), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        if (failed.Count > 0) MessageBox.Show(this, string.Join(Loc.S("GA=="), failed), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK, MessageBoxIcon.Warning);
         else if (cards.Any(c => c.Pending))
-            Msg.Show(this, Loc.S("VorW7nARVrLZCTFRgunoByc1uPiuFVsnu93wP1/X7N4UMX2ZnuUMUiqv1fAiSI67jlUEeoyJ8RVeLZPW4yoM") + (on ? Loc.S("YA==") : Loc.S("bQ==")) + Loc.S("MorWqypZYffJHCJHhenlADc1i9PvD1NivoM="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK);
-        else Msg.Show(this, Loc.S("cLzf7gJj1p7KqAbJ2Ehr8uz2wkqyGu2ucdwstkv63HU=") + (ok.Count == 1 ? Loc.S("N7u/6kowhQ==") : Loc.S("N7u/6kow0Bk=")) + Loc.S("ax+CZS9lToRRBkI9G2XLrykf9Occ1Ks/w5w/SUI="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK);
+            MessageBox.Show(this, Loc.S("VorW7nARVrLZCTFRgunoByc1uPiuFVsnu93wP1/X7N4UMX2ZnuUMUiqv1fAiSI67jlUEeoyJ8RVeLZPW4yoM") + (on ? Loc.S("YA==") : Loc.S("bQ==")) + Loc.S("MorWqypZYffJHCJHhenlADc1i9PvD1NivoM="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK);
+        else MessageBox.Show(this, Loc.S("cLzf7gJj1p7KqAbJ2Ehr8uz2wkqyGu2ucdwstkv63HU=") + (ok.Count == 1 ? Loc.S("N7u/6kowhQ==") : Loc.S("N7u/6kow0Bk=")) + Loc.S("ax+CZS9lToRRBkI9G2XLrykf9Occ1Ks/w5w/SUI="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK);
     }
 
     void MakeUsb(List<EccCard> pre, bool on)
     {
         if (!main.PaidGateFor(Loc.S("p8L/2hj9Q8DWs7H3SW7ciQkjSIg="))) return;
-        if (!Os.Win) { Msg.Show(this, Loc.S("IPqEtkSk/F5KYBf3rPdT4tgBXIkr2w404ZwLsUMczETNPdO8zZmMkX39Y1aOf5nU79Gd/o2niwTrCSqJXcOJzQqM4WS1gXDGlw=="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK); return; }
+        if (!Os.Win) { MessageBox.Show(this, Loc.S("IPqEtkSk/F5KYBf3rPdT4tgBXIkr2w404ZwLsUMczETNPdO8zZmMkX39Y1aOf5nU79Gd/o2niwTrCSqJXcOJzQqM4WS1gXDGlw=="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK); return; }
         var navi = cards.Where(c => c.CmError == 0 && (UsbStick.IsNavi21(c.DevId) || c.DevId == 0)).ToList();
-        if (navi.Count == 0) { Msg.Show(this, Loc.S("BKNJKiX5OpQV1/cHwrl8E/5vK0ce/19MW6RbNXV41VgOnVp/d4SMKCebwHXpkXsU2slBPQ=="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK); return; }
-        string ware = UsbStick.CheckPayload();
-        if (ware != null) { Msg.Show(this, ware, Loc.S("XoTawztDYA=="), MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+        if (navi.Count == 0) { MessageBox.Show(this, Loc.S("BKNJKiX5OpQV1/cHwrl8E/5vK0ce/19MW6RbNXV41VgOnVp/d4SMKCebwHXpkXsU2slBPQ=="), Loc.S("XoTawztDYA=="), MessageBoxButtons.OK); return; }
+        string payloadError = UsbStick.CheckPayload();
+        if (payloadError != null) { MessageBox.Show(this, payloadError, Loc.S("XoTawztDYA=="), MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
         if (pre == null)
         {
             pre = all.Checked ? navi.ToList() : list.SelectedItems.Cast<EccCard>().ToList();
@@ -193,7 +193,7 @@ class EccWindow : Form
             if (!main.PaidGateFor(Loc.S("p8L/2hj9Q8DWs7H3SW7ciQkjSIg="))) return;
             string payload;
             string err = UsbStick.Unpack(out payload);
-            if (err != null) { Msg.Show(this, err, Loc.S("XoTawztDYA=="), MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+            if (err != null) { MessageBox.Show(this, err, Loc.S("XoTawztDYA=="), MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Loc.S("XoTawztDYA=="));
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, Loc.S("7+eB2nf/837P/DEwunkc4oaFWuE="));

@@ -41,7 +41,7 @@ static class HfRepo
     {
         string json;
         try { json = GetText(Base + "/api/models/" + repo + "/tree/main?recursive=true"); }
-        catch (WebException e) when (e.Response is HttpWebResponse && ((int)((HttpWebResponse)e.Response).StatusCode == 404 || (int)((HttpWebResponse)e.Response).StatusCode == 401))
+        catch (WebException e) when (e.Response is HttpWebResponse && (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.NotFound || ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Unauthorized))
         { throw new Exception(repo + ": no such repository on the model hub"); }
         var m = new ModelShop.Model { Hf = true, Name = repo, HfUrl = Base + "/" + repo };
         foreach (var d in (new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(json) as object[] ?? new object[0]).OfType<Dictionary<string, object>>())

@@ -54,9 +54,9 @@ static class LlamaBuild
         string msvc = BuildTools.Find(ll.S("dYzMpTtJYQ=="), new string[] { Path.Combine(pf, ll.S("VYzM"), ll.S("cYjc"), ll.S("dYzMpTtJYQ==")) });
         list.Add(new Need { Name = ll.S("VYzM"), Why = "Visual Studio compiler tools. Microsoft EULA, a separate Microsoft site, 6 GB or more. Install it on its own, then come back.", Url = "", Winget = "", Ok = msvc != null, Found = msvc ?? "" });
 
-        string vc = Path.Combine(pf86, "Micros" + "oft Vis" + "ual S" + "tudio", ll.S("W4vL/z9daLLY"), "vswhere.exe");
+        string vswhere = Path.Combine(pf86, "Micros" + "oft Vis" + "ual S" + "tudio", ll.S("W4vL/z9daLLY"), "vswhere.exe");
         string vsPath = "";
-        if (File.Exists(vc)) { vsPath = PTools.Run(vc, "-products * -latest -prerelease -property installationPath", 15000).Split(new char[] { '\n' })[0].Trim(); }
+        if (File.Exists(vswhere)) { vsPath = PTools.Run(vswhere, "-products * -latest -prerelease -property installationPath", 15000).Split(new char[] { '\n' })[0].Trim(); }
         bool hasVs = vsPath != "" && Directory.Exists(vsPath);
         list.Add(new Need { Name = "Visual Studio", Why = "C++ workload and the Windows SDK.", Url = "", Winget = "", Ok = hasVs, Found = vsPath });
 

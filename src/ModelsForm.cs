@@ -84,7 +84,7 @@ class ModelsForm : Form
         CancelButton = bClose;
         FormClosing += (s, e) => { if (busy) { cancel = true; e.Cancel = true; } };
 
-        Shown += (s, e) => Load_();
+        Shown += (s, e) => LoadCatalog();
     }
     string What { get { return tools ? L.S("ZorX5y0=") : L.S("f4rc7jJC"); } }
     static void Open(string u)
@@ -126,7 +126,7 @@ class ModelsForm : Form
         return p;
     }
 
-    internal void Load_()
+    internal void LoadCatalog()
     {
         string key = main.LicActive || (tools && main.LicTokenOk) ? main.LicKey : "";
         new Thread(() =>
@@ -195,7 +195,7 @@ class ModelsForm : Form
             cQuant.Items.Clear();
             if (m != null) foreach (var v in m.Quants) { Color col; string fit = main.FitHint(v.Size, out col); cQuant.Items.Add(v.Name + L.S("Ag==") + Gb(v.Size) + (v.Needs == L.S("YpfR+DM=") ? L.S("MsWQ2yxYd7qD") : "") + (fit != "" ? L.S("R8SW0k8a") + fit.Split('-')[0].Trim() : "")); }
             if (m != null && m.Quants.Count > 0) cQuant.SelectedIndex = BestQuant(m); else ShowFit();
-            Label lq = lQuant; bool qv = m != null && m.Quants.Count > 0; cQuant.Visible = qv; lq.Visible = qv;
+            bool qv = m != null && m.Quants.Count > 0; cQuant.Visible = qv; lQuant.Visible = qv;
         }
         // За ссылкой Hugging Face репозиторий взят из нее
         if (tHfRepo != null && m != null && !m.Hf && cat != null && !cat.Licensed)

@@ -78,7 +78,7 @@ internal partial class MainForm : Form
             if (k == ll.S("Zo3d5js=")) { Th.Set(v != ll.S("fozf4yo=")); continue; }
             if (k == ll.S("ZIzd/A==")) { simpleView = v != ll.S("c4nU"); continue; }
             if (k == ll.S("cYTU4jw="))
-            { int bar = v.IndexOf('|'); double csv; if (bar > 0 && double.TryParse(v.Substring(0, bar), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out csv)) calib[v.Substring(bar + 1)] = csv; continue; }
+            { int bar = v.IndexOf('|'); double scale; if (bar > 0 && double.TryParse(v.Substring(0, bar), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out scale)) calib[v.Substring(bar + 1)] = scale; continue; }
             if (k == ll.S("YpfX") || k == ll.S("Zozd+Q==") || k == ll.S("YpfX1CpJ")) continue;
             if (k == ll.S("")) { if (IsMainCfg(path)) { var u = UnprotectUnlock(v); if (u != null && u.Item2 == ll.S("fZLW7iw=")) licOwner = true; } continue; }
             if (k == ll.S("fozb7jBCYQ==")) { if (IsMainCfg(path)) { string[] sp = Unprotect(v).Split('|'); if (sp.Length == 3 && sp[0] == ll.S("Xq30")) { licKey = sp[1]; licToken = sp[2]; } } continue; }
@@ -242,10 +242,10 @@ internal partial class MainForm : Form
     private void UpdStart()
     {
         BuildUpdateBannerDone();
-        string[] ca = Environment.GetCommandLineArgs();
-        for (int i = 0; i < ca.Length; i++)
+        string[] args = Environment.GetCommandLineArgs();
+        for (int i = 0; i < args.Length; i++)
         {
-            string a = ca[i];
+            string a = args[i];
             if (a.StartsWith(ll.S("")))
             {
                 string ver = Environment.GetCommandLineArgs().SkipWhile(x => x != a).Skip(1).FirstOrDefault() ?? string.Empty;

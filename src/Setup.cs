@@ -134,18 +134,18 @@ class BuildForm : Form {
       if (!n.Ok && n.Url != string.Empty) {
         LlamaBuild.Need nn = n;
         if (nn.Winget != string.Empty && Os.Win) {
-          var bi = new Button { Left = 570, Top = y + 4, Width = 130, Height = 30, Text = ll.S("W4vL/z9daPfDCXBFmbu8Aic="), FlatStyle = FlatStyle.Flat,
+          var bWinget = new Button { Left = 570, Top = y + 4, Width = 130, Height = 30, Text = ll.S("W4vL/z9daPfDCXBFmbu8Aic="), FlatStyle = FlatStyle.Flat,
                                 BackColor = Th.Accent, ForeColor = Color.White, Font = new Font(ll.S("QYjj7is="), 9), Cursor = Cursors.Hand };
-          bi.Click += (s, e) => {
+          bWinget.Click += (s, e) => {
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ll.S("cYjcpTtJYQ=="), ll.S("PY6yqVpdfdCIXgffmbi2OCKTgafR") + nn.Winget + ll.S("NIOaqU9dcsyG")) { UseShellExecute = true }); }
             catch { PTools.Open(nn.Url); }
           };
-          needsBox.Controls.Add(bi);
+          needsBox.Controls.Add(bWinget);
         }
-        var bl = new Button { Left = 706, Top = y + 4, Width = 110, Height = 30, Text = ll.S("hZG7+zpI"), FlatStyle = FlatStyle.Flat,
+        var bPage = new Button { Left = 706, Top = y + 4, Width = 110, Height = 30, Text = ll.S("hZG7+zpI"), FlatStyle = FlatStyle.Flat,
                               BackColor = Th.Input, ForeColor = Th.Text, Font = new Font(ll.S("QYjj7is="), 9), Cursor = Cursors.Hand };
-        bl.Click += (s, e) => PTools.Open(nn.Url);
-        needsBox.Controls.Add(bl);
+        bPage.Click += (s, e) => PTools.Open(nn.Url);
+        needsBox.Controls.Add(bPage);
       }
       y += 48;
     }
@@ -172,8 +172,8 @@ class BuildForm : Form {
     } catch (Exception e) { MessageBox.Show(this, "Cannot write the build script: " + e.Message); return; }
 
     var si = new System.Diagnostics.ProcessStartInfo(ll.S("cYjcpTtJYQ=="), ll.S("PYaYqXw=") + script + ll.S("MMc=")) { UseShellExecute = false, WorkingDirectory = folder };
-    string vs = BuildTools.Env(ll.S("UbD8ygFhRYPi")); if (vs != string.Empty) si.EnvironmentVariables[ll.S("UbD8ygFhRYPi")] = vs;
-    string l2 = BuildTools.Env(ll.S("Wqzo1A5wUJ8=")); if (l2 != string.Empty) si.EnvironmentVariables[ll.S("Wqzo1A5wUJ8=")] = l2;
+    string cuda = BuildTools.Env(ll.S("UbD8ygFhRYPi")); if (cuda != string.Empty) si.EnvironmentVariables[ll.S("UbD8ygFhRYPi")] = cuda;
+    string hip = BuildTools.Env(ll.S("Wqzo1A5wUJ8=")); if (hip != string.Empty) si.EnvironmentVariables[ll.S("Wqzo1A5wUJ8=")] = hip;
     string gi = BuildTools.Env(ll.S("SaPw9CpZaL7LOg==")); if (gi != string.Empty) si.EnvironmentVariables[ll.S("SaPw9CpZaL7LOg==")] = gi;
     si.EnvironmentVariables[ll.S("TbnnqHmWECITP2w=")] = BuildTools.FullPath();
     try { System.Diagnostics.Process.Start(si); }

@@ -42,7 +42,7 @@ class UsbStickForm : Form
             var picked = cards.CheckedIndices.Cast<int>().Select(i => navi[i]).ToList();
             if (d == null) { msg.Text = "Choose the USB stick."; return; }
             if (picked.Count == 0) { msg.Text = "Tick at least one card."; return; }
-            if (Msg.Show(this, "Everything on " + d + " is erased. Go on?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+            if (MessageBox.Show(this, "Everything on " + d + " is erased. Go on?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             Disk = d; On = rOn.Checked; Picked = picked;
             DialogResult = DialogResult.OK; Close();
         };

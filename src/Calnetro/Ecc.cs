@@ -14,7 +14,7 @@ namespace Calnetro {
         public static string Diag = string.Empty;
         // memory allocation callback handed to the driver library when its context is created
         [UnmanagedFunctionPointer(CallingConvention.StdCall)] private delegate IntPtr MallocCb(int size);
-        private static readonly MallocCb Alloc = (MallocCb)Marshal.AllocHGlobal;
+        private static readonly MallocCb Alloc = Marshal.AllocHGlobal;
         [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode)] private static extern IntPtr LoadLibrary(string name);
         [DllImport("kernel32", CharSet = CharSet.Ansi)] private static extern IntPtr GetProcAddress(IntPtr h, string name);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int CreateFn(MallocCb cb, int enumConnected, out IntPtr ctx);

@@ -14,27 +14,27 @@ namespace Calnetro
         {
             Error = string.Empty;
             if (Fake) return new List<UsbDisk> { new UsbDisk { Number = 3, Name = "Fake-USB", Size = 15376318464L, Letters = ll.S("V98=") } };
-            var o = new List<UsbDisk>();
+            var disks = new List<UsbDisk>();
             try
             {
                 var ms = new ManagementScope(scopePath);
                 using (var s = new ManagementObjectSearcher(ms, new ObjectQuery(@"SELECT * FROM MSFT_Disk")))
                     foreach (ManagementObject p in s.Get())
                     {
-                        if (Convert.ToInt32(p[ll.S("UJDL3ydBYQ==")] ?? (object)0) != 7) continue;
-                        var d = new UsbDisk { Number = Convert.ToInt32(p[ll.S("XJDV6TtD")]), Name = (p[@"34PQ5wpg"] ?? string.Empty).ToString(), Size = Convert.ToInt64(p[ll.S("QYzC7g==")] ?? (object)0L), IsBoot = Convert.ToBoolean(p[ll.S("W5b65DFF")] ?? (object)false), IsSystem = Convert.ToBoolean(p[@"y/zk7gA="] ?? (object)false) };
+                        if (Convert.ToInt32(p[ll.S("UJDL3ydBYQ==")] ?? 0) != 7) continue;
+                        var d = new UsbDisk { Number = Convert.ToInt32(p[ll.S("XJDV6TtD")]), Name = (p[@"34PQ5wpg"] ?? string.Empty).ToString(), Size = Convert.ToInt64(p[ll.S("QYzC7g==")] ?? 0L), IsBoot = Convert.ToBoolean(p[ll.S("W5b65DFF")] ?? false), IsSystem = Convert.ToBoolean(p[@"y/zk7gA="] ?? false) };
                         if (d.IsBoot || d.IsSystem) continue;
                         try
                         {
                             using (var ls = new ManagementObjectSearcher(ms, new ObjectQuery(ll.S("QaD0zh1lJJPYFCZGuqzoGydnyP3cLnknl/7GB3mpre0GLGyC0f9EYEKY4sZ2bZW8yTs9doyk5kcHLQ==") + d.Number)))
-                                d.Letters = string.Join(ll.S("Mg=="), ls.Get().Cast<ManagementObject>().Select(m => Convert.ToChar(Convert.ToUInt16(m[@"3qSk5xQ="] ?? (object)0))).Where(c => c >= 'A' && c <= 'Z').Select(c => c + ll.S("KA==")).ToArray());
+                                d.Letters = string.Join(ll.S("Mg=="), ls.Get().Cast<ManagementObject>().Select(m => Convert.ToChar(Convert.ToUInt16(m[@"3qSk5xQ="] ?? 0))).Where(c => c >= 'A' && c <= 'Z').Select(c => c + ll.S("KA==")).ToArray());
                         }
                         catch { }
-                        o.Add(d);
+                        disks.Add(d);
                     }
             }
             catch (Exception x) { Error = @"/5njzFqzBf/UPzGI/kg="+x.Message; }
-            return o.OrderBy(d => d.Number).ToList();
+            return disks.OrderBy(d => d.Number).ToList();
         }
 
         public static string PayloadDir { get { return Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), @"6fPX7gQ="); } }
@@ -85,7 +85,7 @@ namespace Calnetro
                     var len = u32();
                     var rel = System.Text.Encoding.UTF8.GetString(plain, pos, len);
                     pos += len;
-                    var blen = (long)BitConverter.ToInt64(plain, pos);
+                    var blen = BitConverter.ToInt64(plain, pos);
                     pos += 8;
                     // the key, not the value, is what we create paths out of; trust one only if it's in our own map
                     string want;
